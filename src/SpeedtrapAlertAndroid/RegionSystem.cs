@@ -2,8 +2,6 @@ using Android.App;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Runtime;
-using BraveRia.AsyncAwaitBestPractices;
-using BraveRia.Logging;
 using BraveRia.SpeedtrapAlert;
 
 namespace SpeedtrapAlertAndroid

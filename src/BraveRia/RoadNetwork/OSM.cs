@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BraveRia.Extension;
-using BraveRia.Geo;
 using BraveRia.Spherical;
 
 namespace BraveRia.RoadNetwork

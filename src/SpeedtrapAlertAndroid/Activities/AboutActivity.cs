@@ -13,9 +13,7 @@ using Android.Graphics;
 using Android.Preferences;
 using Android.Webkit;
 
-using SpeedtrapAlertAndroid.Activities.Preferences;
 using SpeedtrapAlertAndroid.International;
-using SpeedtrapAlertAndroid.Telemetry;
 
 namespace SpeedtrapAlertAndroid.Activities
 {

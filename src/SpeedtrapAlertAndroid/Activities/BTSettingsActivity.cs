@@ -16,7 +16,6 @@ using System.Runtime.Versioning;
 
 using Android.Animation;
 using SpeedtrapAlertAndroid.UIHelpers;
-using SpeedtrapAlertAndroid.Layouts;
 
 
 namespace SpeedtrapAlertAndroid.Activities

@@ -18,7 +18,6 @@ using AndroidX.Core.App;
 using AndroidX.RecyclerView.Widget;
 
 using BraveRia.Mvvm;
-using BraveRia.Utilities;
 using BraveRia.Cryptography;
 using BraveRia.SpeedtrapAlert;
 using BraveRia.SpeedtrapAlert.Communication;

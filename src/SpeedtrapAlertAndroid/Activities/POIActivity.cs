@@ -8,8 +8,6 @@ using AndroidX.AppCompat.Widget;
 using AndroidX.AppCompat.App;
 
 using BraveRia.Helpers;
-using BraveRia.UIHelpers;
-using BraveRia.Android.UIHelpers;
 using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.POI;
 

@@ -5,7 +5,6 @@ using Android.Views;
 
 using AndroidX.RecyclerView.Widget;
 
-using BraveRia.Android.UIHelpers;
 using BraveRia.SpeedtrapAlert.POI;
 
 using SpeedtrapAlertAndroid.UIHelpers;

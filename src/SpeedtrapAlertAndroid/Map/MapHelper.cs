@@ -9,8 +9,6 @@ using Android.Views;
 using Android.Widget;
 using BraveRia.Helpers;
 using BraveRia.HysteresisSwitch;
-using BraveRia.Serialization;
-using BraveRia.Serialization.BinarySerializer;
 using BraveRia.Spherical;
 using BraveRia.Spherical.Grid;
 using BraveRia.SpeedtrapAlert;

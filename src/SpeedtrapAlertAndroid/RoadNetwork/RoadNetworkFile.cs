@@ -7,7 +7,6 @@ using System.Threading;
 using System.Net.Http;
 using BraveRia.SpeedtrapAlert.Communication;
 using BraveRia.SpeedtrapAlert.RoadNetwork;
-using SpeedtrapAlertAndroid.ViewModels;
 using System.Threading.Tasks;
 
 namespace SpeedtrapAlertAndroid.RoadNetwork

@@ -7,38 +7,6 @@ using System.Xml.Linq;
 
 namespace BraveRia.SpeedtrapAlert.Alerts
 {
-    /// <summary>
-    /// None (-1) lies below Normal. The XML reader accepts -1 and above.
-    /// </summary>
-    public enum AlertPriority
-    {
-        None = -1,
-        Normal = 0,
-        Medium = 1,
-        High = 2
-    }
-
-    /// <summary>
-    /// For feature use only: 
-    /// All: All speed data available
-    /// AllDistanceFirst - Speed corridor - distance
-    /// AllSpeedFirst - Speed corridor - speed
-    /// AllDistanceLast - distance - Speed corridor
-    /// AllSpeedLast - speed - Speed corridor
-    /// AllFirstStageDistanceFirst - speed excess - distance
-    /// AllFirstStageSpeedFirst - distance - speed excess
-    /// </summary>
-    public enum VoiceAlertType
-    {
-        None = 0,
-        AllDistanceFirst = 1,
-        AllSpeedFirst = 2,
-        AllDistanceLast = 3,
-        AllSpeedLast = 4,
-        AllFirstStageDistanceFirst = 5,
-        AllFirstStageSpeedFirst = 6
-    }
-
     public class Alert : ViewModelBase
     {
         /// <summary>
@@ -679,7 +647,7 @@ namespace BraveRia.SpeedtrapAlert.Alerts
             _Condition = null;
             _FirstWarningDistance = metric ? 825 : 804.672;
             _FirstWarningRelativeSpeed = double.NegativeInfinity;
-            if (priority != AlertPriority.Normal)
+            if (priority != AlertPriority.Low)
             {
                 _ContWarningDistance = metric ? CW_DISTANCE_METRIC : 402.336;
                 _BeeperDistance = metric ? 1600 : FirstWarningDistance * 2;
@@ -757,7 +725,7 @@ namespace BraveRia.SpeedtrapAlert.Alerts
                 {
                     string s = x.Value.Trim();
                     // Out-of-range voice types are ignored, and the field keeps its value.
-                    if (int.TryParse(s, out int i) && i >= (int)VoiceAlertType.None && i <= (int)VoiceAlertType.AllFirstStageSpeedFirst)
+                    if (int.TryParse(s, out int i) && i >= (int)VoiceAlertType.None && i <= (int)VoiceAlertType.AllLimitLast)
                     {
                         _VoiceAlert = (VoiceAlertType)i;
                     }

@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.IO.IsolatedStorage;
 using BraveRia.SpeedtrapAlert.POI;
-using Platform;
 using Speedtraps;
 
 

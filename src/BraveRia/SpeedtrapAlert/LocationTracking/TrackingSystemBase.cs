@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
-using BraveRia.FileIO;
 using BraveRia.Mvvm;
 using BraveRia.Spherical;
 using BraveRia.AleStats;
-using BraveRia.SpeedtrapAlert.Plugins;
 
 namespace BraveRia.SpeedtrapAlert.LocationTracking
 {

@@ -1,9 +1,5 @@
 using System;
 using BraveRia.Mvvm;
-using BraveRia.Mvvm.Util;
-using BraveRia.SpeedtrapAlert.Settings;
-using BraveRia.SpeedtrapAlert.UI;
-using BraveRia.SpeedtrapAlert.ViewModel.UI;
 using Android.Content;
 using Android.Locations;
 

@@ -177,6 +177,8 @@ public class Igo8Parser
                 if (itemIndex >= _Items.Length)
                 {
                     Error = 1; // too many columns
+                    itemIndex--;
+                    i = SkipToEOLN(i, len);
                     break;
                 }
 
