@@ -24,7 +24,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             return snackbar;
         }
 
-        private sealed class InsetsSnackbarListener : Object, IOnApplyWindowInsetsListener
+        private sealed class InsetsSnackbarListener : Java.Lang.Object, IOnApplyWindowInsetsListener
         {
             /// <summary>
             /// Removes the bottom offset and padding Material adds for the system bars, so the

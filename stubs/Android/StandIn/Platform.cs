@@ -127,9 +127,50 @@ namespace Android.StandIn
 
         public static bool IsUiThread => Looper.MainLooper.IsCurrentThread;
 
-        /// <summary>The app's assemblies: those loaded that hold an Android component or the Resource class.</summary>
-        internal static IEnumerable<Assembly> AppAssemblies =>
-            AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a != typeof(Platform).Assembly && IsAppAssembly(a));
+        private static bool _BesideLoaded;
+
+        /// <summary>The app's assemblies: those that reference the stand-in and hold an Android component.</summary>
+        internal static IEnumerable<Assembly> AppAssemblies
+        {
+            get
+            {
+                LoadAssembliesBeside();
+                return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a != typeof(Platform).Assembly && IsAppAssembly(a));
+            }
+        }
+
+        /// <summary>Loads the assemblies beside this one that reference the stand-in, as the app's may not be loaded yet.</summary>
+        private static void LoadAssembliesBeside()
+        {
+            if (_BesideLoaded)
+            {
+                return;
+            }
+
+            _BesideLoaded = true;
+            var standIn = typeof(Platform).Assembly.GetName().Name;
+            foreach (var path in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    using var stream = File.OpenRead(path);
+                    using var pe = new System.Reflection.PortableExecutable.PEReader(stream);
+                    if (!pe.HasMetadata)
+                    {
+                        continue;
+                    }
+
+                    var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                    if (metadata.AssemblyReferences.Any(h => metadata.GetString(metadata.GetAssemblyReference(h).Name) == standIn))
+                    {
+                        Assembly.Load(AssemblyName.GetAssemblyName(path));
+                    }
+                }
+                catch (BadImageFormatException)
+                {
+                }
+            }
+        }
 
         private static readonly Dictionary<Assembly, bool> _AppAssemblyCache = new();
 

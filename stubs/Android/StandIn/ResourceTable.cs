@@ -17,6 +17,7 @@ namespace Android.StandIn
         private static Dictionary<(string Type, string Name), int> _Ids;
         private static Dictionary<(string Type, string Name), XElement> _Values;
         private static string _Directory;
+        private static bool _Retry;
 
         /// <summary>Where the app's Resources/ folder is; found beside the app assembly unless set.</summary>
         public static string Directory
@@ -88,7 +89,7 @@ namespace Android.StandIn
         {
             lock (_Lock)
             {
-                if (_Names != null)
+                if (_Names != null && !_Retry)
                 {
                     return;
                 }
@@ -98,13 +99,19 @@ namespace Android.StandIn
                 AddClass(typeof(Android.Resource), "android:", names, ids);
                 var generated = Platform.AppAssemblies.SelectMany(Platform.SafeTypes)
                     .FirstOrDefault(t => t.Name == "Resource" && !t.IsNested && NestedClasses(t).Any(n => n.Name == "Layout" || n.Name == "Id"));
-                if (generated != null)
+                if (generated == null)
                 {
-                    AddClass(generated, "", names, ids);
+                    // The app assembly is not loaded yet: framework ids only, and look again next time.
+                    _Ids = ids;
+                    _Names = names;
+                    _Retry = true;
+                    return;
                 }
 
+                AddClass(generated, "", names, ids);
                 _Ids = ids;
                 _Names = names;
+                _Retry = false;
             }
         }
 

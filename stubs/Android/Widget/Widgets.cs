@@ -444,7 +444,7 @@ namespace Android.Widget
             }
         }
 
-        public new class CheckedChangeEventArgs : EventArgs
+        public class CheckedChangeEventArgs : EventArgs
         {
             public CheckedChangeEventArgs(int checkedId)
             {
