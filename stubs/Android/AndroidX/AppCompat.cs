@@ -341,7 +341,7 @@ namespace AndroidX.AppCompat.Widget
             public bool ForceShowIcon { get; private set; }
 
             // Named as the platform's own method, which the app calls by Java reflection.
-            private void setForceShowIcon(bool forceShowIcon) => ForceShowIcon = forceShowIcon;
+            public void setForceShowIcon(bool forceShowIcon) => ForceShowIcon = forceShowIcon;
         }
 
         public class MenuItemClickEventArgs : EventArgs

@@ -113,6 +113,45 @@ namespace Java.Lang
         public string Name => Type.FullName;
 
         public static Class FromType(System.Type type) => new Class(type);
+
+        /// <summary>A field this class declares, by name, public or not.</summary>
+        public Reflect.Field GetDeclaredField(string name) =>
+            new(Type.GetField(name, Reflect.Field.Declared) ?? throw new NoSuchFieldException(name));
+
+        /// <summary>A method this class declares, by name and parameter classes, public or not.</summary>
+        public Reflect.Method GetDeclaredMethod(string name, params Class[] parameterTypes) =>
+            new(Type.GetMethod(name, Reflect.Field.Declared, null, parameterTypes.Select(p => p.Type).ToArray(), null) ?? throw new NoSuchMethodException(name));
+    }
+
+    public sealed class Boolean : Object
+    {
+        /// <summary>The class of the primitive boolean.</summary>
+        public static readonly Class Type = Class.FromType(typeof(bool));
+
+        private Boolean()
+        {
+        }
+    }
+
+    public class ReflectiveOperationException : Exception
+    {
+        public ReflectiveOperationException(string message) : base(message)
+        {
+        }
+    }
+
+    public class NoSuchFieldException : ReflectiveOperationException
+    {
+        public NoSuchFieldException(string message) : base(message)
+        {
+        }
+    }
+
+    public class NoSuchMethodException : ReflectiveOperationException
+    {
+        public NoSuchMethodException(string message) : base(message)
+        {
+        }
     }
 }
 
@@ -156,6 +195,61 @@ namespace Java.Lang
     public class IndexOutOfBoundsException : RuntimeException
     {
         public IndexOutOfBoundsException(string message) : base(message)
+        {
+        }
+    }
+}
+
+namespace Java.Lang.Reflect
+{
+    using System.Reflection;
+
+    public sealed class Field : Object
+    {
+        internal const BindingFlags Declared = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
+
+        private readonly FieldInfo _Field;
+
+        internal Field(FieldInfo field)
+        {
+            _Field = field;
+        }
+
+        /// <summary>Must be set before a private field is read, as in Java.</summary>
+        public bool Accessible { get; set; }
+
+        public Object Get(Object obj)
+        {
+            if (!_Field.IsPublic && !Accessible)
+            {
+                throw new IllegalAccessException(_Field.Name);
+            }
+
+            var value = _Field.GetValue(_Field.IsStatic ? null : obj);
+            return value as Object ?? (value == null ? null : new Object(value));
+        }
+    }
+
+    public sealed class Method : Object
+    {
+        private readonly MethodInfo _Method;
+
+        internal Method(MethodInfo method)
+        {
+            _Method = method;
+        }
+
+        public Object Invoke(Object obj, params Object[] args)
+        {
+            var values = args.Select(a => a?._Value ?? (object)a).ToArray();
+            var result = _Method.Invoke(_Method.IsStatic ? null : obj, values);
+            return result as Object ?? (result == null ? null : new Object(result));
+        }
+    }
+
+    public class IllegalAccessException : ReflectiveOperationException
+    {
+        public IllegalAccessException(string message) : base(message)
         {
         }
     }
