@@ -90,9 +90,14 @@ namespace Android.OS
             _Queue.Add(action);
         }
 
-        /// <summary>Blocks until no posted work is waiting or running.</summary>
+        /// <summary>Blocks until no posted work is waiting or running (at once on the UI thread itself).</summary>
         internal void WaitIdle(TimeSpan timeout)
         {
+            if (IsCurrentThread)
+            {
+                return;
+            }
+
             var end = DateTime.UtcNow + timeout;
             lock (_IdleLock)
             {

@@ -35,11 +35,29 @@ namespace Android.StandIn
         };
 
         /// <summary>The activities of the task, bottom first.</summary>
-        public static IReadOnlyList<Activity> Activities => _Activities.ToArray();
+        public static IReadOnlyList<Activity> Activities
+        {
+            get
+            {
+                lock (_Activities)
+                {
+                    return _Activities.ToArray();
+                }
+            }
+        }
 
-        public static Activity CurrentActivity => _Activities.LastOrDefault();
+        public static Activity CurrentActivity => Activities.LastOrDefault();
 
-        public static IReadOnlyList<Service> RunningServices => _Services.ToArray();
+        public static IReadOnlyList<Service> RunningServices
+        {
+            get
+            {
+                lock (_Services)
+                {
+                    return _Services.ToArray();
+                }
+            }
+        }
 
         /// <summary>Intents that no component of the app takes, in the order they were started.</summary>
         public static IReadOnlyList<ExternalRequest> ExternalRequests => _External.ToArray();
@@ -129,7 +147,11 @@ namespace Android.StandIn
                 Pause(top);
             }
 
-            _Activities.Add(activity);
+            lock (_Activities)
+            {
+                _Activities.Add(activity);
+            }
+
             activity.PerformCreate(null);
             activity.State = ActivityState.Created;
             Dispatch(c => c.OnActivityCreated(activity, null));
@@ -203,7 +225,11 @@ namespace Android.StandIn
 
             var wasTop = CurrentActivity == activity;
             Pause(activity);
-            _Activities.Remove(activity);
+            lock (_Activities)
+            {
+                _Activities.Remove(activity);
+            }
+
             if (wasTop)
             {
                 var next = CurrentActivity;
@@ -300,11 +326,15 @@ namespace Android.StandIn
 
             Post(() =>
             {
-                var service = _Services.FirstOrDefault(s => s.GetType() == type);
+                var service = RunningServices.FirstOrDefault(s => s.GetType() == type);
                 if (service == null)
                 {
                     service = (Service)Activator.CreateInstance(type);
-                    _Services.Add(service);
+                    lock (_Services)
+                    {
+                        _Services.Add(service);
+                    }
+
                     service.OnCreate();
                 }
 
@@ -316,7 +346,7 @@ namespace Android.StandIn
         internal static bool StopService(Intent intent)
         {
             var type = ComponentsFor(intent, typeof(Service)).FirstOrDefault();
-            var service = _Services.FirstOrDefault(s => s.GetType() == type);
+            var service = RunningServices.FirstOrDefault(s => s.GetType() == type);
             if (service == null)
             {
                 return false;
@@ -328,7 +358,13 @@ namespace Android.StandIn
 
         internal static void DestroyService(Service service)
         {
-            if (_Services.Remove(service))
+            bool removed;
+            lock (_Services)
+            {
+                removed = _Services.Remove(service);
+            }
+
+            if (removed)
             {
                 service.OnDestroy();
             }
