@@ -155,6 +155,78 @@ namespace BraveRia.SpeedtrapAlert
         Accident = 100600,
         ObjectOnRoad = 100601,
         Roadworks = 100602,
+
+        // Codes from 200000 on are the further kinds that POIType's tables name, in blocks
+        // clear of the codes above.
+        TemporaryPOI = 200000,
+
+        MobileCamera1 = 200010,
+        MobileCamera2 = 200011,
+        MobileSectionStart = 200012,
+        MobileSectionMid = 200013,
+        MobileSectionFinish = 200014,
+        MobileSpeedControl = 200015,
+
+        FixedCamera = 200020,
+        FixedCameraWithIndicent = 200021,
+        FixedCameraWithIndicent2 = 200022,
+        FixedCameraWithIndicentSurv = 200023,
+        FixedSpeedLimit = 200024,
+        PoliceCam = 200025,
+
+        PedestrianWay = 200030,
+        PedestrianWayAndMobileCamera = 200031,
+
+        TrafficLight = 200040,
+        TrafficLightWarning = 200041,
+        TrafficLightWithCamera = 200042,
+        TrafficLightWithCameraRedOnly = 200043,
+        TrafficLightGroup = 200044,
+        TrafficLightAndMobileCamera = 200045,
+
+        NightSpeedLimit = 200050,
+
+        RailwayCrossing = 200060,
+        RailwayCrossingWarning = 200061,
+
+        Point = 200100,
+        Line = 200101,
+
+        SectionSpeedLimitStart = 200110,
+        SectionAccident = 200111,
+        SectionSpeedCameraStart = 200112,
+        SectionSpeedCameraFinish = 200113,
+        SectionSpeedControlAverageSpeedCamera = 200114,
+        SectionAverageSpeedCamera = 200115,
+
+        Indicent = 200200,
+        Construction = 200201,
+        TrafficJam = 200202,
+        SuspiciousLane = 200203,
+
+        WeatherTemp = 200300,
+        WeatherCloud1 = 200301,
+        WeatherWind = 200302,
+        WeatherCloud2 = 200303,
+        WeatherRain = 200304,
+        WeatherSnow = 200305,
+        WeatherChange = 200306,
+
+        Fine = 200400,
+        FineProCam = 200401,
+        LimitChangeStart = 200402,
+        LimitChangeFinish = 200403,
+        LimitViolationStart = 200404,
+        LimitViolation = 200405,
+        SpeedCut = 200406,
+        Violation = 200407,
+
+        TraffiPrediction = 200500,
+
+        UserDirectory1 = 200600,
+        UserDirectory2 = 200601,
+
+        DemoMode = 200900,
     }
 
     public enum UnitsType

@@ -4,10 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
-using Android.Content;
-using Android.Views;
-using Android.Widget;
-
 using BraveRia.Mvvm;
 
 namespace BraveRia.SpeedtrapAlert.POI
@@ -124,14 +120,14 @@ namespace BraveRia.SpeedtrapAlert.POI
         /// </summary>
         public bool AllowedAsRealtime
         {
-            get => Code != (int)POITypeCode.TemporaryPOI && (Parameters & ((uint)POITypeParameters.RealtimeFilterUpper)) > 0;
+            get => Code != (int)POITypeCode.TemporaryPOI && (Parameters & ((uint)POIParameters.Realtime)) > 0;
 
             set
             {
                 if (value == true && Code != (int)POITypeCode.TemporaryPOI)
-                    Parameters |= (uint)POITypeParameters.RealtimeFilterUpper;
+                    Parameters |= (uint)POIParameters.Realtime;
                 else
-                    Parameters &= ~(uint)POITypeParameters.RealtimeFilterUpper;
+                    Parameters &= ~(uint)POIParameters.Realtime;
             }
         }
 
@@ -173,10 +169,10 @@ namespace BraveRia.SpeedtrapAlert.POI
             // Section cameras get the zone-check bit and section parts get the section-filter bit
             // at construction. Later changes to Parameters can clear them again.
             if (code == POITypeCode.SectionCamera)
-                Parameters |= (uint)POITypeParameters.ZoneCheckRequired;
+                Parameters |= (uint)POIParameters.AverageSpeedGeneric;
 
             if (code == POITypeCode.SectionStart || code == POITypeCode.SectionMid || code == POITypeCode.SectionFinish || code == POITypeCode.SectionSpeedFinish)
-                Parameters |= (uint)POITypeParameters.SectionFilterUpper;
+                Parameters |= (uint)POIParameters.AverageSpeedDirected;
         }
 
         /// <summary>
@@ -197,11 +193,11 @@ namespace BraveRia.SpeedtrapAlert.POI
             ColorArgb = POITypeDefaultColor((int)code);
 
             if (code == POITypeCode.SectionCamera)
-                Parameters |= (uint)POITypeParameters.ZoneCheckRequired;
+                Parameters |= (uint)POIParameters.AverageSpeedGeneric;
 
             if (code == POITypeCode.SectionStart || code == POITypeCode.SectionMid || code == POITypeCode.SectionFinish || code == POITypeCode.SectionSpeedStart
                     || code == POITypeCode.SectionSpeedFinish)
-                Parameters |= (uint)POITypeParameters.SectionFilterUpper;
+                Parameters |= (uint)POIParameters.AverageSpeedDirected;
         }
 
         /// <summary>
@@ -300,10 +296,10 @@ namespace BraveRia.SpeedtrapAlert.POI
             // These bits are OR-ed in after Parameters is read. A stored value without them still
             // ends up with them set for these mobile codes.
             if (Code == (int)POITypeCode.MobileCamera2)
-                Parameters |= (uint)POITypeParameters.ZoneCheckRequired;
+                Parameters |= (uint)POIParameters.AverageSpeedGeneric;
 
             if (Code == (int)POITypeCode.MobileSectionStart || Code == (int)POITypeCode.MobileSectionFinish || Code == (int)POITypeCode.MobileSectionMid)
-                Parameters |= (uint)POITypeParameters.SectionFilterUpper;
+                Parameters |= (uint)POIParameters.AverageSpeedDirected;
         }
 
         /// <summary>

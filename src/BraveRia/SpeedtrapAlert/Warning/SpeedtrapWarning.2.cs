@@ -19,7 +19,7 @@ namespace BraveRia.SpeedtrapAlert.Warning
 		public bool IsVeryClose { get; set; }
 		public bool NoWarning { get; set; }
 		public bool Hidden => NoWarning || Speedtrap.SpeedtrapType == 100011 || Speedtrap.SpeedtrapType == 100013;
-		public bool NoPopup => Speedtrap.Alert != null && Speedtrap.Alert.PopupWindowType == Alert.PopupType.NONE;
+		public bool NoPopup => Speedtrap.Alert != null && Speedtrap.Alert.PopupWindowType == (int)WarningWindowType.None;
 		public bool Visualize => !NoWarning && Speedtrap.SpeedtrapType != 100011 && Speedtrap.SpeedtrapType != 100013 && !NoPopup;
 		public bool VoiceWarningRequired { get; set; }
 		public int VoiceWarningDone { get; set; }
@@ -28,8 +28,8 @@ namespace BraveRia.SpeedtrapAlert.Warning
 		public bool NoOverspeedSound { get; set; }
 		public double SectionLength => SectionFinish != null ? SectionFinish.DetectedAt : Speedtrap.SectionLength;
 		public bool BehindWithSection => Speedtrap.SectionLength > 0 && (Speedtrap.Distance < 0 || double.IsInfinity(Speedtrap.Distance));
-		public Alert.AlertLevel OverspeedAlert { get; set; }
-		public Alert.AlertLevel AverageSpeedAlert { get; set; }
+		public AlertLevel OverspeedAlert { get; set; }
+		public AlertLevel AverageSpeedAlert { get; set; }
 		public int Beeper { get; set; }
 		public int BeeperInterval { get; set; }
 		public bool DetectedFromSecondDir { get; set; }
