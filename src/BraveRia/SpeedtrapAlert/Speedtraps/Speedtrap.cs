@@ -165,9 +165,8 @@ public class Speedtrap : IQuadKeyIdentified, IComparable<Speedtrap>
     }
 
     /// <summary>
-    /// One line per schedule entry: shortFormat gets {0} the period (the weekday for Weekly), {1}
-    /// the start and {2} the end as DateTime, {3} the speed limit with speedUnits or, for an
-    /// activity entry, an empty text.
+    /// One line per schedule entry: shortFormat gets {0} the start and {1} the end as DateTime,
+    /// {2} the speed limit and {3} speedUnits, both empty for an activity entry.
     /// </summary>
     public string SchedulesFormatted(string shortFormat, string speedUnits)
     {
@@ -179,9 +178,8 @@ public class Speedtrap : IQuadKeyIdentified, IComparable<Speedtrap>
         {
             if (sb.Length > 0)
                 sb.Append('\n');
-            string period = item.Period == Periods.Weekly ? item.TimeStart.ToString("ddd") : item.Period.ToString();
-            string value = item.PropertyCode == PropertyCodes.SpeedLimit ? item.PropertyDoubleValue.ToString("F0") + " " + speedUnits : "";
-            sb.AppendFormat(shortFormat, period, item.TimeStart, item.TimeUntil, value);
+            bool limit = item.PropertyCode == PropertyCodes.SpeedLimit;
+            sb.AppendFormat(shortFormat, item.TimeStart, item.TimeUntil, limit ? item.PropertyDoubleValue.ToString("F0") : "", limit ? speedUnits : "");
         }
 
         return sb.ToString();
