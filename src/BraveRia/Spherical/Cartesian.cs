@@ -1,5 +1,3 @@
-using System;
-
 namespace BraveRia.Spherical
 {
     /// <summary>
@@ -19,12 +17,8 @@ namespace BraveRia.Spherical
         /// <summary>
         /// Latitude and longitude in degrees when degrees is true, else in radians.
         /// </summary>
-        public Cartesian(double latitude, double longitude, bool degrees)
+        public Cartesian(double latitude, double longitude, bool degrees) : this(new CartesianValue(latitude, longitude, degrees))
         {
-            if (degrees)
-                SetSpherical(latitude * Math.PI / 180, longitude * Math.PI / 180);
-            else
-                SetSpherical(latitude, longitude);
         }
 
         public Cartesian(ICartesian source)
@@ -38,14 +32,6 @@ namespace BraveRia.Spherical
             X = x;
             Y = y;
             Z = z;
-        }
-
-        /// <summary>
-        /// Latitude and longitude in radians.
-        /// </summary>
-        public void SetSpherical(double latitude, double longitude)
-        {
-            SetCartesian(Math.Cos(latitude) * Math.Cos(longitude), Math.Cos(latitude) * Math.Sin(longitude), Math.Sin(latitude));
         }
 
         /// <summary>

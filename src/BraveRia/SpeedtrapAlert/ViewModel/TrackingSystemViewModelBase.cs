@@ -1,7 +1,5 @@
 using System;
 using BraveRia.Mvvm;
-using Android.Content;
-using Android.Locations;
 
 namespace BraveRia.SpeedtrapAlert.ViewModel
     {

@@ -95,7 +95,7 @@ namespace BraveRia.Spherical.Grid
         {
             for (int i = 0; i < 3; i++)
             {
-                if (SphericalExtension.Side(_Corners[i], _Corners[(i + 1) % 3], point) < 0)
+                if (!(SphericalExtension.Side(_Corners[i], _Corners[(i + 1) % 3], point) >= 0))
                     return false;
             }
             return true;
