@@ -9,8 +9,6 @@ namespace BraveRia.Spherical
     /// </summary>
     public static class SphericalExtension
     {
-        public const double EARTH_RADIUS = 6.371e6;
-
         public static double Latitude(this ICartesian p) => Math.Atan2(p.Z, Math.Sqrt(p.X * p.X + p.Y * p.Y)) * 180 / Math.PI;
 
         public static double Longitude(this ICartesian p) => Math.Atan2(p.Y, p.X) * 180 / Math.PI;
@@ -23,7 +21,7 @@ namespace BraveRia.Spherical
         /// <summary>
         /// Great-circle distance.
         /// </summary>
-        public static double DistanceTo(this ICartesian from, ICartesian to, double radius = EARTH_RADIUS) => CentralAngle(from, to) * radius;
+        public static double DistanceTo(this ICartesian from, ICartesian to, double radius = 6.371e6) => CentralAngle(from, to) * radius;
 
         public static double DistanceTo(this ICartesian from, IGeoCoordinate to, double radius) =>
             from.DistanceTo(new CartesianValue(to.Latitude, to.Longitude, true), radius);
