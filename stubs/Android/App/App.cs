@@ -232,7 +232,7 @@ namespace Android.App
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
 
-    public class Notification : Java.Lang.Object
+    public partial class Notification : Java.Lang.Object
     {
     }
 
@@ -284,7 +284,7 @@ namespace Android.App
         public void StartForeground(int id, Notification notification)
         {
             ForegroundNotification = notification;
-            Platform.WriteLog("foreground service", GetType().Name + " #" + id);
+            Platform.WriteLog("foreground service", GetType().Name + " #" + id + ": " + notification);
         }
 
         public void StartForeground(int id, Notification notification, ForegroundService foregroundServiceType) => StartForeground(id, notification);

@@ -32,6 +32,11 @@ namespace Android.StandIn
         public static Dictionary<string, Func<Context, Java.Lang.Object>> SystemServiceFactories { get; } = new()
         {
             [Context.InputMethodService] = _ => new Views.InputMethods.InputMethodManager(),
+            [Context.LocationService] = _ => new Locations.LocationManager(),
+            [Context.AudioService] = _ => new Media.AudioManager(),
+            [Context.NotificationService] = _ => new NotificationManager(),
+            [Context.WindowService] = _ => new WindowManager(),
+            [Context.BluetoothService] = _ => new Bluetooth.BluetoothManager(),
         };
 
         /// <summary>The activities of the task, bottom first.</summary>

@@ -130,7 +130,7 @@ namespace Android.StandIn
     public static partial class Platform
     {
         /// <summary>Makes the drawable a layout attribute names ("@drawable/x", "#colour"); a blank one here.</summary>
-        public static Func<string, Drawable> DrawableLoader { get; set; } = raw => new BlankDrawable();
+        public static Func<string, Drawable> DrawableLoader { get; set; } = raw => (Drawable)ShapeOf(raw) ?? new BlankDrawable();
 
         internal static Drawable LoadDrawable(string raw) => DrawableLoader(raw);
     }

@@ -236,6 +236,10 @@ namespace Android.Views
         {
         }
 
+        protected virtual void OnDraw(Graphics.Canvas canvas)
+        {
+        }
+
         public void RequestLayout()
         {
         }
@@ -255,6 +259,8 @@ namespace Android.Views
         }
 
         public ViewPropertyAnimator Animate() => new ViewPropertyAnimator(this);
+
+        public void StartAnimation(Animations.Animation animation) => animation.Begin();
 
         /// <summary>A tap: raises Click when the view is enabled.</summary>
         public virtual bool PerformClick()
