@@ -1,0 +1,32 @@
+// The device's part (a stand-in for the phone): starts the app in the Android stand-in as the phone would and
+// plays the user's and the device's part from a script of steps (a file, or standard input).
+//   AndroidHost [--data <folder>] [script]
+// Without --data the app starts fresh, as just installed, in a temporary folder that is removed at the end.
+using Android.StandIn;
+
+namespace AndroidHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var data = args.Length >= 2 && args[0] == "--data" ? args[1] : null;
+            var script = args.Skip(data != null ? 2 : 0).FirstOrDefault();
+            Platform.DataDirectory = data ?? Path.Combine(Path.GetTempPath(), "androidhost-" + Environment.ProcessId);
+            try
+            {
+                using var runner = new ScriptRunner(Console.Out);
+                runner.Start();
+                using var reader = script != null ? new StreamReader(script) : Console.In;
+                return runner.Run(reader) ? 0 : 1;
+            }
+            finally
+            {
+                if (data == null && Directory.Exists(Platform.DataDirectory))
+                {
+                    Directory.Delete(Platform.DataDirectory, true);
+                }
+            }
+        }
+    }
+}

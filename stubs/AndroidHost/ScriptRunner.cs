@@ -1,0 +1,369 @@
+// Stand-in for the device (the host's part): plays the steps of a script on the app running in the Android
+// stand-in, as the user's fingers and the phone's receiver would, and prints what the app shows and logs.
+using System.Diagnostics;
+using System.Globalization;
+using Android.App;
+using Android.Content;
+using Android.Locations;
+using Android.StandIn;
+using Android.Views;
+using Android.Widget;
+using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
+
+namespace AndroidHost
+{
+    public sealed class ScriptRunner : IDisposable
+    {
+        private readonly TextWriter _Out;
+        private readonly List<string> _Pending = new();
+        private readonly ActivityListener _Http;
+        private string _Overlays = "";
+
+        public ScriptRunner(TextWriter output)
+        {
+            _Out = output;
+            Platform.Logged += OnLogged;
+
+            // HTTP is .NET's own client; its requests are logged as they end.
+            _Http = new ActivityListener
+            {
+                ShouldListenTo = source => source.Name == "System.Net.Http",
+                Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+                ActivityStopped = a => Platform.WriteLog("http", $"{a.GetTagItem("http.request.method")} {a.GetTagItem("url.full")} -> {a.GetTagItem("http.response.status_code") ?? a.Status.ToString()}"),
+            };
+            ActivitySource.AddActivityListener(_Http);
+        }
+
+        /// <summary>Starts the app as the phone does: the [Application] class, then the MainLauncher activity.</summary>
+        public void Start()
+        {
+            var application = Platform.StartApplication();
+            _Out.WriteLine("> started " + application.GetType().Name);
+            Check(Platform.MainLauncher != null, "the app has no MainLauncher activity");
+            var activity = Platform.Launch();
+            _Out.WriteLine("> launched " + activity?.GetType().Name);
+            Flush();
+        }
+
+        /// <summary>Plays the steps, one a line; stops at the first step that fails. False when a step failed or the app crashed.</summary>
+        public bool Run(TextReader script)
+        {
+            string line;
+            while ((line = script.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith('#'))
+                {
+                    continue;
+                }
+
+                _Out.WriteLine("> " + line);
+                try
+                {
+                    Step(line);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                {
+                    Flush();
+                    _Out.WriteLine("! " + ex.Message);
+                    return false;
+                }
+
+                Flush();
+            }
+
+            return Platform.Crashes.Count == 0;
+        }
+
+        public void Step(string line)
+        {
+            var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            var rest = parts.Length > 1 ? parts[1].Trim() : "";
+            var args = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (parts[0])
+            {
+                case "start":
+                    StartActivity(args[0], args.Length > 1 ? args[1] : null);
+                    break;
+                case "tap":
+                    Check(Ui.Tap(View(rest)), "nothing happens on a tap of " + rest);
+                    break;
+                case "menu":
+                    Check(Platform.SelectOptionsItem(rest == "home" ? Android.Resource.Id.Home : Id(rest)), "no menu item " + rest);
+                    break;
+                case "drawer":
+                    var navigation = Platform.RunOnUiThread(() => Views(Platform.CurrentActivity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>().FirstOrDefault());
+                    Check(navigation != null && Ui.SelectNavigationItem(navigation, Id(rest)), "no drawer item " + rest);
+                    break;
+                case "popup":
+                    Check(Ui.SelectPopupItem(Id(rest)), "no popup item " + rest);
+                    break;
+                case "button":
+                    var which = rest switch { "positive" => -1, "negative" => -2, "neutral" => -3, _ => throw new ArgumentException("button positive|negative|neutral") };
+                    Check(Ui.TapDialogButton(which), "no dialog button " + rest);
+                    break;
+                case "snackbar":
+                    Check(Ui.TapSnackbarAction(), "no snackbar action");
+                    break;
+                case "type":
+                    Ui.Type((TextView)View(args[0]), rest.Substring(args[0].Length).Trim());
+                    break;
+                case "switch":
+                    var button = (CompoundButton)View(args[0]);
+                    if (button.Checked != (args[1] == "on"))
+                    {
+                        Check(Ui.Tap(button), "the switch " + args[0] + " can't be set");
+                    }
+
+                    break;
+                case "pick":
+                    Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest)), "no document picker open");
+                    break;
+                case "grant" when rest.Length > 0:
+                    Platform.GrantedPermissions.Add(rest.Contains('.') ? rest : "android.permission." + rest);
+                    break;
+                case "grant":
+                case "deny":
+                    Check(Platform.AnswerPermissionRequest(parts[0] == "grant"), "no permission request");
+                    break;
+                case "fix":
+                    Fix(Number(args[0]), Number(args[1]), args.Length > 2 ? Number(args[2]) : double.NaN, args.Length > 3 ? Number(args[3]) : double.NaN, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    break;
+                case "track":
+                    Track(args[0], args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));
+                    break;
+                case "back":
+                    Platform.PressBack();
+                    break;
+                case "screen":
+                    Platform.RunOnUiThread(PrintScreen);
+                    break;
+                case "log":
+                    foreach (var entry in Platform.Log)
+                    {
+                        _Out.WriteLine("  " + entry);
+                    }
+
+                    break;
+                default:
+                    throw new ArgumentException("unknown step " + parts[0]);
+            }
+        }
+
+        public void Dispose()
+        {
+            Platform.Logged -= OnLogged;
+            _Http.Dispose();
+        }
+
+        private void OnLogged(object sender, string line)
+        {
+            lock (_Pending)
+            {
+                _Pending.Add(line);
+            }
+        }
+
+        /// <summary>Prints the log lines written since the last step, and the overlay windows when they changed.</summary>
+        private void Flush()
+        {
+            Platform.WaitIdle();
+            string[] lines;
+            lock (_Pending)
+            {
+                lines = _Pending.ToArray();
+                _Pending.Clear();
+            }
+
+            foreach (var line in lines)
+            {
+                _Out.WriteLine("  " + line);
+            }
+
+            var overlays = Platform.RunOnUiThread(() => string.Join(Environment.NewLine, Platform.Overlays.Select(o => "  overlay: " + string.Join(" | ", Texts(o)))));
+            if (overlays != _Overlays)
+            {
+                _Out.WriteLine(overlays.Length > 0 ? overlays : "  overlay: none");
+                _Overlays = overlays;
+            }
+        }
+
+        private static void Check(bool done, string message)
+        {
+            if (!done)
+            {
+                throw new InvalidOperationException(message);
+            }
+        }
+
+        private static double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
+
+        private static int Id(string name)
+        {
+            var id = ResourceTable.IdOf("id", name);
+            return id != 0 ? id : throw new ArgumentException("no id " + name);
+        }
+
+        /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
+        private static View View(string name)
+        {
+            var id = Id(name);
+            return Ui.Find(id)
+                ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
+                ?? throw new InvalidOperationException("no view " + name + " on the screen");
+        }
+
+        private static void StartActivity(string name, string data)
+        {
+            var type = Platform.Application.GetType().Assembly.GetTypes()
+                .FirstOrDefault(t => typeof(Android.App.Activity).IsAssignableFrom(t) && (t.Name == name || t.FullName == name));
+            var intent = type != null ? new Intent(Platform.Application, type) : new Intent(name, data != null ? Android.Net.Uri.Parse(data) : null);
+            intent.AddFlags(ActivityFlags.NewTask);
+            Platform.RunOnUiThread(() => Platform.Application.StartActivity(intent));
+        }
+
+        /// <summary>A fix of the receiver: speed in km/h, bearing in degrees (NaN when unknown), time in ms since 1970.</summary>
+        private static void Fix(double latitude, double longitude, double speed, double bearing, long time)
+        {
+            var location = new Location(LocationManager.GpsProvider) { Latitude = latitude, Longitude = longitude, Accuracy = 5, Time = time };
+            if (!double.IsNaN(speed))
+            {
+                location.Speed = (float)(speed / 3.6);
+            }
+
+            if (!double.IsNaN(bearing))
+            {
+                location.Bearing = (float)bearing;
+            }
+
+            Platform.FeedLocation(location);
+            Platform.WaitIdle();
+        }
+
+        /// <summary>Feeds the fixes of a track file (lat, lon, km/h, bearing, seconds from the start), at its pace times a factor.</summary>
+        private void Track(string path, double factor)
+        {
+            var rows = File.ReadLines(path).Select(l => l.Split('#')[0].Trim()).Where(l => l.Length > 0)
+                .Select(l => l.Split(new[] { ',', ' ', '\t', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(Number).ToArray())
+                .ToList();
+            var start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var clock = Stopwatch.StartNew();
+            foreach (var row in rows)
+            {
+                var at = row[4] - rows[0][4];
+                var wait = TimeSpan.FromSeconds(at / factor) - clock.Elapsed;
+                if (wait > TimeSpan.Zero)
+                {
+                    Thread.Sleep(wait);
+                }
+
+                _Out.WriteLine(FormattableString.Invariant($"  fix {row[0]:0.000000},{row[1]:0.000000} {row[2]:0} km/h {row[3]:0}° +{at:0.#} s"));
+                Fix(row[0], row[1], row[2], row[3], start + (long)(at * 1000));
+                Flush();
+            }
+        }
+
+        private void PrintScreen()
+        {
+            var activity = Platform.CurrentActivity;
+            _Out.WriteLine("  activity " + activity?.GetType().Name);
+            Print(activity?.Window.DecorView, 2);
+            PrintMenu("menu", activity?.OptionsMenu);
+            foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
+            {
+                PrintMenu("drawer", navigation.Menu);
+            }
+
+            foreach (var dialog in Platform.ShownDialogs)
+            {
+                var alert = dialog as AlertDialog;
+                var buttons = new[] { (-1, "positive"), (-2, "negative"), (-3, "neutral") }
+                    .Where(b => alert?.GetButton(b.Item1) != null).Select(b => $" [{b.Item2}: {alert.GetButton(b.Item1).Text}]");
+                _Out.WriteLine($"  dialog {alert?.Title} {alert?.Message}{string.Concat(buttons)}");
+                Print(dialog.Window.DecorView, 2);
+            }
+
+            foreach (var overlay in Platform.Overlays)
+            {
+                _Out.WriteLine("  overlay");
+                Print(overlay, 2);
+            }
+
+            if (Platform.ShownSnackbar is Google.Android.Material.Snackbar.Snackbar snackbar && snackbar.View.Visibility == ViewStates.Visible)
+            {
+                _Out.WriteLine($"  snackbar {snackbar.Text} [{snackbar.ActionView?.Text}]");
+            }
+        }
+
+        private void PrintMenu(string kind, IMenu menu)
+        {
+            if (menu == null)
+            {
+                return;
+            }
+
+            var items = Enumerable.Range(0, menu.Size()).Select(menu.GetItem).Where(i => i.IsVisible)
+                .Select(i => $"{ResourceTable.NameOf(i.ItemId)?.Name} \"{i.TitleFormatted}\"{(i.IsEnabled ? "" : " (disabled)")}{(i.IsChecked ? " (checked)" : "")}");
+            _Out.WriteLine($"  {kind}: {string.Join(", ", items)}");
+        }
+
+        /// <summary>Prints the shown views that have an id or a text: id, class, text and state.</summary>
+        private void Print(View view, int indent)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible)
+            {
+                return;
+            }
+
+            var name = view.Id != Android.Views.View.NoId ? ResourceTable.NameOf(view.Id)?.Name : null;
+            var text = (view as TextView)?.Text;
+            if (name != null || !string.IsNullOrEmpty(text))
+            {
+                var state = view switch
+                {
+                    CompoundButton b => b.Checked ? " (on)" : " (off)",
+                    ProgressBar p => $" ({p.Progress}/{p.Max})",
+                    _ => "",
+                };
+                _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");
+                indent += 2;
+            }
+
+            if (view is ViewGroup group)
+            {
+                for (var i = 0; i < group.ChildCount; i++)
+                {
+                    Print(group.GetChildAt(i), indent);
+                }
+            }
+        }
+
+        /// <summary>The shown views of a tree.</summary>
+        private static IEnumerable<View> Views(View view)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible)
+            {
+                yield break;
+            }
+
+            yield return view;
+            if (view is ViewGroup group)
+            {
+                for (var i = 0; i < group.ChildCount; i++)
+                {
+                    foreach (var child in Views(group.GetChildAt(i)))
+                    {
+                        yield return child;
+                    }
+                }
+            }
+        }
+
+        private static IEnumerable<string> Texts(View view) => Views(view)
+            .Where(v => v is TextView t && !string.IsNullOrEmpty(t.Text))
+            .Select(v => ((TextView)v).Text);
+    }
+}
