@@ -27,14 +27,14 @@ namespace SpeedtrapAlertAndroid.FileRadarSource
             SourceType = BraveRia.SpeedtrapAlert.RadarSourceType.FileStorage;
         }
 
-        public bool CancelCommunication() => true;
+        public override bool CancelCommunication() => true;
 
         /// <summary>
         /// Stats and state are updated before the event is queued. Handler is cleared afterwards,
         /// so a second call posts nothing, and with no Handler no completion event is raised at
         /// all.
         /// </summary>
-        public void CompleteCommunication(CommunicationStatus status, long size)
+        public override void CompleteCommunication(CommunicationStatus status, long size)
         {
             UpdateStats();
             UpdateCommunicationState(false);

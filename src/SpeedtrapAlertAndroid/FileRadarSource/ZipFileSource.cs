@@ -158,7 +158,7 @@ namespace SpeedtrapAlertAndroid.FileRadarSource
                     Cancelled = false,
                     ErrorMessage = (result == null) ? error : null,
                     Result = result,
-                    CompleteStatus = (result == null) ? CommunicationStatus.Failed : CommunicationStatus.Completed
+                    CompleteStatus = (result == null) ? CommunicationStatus.Failed : CommunicationStatus.Success
                 }
             );
         }
