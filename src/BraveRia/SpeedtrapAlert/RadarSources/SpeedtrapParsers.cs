@@ -47,7 +47,7 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         /// <summary>
         /// [id,]lon,lat,type,speed,dirtype,direction[,#description] lines.
         /// </summary>
-        public static List<Speedtrap> ParseIgo8(string text, out int skipped)
+        static List<Speedtrap> ParseIgo8(string text, out int skipped)
         {
             var speedtraps = new List<Speedtrap>();
             var parser = new Igo8Parser { Text = text };
@@ -87,7 +87,7 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         /// <summary>
         /// lon,lat,"name"[,"comment"] lines of Garmin CSV and of converted OV2.
         /// </summary>
-        public static List<Speedtrap> ParseCsv(string text, out int skipped)
+        static List<Speedtrap> ParseCsv(string text, out int skipped)
         {
             var speedtraps = new List<Speedtrap>();
             skipped = 0;
@@ -176,7 +176,7 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         /// limit, dir, dirType and description, as a realtime report posts them, and for realtime
         /// POIs time (UTC, ISO 8601), likes and dislikes.
         /// </summary>
-        public static List<Speedtrap> ParseGeoJson(string text, out int skipped)
+        static List<Speedtrap> ParseGeoJson(string text, out int skipped)
         {
             var speedtraps = new List<Speedtrap>();
             skipped = 0;
