@@ -14,7 +14,7 @@ namespace SpeedtrapAlert.Tests;
 /// </summary>
 public class AlertRulesTests : IDisposable
 {
-    class Database : IRadarSourceBase
+    internal class Database : IRadarSourceBase
     {
         public RadarSourceType SourceType => RadarSourceType.Personal;
         public int Order { get; set; }

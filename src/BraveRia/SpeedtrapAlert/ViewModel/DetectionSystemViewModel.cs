@@ -9,7 +9,7 @@ namespace BraveRia.SpeedtrapAlert.ViewModel
     /// <summary>
     /// Shows the detection state: trap counts, the current road name and its speed limit.
     /// </summary>
-    public class DetectionSystemViewModel: ViewModelBase
+    public class DetectionSystemViewModel: ViewModelBase, IDetectionSystemProperties
     {
         protected int _TotalSpeedtraps;
         protected int _ActiveSpeedtraps;

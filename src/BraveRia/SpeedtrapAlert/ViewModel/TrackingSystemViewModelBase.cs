@@ -9,7 +9,7 @@ namespace BraveRia.SpeedtrapAlert.ViewModel
     /// Base view model for live trip data. Each raw value keeps a cached display string, and a
     /// change event is raised only when that string would change, not on every location update.
     /// </summary>
-    public class TrackingSystemViewModelBase : ViewModelBase
+    public class TrackingSystemViewModelBase : ViewModelBase, ITrackingSystemProperties
         {
         /// <summary>
         /// Tolerance for comparing values after rounding, so that floating-point noise after

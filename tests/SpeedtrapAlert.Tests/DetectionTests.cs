@@ -1,0 +1,144 @@
+using System.IO.IsolatedStorage;
+using BraveRia.RoadNetwork;
+using BraveRia.Spherical;
+using BraveRia.SpeedtrapAlert;
+using BraveRia.SpeedtrapAlert.Alerts;
+using BraveRia.SpeedtrapAlert.Detection;
+using BraveRia.SpeedtrapAlert.LocationTracking;
+using BraveRia.SpeedtrapAlert.POI;
+using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
+using BraveRia.SpeedtrapAlert.Speedtraps;
+using Xunit;
+
+namespace SpeedtrapAlert.Tests;
+
+/// <summary>
+/// DetectionSystem: the speedtraps ahead of the car and the road under it.
+/// </summary>
+public class DetectionTests
+{
+    class Tracking : TrackingSystemBase
+    {
+    }
+
+    static readonly CartesianValue Start = new(50, 10, true);
+
+    static CartesianValue North(double metres) => Start.PointTo(metres, 0, SphericalExtension.EARTH_RADIUS);
+
+    static AleLocation Fix(ICartesian point, double heading, DateTime time) =>
+        new(point.Latitude(), point.Longitude(), 5, LocationProviderType.Satellite) { Heading = heading, MeasuredSpeed = 72, Timestamp = time };
+
+    static DetectionSystem NewDetectionSystem()
+    {
+        var fixedCamera = new Alert(1, "Fixed camera", AlertPriority.High, UnitsType.Metric) { VariableDistanceWarning = false, FirstWarningDistance = 500 };
+        var manager = new AlertsManager
+        {
+            Alerts = [fixedCamera],
+            POITypes = new Dictionary<int, POIType> { [3] = new POIType(POITypeCode.RedlightCamera, "Redlight") { Disabled = true } }
+        };
+        return new DetectionSystem(manager);
+    }
+
+    [Fact]
+    public void FixesAlongARoadFindTheSpeedtrapAheadAtItsAlertDistance()
+    {
+        Speedtrap Trap(string id, double metres, int type, int dirType, double direction) =>
+            new() { Id = id, Latitude = North(metres).Latitude(), Longitude = North(metres).Longitude(), SpeedtrapType = type, DirType = dirType, Direction = direction };
+        var source = new AlertRulesTests.Database();
+        var cache = new MemoryStream();
+        Speedtrap.WriteBinary(cache, [Trap("ahead", 1500, 1, 1, 0), Trap("facing", 1000, 1, 1, 180), Trap("behind", -300, 1, 0, 0), Trap("disabled", 1200, 3, 0, 0)]);
+        cache.Position = 0;
+        var detection = NewDetectionSystem();
+        detection.LoadSpeedtraps(source, Speedtrap.ReadBinary(cache, source));
+        var tracking = new Tracking();
+        tracking.NewLocationReceived += detection.OnNewLocationReceived;
+        var results = new List<(string Id, double Distance)[]>();
+        var passed = new List<(string Id, double Distance)>();
+        detection.SpeedtrapsDetected += (s, e) =>
+        {
+            results.Add(e.Speedtraps.Select(t => (t.Id, t.Distance)).ToArray());
+            passed.AddRange(e.Passed.Select(t => (t.Id, t.Distance)));
+        };
+
+        var time = new DateTime(2026, 5, 4, 10, 0, 0, DateTimeKind.Utc);
+        for (int metres = 50; metres <= 1650; metres += 100)
+            tracking.NewLocation(Fix(North(metres), 0, time.AddSeconds(metres / 20)));
+
+        Assert.Equal(4, detection.TotalSpeedtraps);
+        Assert.Equal(3, detection.ActiveSpeedtraps);
+        Assert.Equal(17, results.Count);
+        for (int i = 0; i < results.Count; i++)
+        {
+            double toCamera = 1500 - (50 + 100 * i);
+            if (toCamera > 0 && toCamera <= 500)
+            {
+                var found = Assert.Single(results[i]);
+                Assert.Equal("ahead", found.Id);
+                Assert.Equal(toCamera, found.Distance, 0.5);
+            }
+            else
+                Assert.Empty(results[i]);
+        }
+        var behind = Assert.Single(passed);
+        Assert.Equal("ahead", behind.Id);
+        Assert.Equal(-50, behind.Distance, 0.5);
+    }
+
+    [Fact]
+    public void AFixOnAWayGivesItsNameLimitAndTheRouteAhead()
+    {
+        var west = new OSMNode(50, 10);
+        var middle = new OSMNode(50, 10.005);
+        var junction = new OSMNode(50, 10.01);
+        var east = new OSMNode(50, 10.02);
+        var main = new OSMWay { Id = 11, Name = "Main Street", MaxSpeedForward = 50, MaxSpeedBackward = 30, Nodes = [west, middle, junction] };
+        var ring = new OSMWay { Id = 12, Ref = "B 1", Name = "Ring Road", MaxSpeedForward = 70, IsOneway = 1, Nodes = [junction, east] };
+        var side = new OSMWay { Id = 13, Name = "Side Street", MaxSpeedForward = 30, MaxSpeedBackward = 30, Nodes = [junction, new OSMNode(50.005, 10.01)] };
+        var network = new OSMRoadNetwork { Id = Guid.NewGuid(), Name = "Test", FileName = $"rn_{Guid.NewGuid()}.rndb" };
+        using var store = IsolatedStorageFile.GetUserStoreForApplication();
+        try
+        {
+            using (var file = store.OpenFile(network.FileName, FileMode.Create, FileAccess.Write))
+                OSMRoadNetwork.Write(file, [main, ring, side]);
+            Assert.True(network.Load(store));
+            var detection = NewDetectionSystem();
+            detection.OnRoadNetworkDataReady(null, new RoadNetworkDataReadyEventArgs { RoadNetworks = [network], Success = true });
+            var routes = new List<OSMRoadNetworkQueryResult>();
+            detection.OSMRouteChanged += (s, e) => routes.Add(e);
+            double eastward = west.BearingTo(middle);
+            var onMain = west.PointTo(100, eastward, SphericalExtension.EARTH_RADIUS);
+            var time = DateTime.UtcNow;
+
+            detection.OnNewLocationReceived(null, Fix(onMain, eastward, time));
+
+            Assert.Equal("Main Street", detection.WayName);
+            Assert.Equal(50, detection.WayMaxSpeed);
+            var route = Assert.Single(routes).RoutePolyline;
+            // Along Main Street to the junction, then straight on to the Ring Road's end, not into the side street.
+            Assert.Equal([11L, 11, 12, 12], route.Select(n => n.Way.Id));
+            Assert.Equal(0, junction.DistanceTo(route[2]), 0.01);
+            Assert.Equal(0, east.DistanceTo(route[3]), 0.01);
+            Assert.Equal(onMain.DistanceTo(middle) + middle.DistanceTo(junction) + junction.DistanceTo(east), route[3].DistanceFromStart, 0.01);
+
+            detection.OnNewLocationReceived(null, Fix(onMain, eastward.OppositeBearing(), time.AddSeconds(1)));
+            Assert.Equal(30, detection.WayMaxSpeed);
+            // Westward the route ends where Main Street does.
+            Assert.Equal(2, routes[^1].RoutePolyline.Length);
+            Assert.Equal(0, west.DistanceTo(routes[^1].RoutePolyline[1]), 0.01);
+
+            // The Ring Road is one way eastward, and a fix far from the ways is on none.
+            var onRing = junction.PointTo(200, junction.BearingTo(east), SphericalExtension.EARTH_RADIUS);
+            detection.OnNewLocationReceived(null, Fix(onRing, junction.BearingTo(east).OppositeBearing(), time.AddSeconds(2)));
+            Assert.Null(detection.WayName);
+            detection.OnNewLocationReceived(null, Fix(new CartesianValue(50.1, 10, true), eastward, time.AddSeconds(3)));
+            Assert.Null(detection.WayName);
+            Assert.Equal(0, detection.WayMaxSpeed);
+            Assert.Null(routes[^1]);
+            Assert.Equal(3, routes.Count);
+        }
+        finally
+        {
+            store.DeleteFile(network.FileName);
+        }
+    }
+}
