@@ -6,8 +6,10 @@ using BraveRia.SpeedtrapAlert.Alerts;
 using BraveRia.SpeedtrapAlert.Detection;
 using BraveRia.SpeedtrapAlert.LocationTracking;
 using BraveRia.SpeedtrapAlert.POI;
+using BraveRia.SpeedtrapAlert.RoadNetwork;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
+using BraveRia.SpeedtrapAlert.ViewModel;
 using Xunit;
 
 namespace SpeedtrapAlert.Tests;
@@ -23,7 +25,7 @@ public class DetectionTests
 
     static readonly CartesianValue Start = new(50, 10, true);
 
-    static CartesianValue North(double metres) => Start.PointTo(metres, 0, SphericalExtension.EARTH_RADIUS);
+    static CartesianValue North(double metres) => Start.PointTo(metres, 0, 6371000d);
 
     static AleLocation Fix(ICartesian point, double heading, DateTime time) =>
         new(point.Latitude(), point.Longitude(), 5, LocationProviderType.Satellite) { Heading = heading, MeasuredSpeed = 72, Timestamp = time };
@@ -64,8 +66,10 @@ public class DetectionTests
         for (int metres = 50; metres <= 1650; metres += 100)
             tracking.NewLocation(Fix(North(metres), 0, time.AddSeconds(metres / 20)));
 
-        Assert.Equal(4, detection.TotalSpeedtraps);
-        Assert.Equal(3, detection.ActiveSpeedtraps);
+        // A view model bound to the system shows its counts at once; the disabled type is not active.
+        var viewModel = new DetectionSystemViewModel { DataContext = detection };
+        Assert.Equal(4, viewModel.TotalSpeedtraps);
+        Assert.Equal(3, viewModel.ActiveSpeedtraps);
         Assert.Equal(17, results.Count);
         for (int i = 0; i < results.Count; i++)
         {
@@ -94,25 +98,35 @@ public class DetectionTests
         var main = new OSMWay { Id = 11, Name = "Main Street", MaxSpeedForward = 50, MaxSpeedBackward = 30, Nodes = [west, middle, junction] };
         var ring = new OSMWay { Id = 12, Ref = "B 1", Name = "Ring Road", MaxSpeedForward = 70, IsOneway = 1, Nodes = [junction, east] };
         var side = new OSMWay { Id = 13, Name = "Side Street", MaxSpeedForward = 30, MaxSpeedBackward = 30, Nodes = [junction, new OSMNode(50.005, 10.01)] };
-        var network = new OSMRoadNetwork { Id = Guid.NewGuid(), Name = "Test", FileName = $"rn_{Guid.NewGuid()}.rndb" };
+        var file = new RoadNetworkFileBase { Id = Guid.NewGuid(), Name = "Test" };
+        var damaged = new RoadNetworkFileBase { Id = Guid.NewGuid(), Name = "Damaged" };
         using var store = IsolatedStorageFile.GetUserStoreForApplication();
         try
         {
-            using (var file = store.OpenFile(network.FileName, FileMode.Create, FileAccess.Write))
-                OSMRoadNetwork.Write(file, [main, ring, side]);
-            Assert.True(network.Load(store));
+            using (var stream = store.OpenFile(file.FileName, FileMode.Create, FileAccess.Write))
+                OSMRoadNetwork.Write(stream, [main, ring, side]);
+            using (var stream = store.OpenFile(damaged.FileName, FileMode.Create, FileAccess.Write))
+                stream.Write("RNDB"u8);
             var detection = NewDetectionSystem();
-            detection.OnRoadNetworkDataReady(null, new RoadNetworkDataReadyEventArgs { RoadNetworks = [network], Success = true });
+            var manager = new RoadNetworkManager<RoadNetworkFileBase>();
+            manager.DataReady += detection.OnRoadNetworkDataReady;
+            var loaded = new List<string>();
+            manager.DataReady += (s, e) => loaded.AddRange(e.RoadNetworks.Select(r => r.Name));
+
+            // A file not in the format is reported and left out; the other one is loaded.
+            Assert.False(manager.LoadFromBinaryFiles([file, damaged]));
+            Assert.Equal(["Test"], loaded);
+            var viewModel = new DetectionSystemViewModel { DataContext = detection };
             var routes = new List<OSMRoadNetworkQueryResult>();
             detection.OSMRouteChanged += (s, e) => routes.Add(e);
             double eastward = west.BearingTo(middle);
-            var onMain = west.PointTo(100, eastward, SphericalExtension.EARTH_RADIUS);
+            var onMain = west.PointTo(100, eastward, 6371000d);
             var time = DateTime.UtcNow;
 
             detection.OnNewLocationReceived(null, Fix(onMain, eastward, time));
 
-            Assert.Equal("Main Street", detection.WayName);
-            Assert.Equal(50, detection.WayMaxSpeed);
+            Assert.Equal("Main Street", viewModel.WayName);
+            Assert.Equal("50", viewModel.MaxSpeedFormatted);
             var route = Assert.Single(routes).RoutePolyline;
             // Along Main Street to the junction, then straight on to the Ring Road's end, not into the side street.
             Assert.Equal([11L, 11, 12, 12], route.Select(n => n.Way.Id));
@@ -127,7 +141,7 @@ public class DetectionTests
             Assert.Equal(0, west.DistanceTo(routes[^1].RoutePolyline[1]), 0.01);
 
             // The Ring Road is one way eastward, and a fix far from the ways is on none.
-            var onRing = junction.PointTo(200, junction.BearingTo(east), SphericalExtension.EARTH_RADIUS);
+            var onRing = junction.PointTo(200, junction.BearingTo(east), 6371000d);
             detection.OnNewLocationReceived(null, Fix(onRing, junction.BearingTo(east).OppositeBearing(), time.AddSeconds(2)));
             Assert.Null(detection.WayName);
             detection.OnNewLocationReceived(null, Fix(new CartesianValue(50.1, 10, true), eastward, time.AddSeconds(3)));
@@ -138,7 +152,8 @@ public class DetectionTests
         }
         finally
         {
-            store.DeleteFile(network.FileName);
+            store.DeleteFile(file.FileName);
+            store.DeleteFile(damaged.FileName);
         }
     }
 }

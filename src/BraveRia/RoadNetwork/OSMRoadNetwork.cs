@@ -191,7 +191,7 @@ namespace BraveRia.RoadNetwork
                     OSMNode start = way.Nodes[i - 1];
                     double length = start.DistanceTo(way.Nodes[i]), bearing = start.BearingTo(way.Nodes[i]);
                     for (double d = SAMPLE_STEP; d < length; d += SAMPLE_STEP)
-                        geoIndex.Add(new NodesGeoIndexElement { PositionId = PositionId(start.PointTo(d, bearing, SphericalExtension.EARTH_RADIUS), GEO_INDEX_LEVEL), Offset = start.Offset });
+                        geoIndex.Add(new NodesGeoIndexElement { PositionId = PositionId(start.PointTo(d, bearing, 6371000d), GEO_INDEX_LEVEL), Offset = start.Offset });
                 }
             }
 
@@ -258,7 +258,7 @@ namespace BraveRia.RoadNetwork
         protected IEnumerable<OSMWay> WaysNear(ICartesian location)
         {
             double corner = (OSMWay.ROAD_WIDTH_BASIC + SAMPLE_STEP / 2) * Math.Sqrt(2);
-            var square = Enumerable.Range(0, 4).Select(k => location.PointTo(corner, Math.PI / 4 + k * Math.PI / 2, SphericalExtension.EARTH_RADIUS)).ToList();
+            var square = Enumerable.Range(0, 4).Select(k => location.PointTo(corner, Math.PI / 4 + k * Math.PI / 2, 6371000d)).ToList();
             var comparer = new GeoIndexComparer();
             var offsets = new HashSet<int>();
             foreach (var tile in SphereGridTile.CoverPolygonByTiles(square, _Level))
@@ -424,7 +424,7 @@ namespace BraveRia.RoadNetwork
         static double DistanceToSection(ICartesian point, ICartesian start, ICartesian end)
         {
             double deviation = point.TestSection(start, end);
-            return double.IsNegative(deviation) ? Math.Min(point.DistanceTo(start), point.DistanceTo(end)) : deviation * SphericalExtension.EARTH_RADIUS;
+            return double.IsNegative(deviation) ? Math.Min(point.DistanceTo(start), point.DistanceTo(end)) : deviation * 6371000d;
         }
 
         static int PositionId(ICartesian point, int level) => (int)(new SphereGridTile(point, level).QuadKey >> 2 * (SphereGridHelper.MAX_LEVEL - level));

@@ -284,7 +284,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
                 {
                     for (int c = column - 1; c <= column + 1 && !duplicate; c++)
                         duplicate = kept.TryGetValue((r, c), out var near) && near.Exists(k => k.Source != s.Source &&
-                            new LatLonValue(k.Latitude, k.Longitude).DistanceTo(s.Latitude, s.Longitude, SphericalExtension.EARTH_RADIUS) < DUPLICATE_DISTANCE);
+                            new LatLonValue(k.Latitude, k.Longitude).DistanceTo(s.Latitude, s.Longitude, 6371000d) < DUPLICATE_DISTANCE);
                 }
 
                 if (duplicate)
@@ -386,7 +386,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
 
             var path = route.Where(n => n.DistanceFromStart < length).Select(n => new CartesianValue(n.Latitude(), n.Longitude(), true)).ToList();
             var last = route.Last(n => n.DistanceFromStart < length);
-            var end = last.PointTo(length - last.DistanceFromStart, last.BearingTo(route[Array.IndexOf(route, last) + 1]), SphericalExtension.EARTH_RADIUS);
+            var end = last.PointTo(length - last.DistanceFromStart, last.BearingTo(route[Array.IndexOf(route, last) + 1]), 6371000d);
             path.Add(end);
             return path;
         }
@@ -426,7 +426,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
                 OSMRouteNode start = route[i - 1];
                 double deviation = point.TestSection(start, route[i]);
                 bool inside = !double.IsNegative(deviation);
-                double across = inside ? deviation * SphericalExtension.EARTH_RADIUS : point.DistanceTo(route[i]);
+                double across = inside ? deviation * 6371000d : point.DistanceTo(route[i]);
                 if (across <= start.Way.Width)
                 {
                     double distance = point.DistanceTo(start);
@@ -463,7 +463,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
             var passed = new List<Speedtrap>();
             var secondDir = new HashSet<Speedtrap>();
             double latitude = location.Latitude(), longitude = location.Longitude();
-            double dLatitude = MAX_DISTANCE / SphericalExtension.EARTH_RADIUS * 180 / Math.PI, dLongitude = dLatitude / Math.Cos(latitude * Math.PI / 180);
+            double dLatitude = MAX_DISTANCE / 6371000d * 180 / Math.PI, dLongitude = dLatitude / Math.Cos(latitude * Math.PI / 180);
             lock (_LockObject)
             {
                 foreach (var s in _Speedtraps)
