@@ -30,6 +30,9 @@ public class DetectionTests
     static AleLocation Fix(ICartesian point, double heading, DateTime time) =>
         new(point.Latitude(), point.Longitude(), 5, LocationProviderType.Satellite) { Heading = heading, MeasuredSpeed = 72, Timestamp = time };
 
+    static Speedtrap Trap(string id, ICartesian at, int type, int dirType, double direction, IRadarSourceBase source = null) =>
+        new() { Id = id, Latitude = at.Latitude(), Longitude = at.Longitude(), SpeedtrapType = type, DirType = dirType, Direction = direction, Source = source };
+
     static DetectionSystem NewDetectionSystem()
     {
         var fixedCamera = new Alert(1, "Fixed camera", AlertPriority.High, UnitsType.Metric) { VariableDistanceWarning = false, FirstWarningDistance = 500 };
@@ -44,11 +47,9 @@ public class DetectionTests
     [Fact]
     public void FixesAlongARoadFindTheSpeedtrapAheadAtItsAlertDistance()
     {
-        Speedtrap Trap(string id, double metres, int type, int dirType, double direction) =>
-            new() { Id = id, Latitude = North(metres).Latitude(), Longitude = North(metres).Longitude(), SpeedtrapType = type, DirType = dirType, Direction = direction };
         var source = new AlertRulesTests.Database();
         var cache = new MemoryStream();
-        Speedtrap.WriteBinary(cache, [Trap("ahead", 1500, 1, 1, 0), Trap("facing", 1000, 1, 1, 180), Trap("behind", -300, 1, 0, 0), Trap("disabled", 1200, 3, 0, 0)]);
+        Speedtrap.WriteBinary(cache, [Trap("ahead", North(1500), 1, 1, 0), Trap("facing", North(1000), 1, 1, 180), Trap("behind", North(-300), 1, 0, 0), Trap("disabled", North(1200), 3, 0, 0)]);
         cache.Position = 0;
         var detection = NewDetectionSystem();
         detection.LoadSpeedtraps(source, Speedtrap.ReadBinary(cache, source));
@@ -140,15 +141,28 @@ public class DetectionTests
             Assert.Equal(2, routes[^1].RoutePolyline.Length);
             Assert.Equal(0, west.DistanceTo(routes[^1].RoutePolyline[1]), 0.01);
 
+            // Near the junction a camera on the road ahead is found at its distance along the road; one on the side
+            // street, also ahead within the alert distance, is not on the road taken.
+            var nearJunction = west.PointTo(450, eastward, 6371000d);
+            var onRingAhead = junction.PointTo(100, junction.BearingTo(east), 6371000d);
+            var source = new AlertRulesTests.Database();
+            detection.LoadSpeedtraps(source, [Trap("ring", onRingAhead, 1, 1, 90, source), Trap("side", junction.PointTo(100, 0, 6371000d), 1, 0, 0, source)]);
+            DetectionEventArgs found = null;
+            detection.SpeedtrapsDetected += (s, e) => found = e;
+            detection.OnNewLocationReceived(null, Fix(nearJunction, eastward, time.AddSeconds(2)));
+            var camera = Assert.Single(found.Speedtraps);
+            Assert.Equal("ring", camera.Id);
+            Assert.Equal(nearJunction.DistanceTo(junction) + 100, camera.Distance, 1);
+
             // The Ring Road is one way eastward, and a fix far from the ways is on none.
             var onRing = junction.PointTo(200, junction.BearingTo(east), 6371000d);
-            detection.OnNewLocationReceived(null, Fix(onRing, junction.BearingTo(east).OppositeBearing(), time.AddSeconds(2)));
+            detection.OnNewLocationReceived(null, Fix(onRing, junction.BearingTo(east).OppositeBearing(), time.AddSeconds(3)));
             Assert.Null(detection.WayName);
-            detection.OnNewLocationReceived(null, Fix(new CartesianValue(50.1, 10, true), eastward, time.AddSeconds(3)));
+            detection.OnNewLocationReceived(null, Fix(new CartesianValue(50.1, 10, true), eastward, time.AddSeconds(4)));
             Assert.Null(detection.WayName);
             Assert.Equal(0, detection.WayMaxSpeed);
             Assert.Null(routes[^1]);
-            Assert.Equal(3, routes.Count);
+            Assert.Equal(4, routes.Count);
         }
         finally
         {

@@ -112,6 +112,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
             lock (_LockObject)
             {
                 _Speedtraps.RemoveAll(s => s.Source == source);
+                _Detected.RemoveAll(s => s.Source == source);
                 _Speedtraps.AddRange(speedtraps);
                 source.TotalSpeedtraps = speedtraps.Count;
                 source.ActiveSpeedtraps = 0;
