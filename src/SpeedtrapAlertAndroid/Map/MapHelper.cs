@@ -278,7 +278,7 @@ namespace SpeedtrapAlertAndroid.Map
                 if (FollowMeSetsZoom)
                 {
                     zoom = AutoZoomMode && location != null
-                        ? ZoomValues[ZoomSwitch.TestValue(location.KalmanSpeed, out _)]
+                        ? ZoomValues[ZoomSwitch.TestValue(location.KalmanSpeed, out bool _)]
                         : MAP_DETAILED_ZOOM;
                 }
                 else
@@ -337,7 +337,7 @@ namespace SpeedtrapAlertAndroid.Map
                 AutoZoomMode = autoZoom; 
                 if (Map != null)
                     AutoZoomMap(lastLocation, autoZoom && lastLocation != null
-                        ? ZoomValues[ZoomSwitch.TestValue(lastLocation.KalmanSpeed, out _)]
+                        ? ZoomValues[ZoomSwitch.TestValue(lastLocation.KalmanSpeed, out bool _)]
                         : CurrentZoom);
             }
         }
