@@ -15,6 +15,9 @@ namespace ApiServer
 {
     public class Server
     {
+        /// <summary>
+        /// The port of the app's api_host setting.
+        /// </summary>
         public const int DefaultPort = 5443;
         const string CertificateSubject = "CN=Speedtrap Alert API stand-in";
 

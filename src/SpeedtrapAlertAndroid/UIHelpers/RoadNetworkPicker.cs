@@ -24,8 +24,8 @@ namespace SpeedtrapAlertAndroid.UIHelpers
     public class RoadNetworkPicker : ICommunicationClient
     {
         public const string MOB_AUTH_HEADER = "Mobile-Auth-Token";
-        public const string URL_ROADNETWORK_LIST = "https://api.service.example/v1/rn/list";
-        public const string URL_ROADNETWORK_LIST_RU_MIRROR = "https://api.mirror.example/v1/rn/list?region=ru";
+        public static readonly string URL_ROADNETWORK_LIST = $"https://{Application.Context.GetString(Resource.String.api_host)}/v1/rn/list";
+        public static readonly string URL_ROADNETWORK_LIST_RU_MIRROR = $"https://{Application.Context.GetString(Resource.String.api_host)}/v1/rn/list?region=ru";
 
         protected EventHandler<Guid> OnItemClick;
         protected Context _Context;
