@@ -322,7 +322,7 @@ namespace SpeedtrapAlertAndroid.Activities
 					AutoStopEnabled.Enabled = true;
 					HFPModeEnabled.Enabled = true;
 					App.Current.AudioSystem.SetBluetoothHandsFreeState(
-						App.BluetoothDeviceConnected && HFPModeEnabled.Checked, updateEmbeddedBluetoothDevice: true);
+						App.BluetoothDeviceConnected && HFPModeEnabled.Checked, bluetoothA2DP: true);
 				} else {
 					DevicesList.Text = Resources.GetString(Resource.String.bt_devices_none);
 
@@ -387,7 +387,7 @@ namespace SpeedtrapAlertAndroid.Activities
 			// Hands-free is turned on only while a device is connected, even when the option is
 			// checked.
 			App.Current.AudioSystem.SetBluetoothHandsFreeState(App.BluetoothDeviceConnected && App.Current.Settings.BluetoothIncallMode,
-				updateEmbeddedBluetoothDevice: App.ConnectedBluetoothDevices.Any());
+				bluetoothA2DP: App.ConnectedBluetoothDevices.Any());
 		}
 
 		void OnHFPSettingsClick(object sender, EventArgs e)
