@@ -196,7 +196,7 @@ namespace SpeedtrapAlertAndroid.Map
                 Map.TrafficEnabled = show;
         }
 
-        public (bool darkElements, bool darkMenu) SetMapMode(int mode, bool dayTime)
+        public (bool DarkWidgets, bool DarkMapCenterCross) SetMapMode(int mode, bool dayTime)
         {
             bool darkElements;
             bool darkMenu;
