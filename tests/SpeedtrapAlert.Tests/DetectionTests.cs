@@ -3,9 +3,12 @@ using BraveRia.RoadNetwork;
 using BraveRia.Spherical;
 using BraveRia.SpeedtrapAlert;
 using BraveRia.SpeedtrapAlert.Alerts;
+using BraveRia.SpeedtrapAlert.Communication;
 using BraveRia.SpeedtrapAlert.Detection;
 using BraveRia.SpeedtrapAlert.LocationTracking;
 using BraveRia.SpeedtrapAlert.POI;
+using BraveRia.SpeedtrapAlert.RadarSources;
+using BraveRia.SpeedtrapAlert.RadarSources.Manager;
 using BraveRia.SpeedtrapAlert.RoadNetwork;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
@@ -30,8 +33,8 @@ public class DetectionTests
     static AleLocation Fix(ICartesian point, double heading, DateTime time) =>
         new(point.Latitude(), point.Longitude(), 5, LocationProviderType.Satellite) { Heading = heading, MeasuredSpeed = 72, Timestamp = time };
 
-    static Speedtrap Trap(string id, ICartesian at, int type, int dirType, double direction, IRadarSourceBase source = null) =>
-        new() { Id = id, Latitude = at.Latitude(), Longitude = at.Longitude(), SpeedtrapType = type, DirType = dirType, Direction = direction, Source = source };
+    static Speedtrap Trap(string id, ICartesian at, int dirType, double direction, IRadarSourceBase source) =>
+        new() { Id = id, Latitude = at.Latitude(), Longitude = at.Longitude(), SpeedtrapType = 1, DirType = dirType, Direction = direction, Source = source };
 
     static DetectionSystem NewDetectionSystem()
     {
@@ -44,23 +47,45 @@ public class DetectionTests
         return new DetectionSystem(manager);
     }
 
+    /// <summary>
+    /// A database whose content arrives as a download hands it over.
+    /// </summary>
+    class Database : RadarSource
+    {
+        public void Receive(string content) =>
+            RaiseDownloadCompletedEvent(new WebClientOperationCompletedEventArgs { Result = content, CompleteStatus = CommunicationStatus.Success });
+    }
+
     [Fact]
     public void FixesAlongARoadFindTheSpeedtrapAheadAtItsAlertDistance()
     {
-        var source = new AlertRulesTests.Database();
-        var cache = new MemoryStream();
-        Speedtrap.WriteBinary(cache, [Trap("ahead", North(1500), 1, 1, 0), Trap("facing", North(1000), 1, 1, 180), Trap("behind", North(-300), 1, 0, 0), Trap("disabled", North(1200), 3, 0, 0)]);
-        cache.Position = 0;
+        // iGO lines lon,lat,type,limit,dirtype,direction: the camera ahead (limit 50), one facing the other way, one
+        // behind the start and one of a disabled type.
+        string Line(double metres, int type, int limit, int dirType, int direction) =>
+            FormattableString.Invariant($"{North(metres).Longitude():F7},{North(metres).Latitude():F7},{type},{limit},{dirType},{direction}\n");
+        var source = new Database { Name = "Cameras", SourceType = RadarSourceType.Personal, DBFormat = RadarSourceFormat.Igo8 };
+        var sources = new RadarSourcesManager();
+        sources.AddRadarSource(source);
         var detection = NewDetectionSystem();
-        detection.LoadSpeedtraps(source, Speedtrap.ReadBinary(cache, source));
+        sources.SpeedtrapsLoaded += detection.OnSpeedtrapsLoaded;
+        using var store = IsolatedStorageFile.GetUserStoreForApplication();
+        try
+        {
+            source.Receive(Line(1500, 1, 50, 1, 0) + Line(1000, 1, 60, 1, 180) + Line(-300, 1, 70, 0, 0) + Line(1200, 3, 80, 0, 0));
+        }
+        finally
+        {
+            if (store.FileExists(source.FileName))
+                store.DeleteFile(source.FileName);
+        }
         var tracking = new Tracking();
         tracking.NewLocationReceived += detection.OnNewLocationReceived;
-        var results = new List<(string Id, double Distance)[]>();
-        var passed = new List<(string Id, double Distance)>();
+        var results = new List<(double Limit, double Distance)[]>();
+        var passed = new List<(double Limit, double Distance)>();
         detection.SpeedtrapsDetected += (s, e) =>
         {
-            results.Add(e.Speedtraps.Select(t => (t.Id, t.Distance)).ToArray());
-            passed.AddRange(e.Passed.Select(t => (t.Id, t.Distance)));
+            results.Add(e.Speedtraps.Select(t => (t.SpeedLimit, t.Distance)).ToArray());
+            passed.AddRange(e.Passed.Select(t => (t.SpeedLimit, t.Distance)));
         };
 
         var time = new DateTime(2026, 5, 4, 10, 0, 0, DateTimeKind.Utc);
@@ -78,14 +103,14 @@ public class DetectionTests
             if (toCamera > 0 && toCamera <= 500)
             {
                 var found = Assert.Single(results[i]);
-                Assert.Equal("ahead", found.Id);
+                Assert.Equal(50, found.Limit);
                 Assert.Equal(toCamera, found.Distance, 0.5);
             }
             else
                 Assert.Empty(results[i]);
         }
         var behind = Assert.Single(passed);
-        Assert.Equal("ahead", behind.Id);
+        Assert.Equal(50, behind.Limit);
         Assert.Equal(-50, behind.Distance, 0.5);
     }
 
@@ -145,8 +170,8 @@ public class DetectionTests
             // street, also ahead within the alert distance, is not on the road taken.
             var nearJunction = west.PointTo(450, eastward, 6371000d);
             var onRingAhead = junction.PointTo(100, junction.BearingTo(east), 6371000d);
-            var source = new AlertRulesTests.Database();
-            detection.LoadSpeedtraps(source, [Trap("ring", onRingAhead, 1, 1, 90, source), Trap("side", junction.PointTo(100, 0, 6371000d), 1, 0, 0, source)]);
+            var source = new Database();
+            detection.OnSpeedtrapsLoaded(source, [Trap("ring", onRingAhead, 1, 90, source), Trap("side", junction.PointTo(100, 0, 6371000d), 0, 0, source)]);
             DetectionEventArgs found = null;
             detection.SpeedtrapsDetected += (s, e) => found = e;
             detection.OnNewLocationReceived(null, Fix(nearJunction, eastward, time.AddSeconds(2)));

@@ -104,11 +104,13 @@ namespace BraveRia.SpeedtrapAlert.Detection
 
         #region Speedtraps
         /// <summary>
-        /// Replaces the speedtraps of the source (a database after loading, the realtime source
-        /// after each request) and gives them their type, alert and status.
+        /// Handler of RadarSourcesManager.SpeedtrapsLoaded (and RadarSource.SpeedtrapsLoaded of the
+        /// realtime source): replaces the speedtraps of the sender, the source, and gives them their
+        /// type, alert and status.
         /// </summary>
-        public void LoadSpeedtraps(IRadarSourceBase source, IList<Speedtrap> speedtraps)
+        public void OnSpeedtrapsLoaded(object sender, IReadOnlyList<Speedtrap> speedtraps)
         {
+            var source = (IRadarSourceBase)sender;
             lock (_LockObject)
             {
                 _Speedtraps.RemoveAll(s => s.Source == source);
@@ -116,7 +118,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
                 _Speedtraps.AddRange(speedtraps);
                 source.TotalSpeedtraps = speedtraps.Count;
                 source.ActiveSpeedtraps = 0;
-                Assign(speedtraps);
+                Assign(speedtraps.ToList());
             }
             RaiseSpeedtrapsChanged(speedtraps.Any(s => s.IsRealtime) ? DetectionSystemEvent.Zone : DetectionSystemEvent.POIList);
         }
