@@ -37,7 +37,7 @@ namespace Java.Util
         public IEnumerator GetEnumerator() => _Items.GetEnumerator();
     }
 
-    /// <summary>A language and country; the default one is the current culture's.</summary>
+    /// <summary>A language and country.</summary>
     public sealed class Locale : Lang.Object
     {
         public Locale(string language, string country = "")
@@ -46,14 +46,20 @@ namespace Java.Util
             Country = (country ?? string.Empty).ToUpperInvariant();
         }
 
+        /// <summary>The current culture's language and country (a device always has both: en-US stands for the invariant culture).</summary>
         public static Locale Default
         {
             get
             {
                 var culture = CultureInfo.CurrentCulture;
-                var name = culture.Name;
-                var dash = name.IndexOf('-');
-                return new Locale(culture.TwoLetterISOLanguageName == "iv" ? "en" : culture.TwoLetterISOLanguageName, dash > 0 ? name.Substring(dash + 1) : string.Empty);
+                if (culture.Equals(CultureInfo.InvariantCulture))
+                {
+                    return new Locale("en", "US");
+                }
+
+                var region = culture.IsNeutralCulture ? CultureInfo.CreateSpecificCulture(culture.Name) : culture;
+                var dash = region.Name.IndexOf('-');
+                return new Locale(culture.TwoLetterISOLanguageName, dash > 0 ? region.Name.Substring(dash + 1) : string.Empty);
             }
         }
 
