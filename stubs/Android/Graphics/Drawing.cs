@@ -19,10 +19,6 @@ namespace Android.Graphics
 
     public partial class Bitmap
     {
-        public bool IsRecycled { get; private set; }
-
-        public void Recycle() => IsRecycled = true;
-
         /// <summary>Writes the bitmap as a PNG of its size (transparent pixels); other formats are not made here.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
@@ -41,7 +37,6 @@ namespace Android.Graphics
         public sealed class CompressFormat : Java.Lang.Object
         {
             public static readonly CompressFormat Png = new();
-            public static readonly CompressFormat Jpeg = new();
 
             private CompressFormat()
             {
@@ -180,10 +175,6 @@ namespace Android.Graphics
         /// <summary>The bitmap drawn into, if any.</summary>
         public Bitmap Bitmap { get; }
 
-        public int Width => Bitmap?.Width ?? 0;
-
-        public int Height => Bitmap?.Height ?? 0;
-
         public void DrawText(string text, float x, float y, Paint paint)
         {
         }
@@ -297,7 +288,6 @@ namespace Android.Graphics
         {
             public static readonly Style Fill = new();
             public static readonly Style Stroke = new();
-            public static readonly Style FillAndStroke = new();
 
             private Style()
             {
@@ -330,8 +320,6 @@ namespace Android.Graphics
 
         public IReadOnlyList<PointF> Points => _Points;
 
-        public bool IsEmpty => _Points.Count == 0;
-
         public void MoveTo(float x, float y) => Add(x, y);
 
         public void LineTo(float x, float y) => Add(x, y);
@@ -361,10 +349,6 @@ namespace Android.Graphics
 
     public class Point : Java.Lang.Object
     {
-        public Point()
-        {
-        }
-
         public Point(int x, int y)
         {
             X = x;
@@ -420,14 +404,6 @@ namespace Android.Graphics
         {
         }
 
-        public RectF(float left, float top, float right, float bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
         public float Left { get; set; }
 
         public float Top { get; set; }
@@ -435,10 +411,6 @@ namespace Android.Graphics
         public float Right { get; set; }
 
         public float Bottom { get; set; }
-
-        public float Width() => Right - Left;
-
-        public float Height() => Bottom - Top;
     }
 }
 
@@ -456,8 +428,6 @@ namespace Android.Graphics.Drawables
         public float CornerRadius { get; private set; }
 
         public void SetColor(Color argb) => Color = argb;
-
-        public void SetColor(int argb) => Color = new Color(argb);
 
         public void SetStroke(int width, Color color)
         {
@@ -528,7 +498,7 @@ namespace Android.StandIn
             var drawable = new GradientDrawable();
             if (shape.Element("solid")?.Attribute(android + "color") is XAttribute fill)
             {
-                drawable.SetColor(ResourceTable.Color(fill.Value));
+                drawable.SetColor(new Graphics.Color(ResourceTable.Color(fill.Value)));
             }
 
             if (shape.Element("stroke") is XElement stroke)

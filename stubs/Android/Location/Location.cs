@@ -175,8 +175,6 @@ namespace Android.Locations
             return order.FirstOrDefault(p => !enabledOnly || Platform.EnabledLocationProviders.Contains(p));
         }
 
-        public bool IsProviderEnabled(string provider) => Platform.EnabledLocationProviders.Contains(provider);
-
         public Location GetLastKnownLocation(string provider)
         {
             lock (_LastKnown)
