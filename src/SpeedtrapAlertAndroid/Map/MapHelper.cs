@@ -196,7 +196,7 @@ namespace SpeedtrapAlertAndroid.Map
                 Map.TrafficEnabled = show;
         }
 
-        public (bool darkElements, bool darkMenu) SetMapMode(int mode, bool dayTime)
+        public (bool DarkWidgets, bool DarkMapCenterCross) SetMapMode(int mode, bool dayTime)
         {
             bool darkElements;
             bool darkMenu;
@@ -278,7 +278,7 @@ namespace SpeedtrapAlertAndroid.Map
                 if (FollowMeSetsZoom)
                 {
                     zoom = AutoZoomMode && location != null
-                        ? ZoomValues[ZoomSwitch.TestValue(location.KalmanSpeed, out _)]
+                        ? ZoomValues[ZoomSwitch.TestValue(location.KalmanSpeed, out bool _)]
                         : MAP_DETAILED_ZOOM;
                 }
                 else
@@ -337,7 +337,7 @@ namespace SpeedtrapAlertAndroid.Map
                 AutoZoomMode = autoZoom; 
                 if (Map != null)
                     AutoZoomMap(lastLocation, autoZoom && lastLocation != null
-                        ? ZoomValues[ZoomSwitch.TestValue(lastLocation.KalmanSpeed, out _)]
+                        ? ZoomValues[ZoomSwitch.TestValue(lastLocation.KalmanSpeed, out bool _)]
                         : CurrentZoom);
             }
         }
