@@ -58,7 +58,7 @@ public class WarningTests
                 audio.Initialize(0, 0, false, false, false);
                 var tracking = new TrackingSystem();
                 var detection = new DetectionSystem(alerts);
-                detection.LoadSpeedtraps(speedtrap.Source, [speedtrap]);
+                detection.OnSpeedtrapsLoaded(speedtrap.Source, [speedtrap]);
                 tracking.NewLocationReceived += detection.OnNewLocationReceived;
                 var warnings = new WarningSystem(context, settings, new RegionSystem(), audio, new GraphicSystem { Context = context }, alerts, detection, tracking);
                 return (tracking, warnings);
