@@ -97,7 +97,7 @@ public class WarningTests
         new() { Id = "cam", Latitude = North(metres).Latitude(), Longitude = North(metres).Longitude(), Source = new AlertRulesTests.Database(), SpeedtrapType = type, DirType = 1, SpeedLimit = 60 };
 
     /// <summary>
-    /// At 72 km/h towards a 60 km/h camera the warning appears at 500 m and its distance falls, the
+    /// At 72 km/h towards a 60 km/h camera the warning appears within 500 m and its distance falls, the
     /// driver hears the camera and "Slow down", the level rises to High within 400 m; once passed
     /// the warning ends and the vote window asks, and the driver's like is passed on.
     /// </summary>
