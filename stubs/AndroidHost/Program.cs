@@ -1,7 +1,8 @@
 // The device's part (a stand-in for the phone): starts the app in the Android stand-in as the phone would and
 // plays the user's and the device's part from a script of steps (a file, or standard input).
 //   AndroidHost [--data <folder>] [script]
-// Without --data the app starts fresh, as just installed, in a temporary folder that is removed at the end.
+// Without --data the app starts fresh, as just installed, in a temporary folder that is removed at the end;
+// the folder holds the app's preferences and its isolated storage.
 using Android.StandIn;
 
 namespace AndroidHost
@@ -13,6 +14,9 @@ namespace AndroidHost
             var data = args.Length >= 2 && args[0] == "--data" ? args[1] : null;
             var script = args.Skip(data != null ? 2 : 0).FirstOrDefault();
             Platform.DataDirectory = data ?? Path.Combine(Path.GetTempPath(), "androidhost-" + Environment.ProcessId);
+
+            // The app's isolated storage (its lists and caches) lives in the same folder, as on the phone.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Platform.DataDirectory);
             try
             {
                 using var runner = new ScriptRunner(Console.Out);

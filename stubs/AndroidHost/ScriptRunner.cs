@@ -24,12 +24,13 @@ namespace AndroidHost
             _Out = output;
             Platform.Logged += OnLogged;
 
-            // HTTP is .NET's own client; its requests are logged as they end.
+            // HTTP is .NET's own client; its requests are logged as they end, with their whole address.
+            AppContext.SetSwitch("System.Net.Http.DisableUriRedaction", true);
             _Http = new ActivityListener
             {
                 ShouldListenTo = source => source.Name == "System.Net.Http",
                 Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
-                ActivityStopped = a => Platform.WriteLog("http", $"{a.GetTagItem("http.request.method")} {a.GetTagItem("url.full")} -> {a.GetTagItem("http.response.status_code") ?? a.Status.ToString()}"),
+                ActivityStopped = a => Platform.WriteLog("http", $"{a.GetTagItem("http.request.method")} {a.GetTagItem("url.full")} -> {a.GetTagItem("http.response.status_code") ?? a.GetTagItem("error.type")}"),
             };
             ActivitySource.AddActivityListener(_Http);
         }
@@ -112,7 +113,8 @@ namespace AndroidHost
                     var button = (CompoundButton)View(args[0]);
                     if (button.Checked != (args[1] == "on"))
                     {
-                        Check(Ui.Tap(button), "the switch " + args[0] + " can't be set");
+                        Ui.Tap(button);
+                        Check(button.Checked == (args[1] == "on"), "the switch " + args[0] + " can't be set");
                     }
 
                     break;
@@ -183,7 +185,7 @@ namespace AndroidHost
                 _Out.WriteLine("  " + line);
             }
 
-            var overlays = Platform.RunOnUiThread(() => string.Join(Environment.NewLine, Platform.Overlays.Select(o => "  overlay: " + string.Join(" | ", Texts(o)))));
+            var overlays = Platform.RunOnUiThread(() => string.Join(Environment.NewLine, Platform.Overlays.Select(o => "  overlay: " + Summary(o))));
             if (overlays != _Overlays)
             {
                 _Out.WriteLine(overlays.Length > 0 ? overlays : "  overlay: none");
@@ -289,7 +291,7 @@ namespace AndroidHost
             foreach (var overlay in Platform.Overlays)
             {
                 _Out.WriteLine("  overlay");
-                Print(overlay, 2);
+                Print(overlay, 4);
             }
 
             if (Platform.ShownSnackbar is Google.Android.Material.Snackbar.Snackbar snackbar && snackbar.View.Visibility == ViewStates.Visible)
@@ -362,8 +364,11 @@ namespace AndroidHost
             }
         }
 
-        private static IEnumerable<string> Texts(View view) => Views(view)
-            .Where(v => v is TextView t && !string.IsNullOrEmpty(t.Text))
-            .Select(v => ((TextView)v).Text);
+        /// <summary>The texts a window shows, else the ids of its views.</summary>
+        private static string Summary(View window)
+        {
+            var texts = Views(window).OfType<TextView>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+            return string.Join(" | ", texts.Length > 0 ? texts : Views(window).Where(v => v.Id != Android.Views.View.NoId).Select(v => ResourceTable.NameOf(v.Id)?.Name));
+        }
     }
 }

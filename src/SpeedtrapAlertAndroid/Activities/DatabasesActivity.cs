@@ -105,7 +105,7 @@ namespace SpeedtrapAlertAndroid.Activities
             // source is added to the manager first, so that the save below includes it.
             if (App.Current.RadarSourcesManager.SourceExists(source))
             {
-                source.IterateViewModels(i => i.OnDataContextChange(DataContextChanges.Text, null));
+                source.IterateViewModels(i => i.OnDataContextChange((int)RadarSourceChangedValues.Summary, null));
             }
             else
             {
@@ -899,7 +899,7 @@ namespace SpeedtrapAlertAndroid.Activities
 
                         if (source.SourceType == RadarSourceType.FileStorageZip)
                         {
-                            var props = FilePicker.GetFileProperties(data, this);
+                            (string fileName, string url) props = FilePicker.GetFileProperties(data, this);
                             source.UpdateSummary(source.Name, props.fileName, null);
                         }
 

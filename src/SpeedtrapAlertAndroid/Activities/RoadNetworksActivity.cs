@@ -77,9 +77,9 @@ namespace SpeedtrapAlertAndroid.Activities
                 // AddClient returns -2 when another download blocks this one; any other negative
                 // value counts as a general error.
                 if (result == -2)
-                    _ = Toast.MakeText(this, Resource.String.communication_results_AnotherDownload, ToastLength.Short).Show();
+                    Toast.MakeText(this, Resource.String.communication_results_AnotherDownload, ToastLength.Short).Show();
                 else if (result < 0)
-                    _ = Toast.MakeText(this, Resource.String.communication_results_Error, ToastLength.Short).Show();
+                    Toast.MakeText(this, Resource.String.communication_results_Error, ToastLength.Short).Show();
             }
             else
             {
@@ -229,7 +229,7 @@ namespace SpeedtrapAlertAndroid.Activities
                 // A network that is already present is never downloaded twice; the user is told
                 // instead.
                 if (App.Current.RoadNetworkManager.FileExists(e))
-                    _ = Toast.MakeText(this, Resource.String.rn_working_existing, ToastLength.Short).Show();
+                    Toast.MakeText(this, Resource.String.rn_working_existing, ToastLength.Short).Show();
                 else
                     ConfirmWiFiAndLoad(found, false);
             }
@@ -258,7 +258,7 @@ namespace SpeedtrapAlertAndroid.Activities
                 // prevent crash
                 e.Toggle.Clickable = false; // Prevent user from changing state until load/unload is complete, so it can prevent crash
                 if (e.IsChecked)
-                    await Task.Run(() => App.Current.RoadNetworkManager.LoadFromBinaryFiles(file));
+                    await Task.Run(() => App.Current.RoadNetworkManager.LoadFromBinaryFiles(new[] { file }));
                 else
                 {
                     // Detection data is removed before the manager unloads the file, the same
@@ -293,13 +293,13 @@ namespace SpeedtrapAlertAndroid.Activities
                 if (Selected.LoadState != RoadNetworkFileLoadState.Loading
                     && Selected.LoadState != RoadNetworkFileLoadState.Updating)
                 {
-                    _ = popup.Menu.RemoveItem(Resource.Id.rn_popup_cancel);
+                    popup.Menu.RemoveItem(Resource.Id.rn_popup_cancel);
                     if (!Selected.UpdateRequired
                         && Selected.LoadState == RoadNetworkFileLoadState.Loaded)
-                        _ = popup.Menu.RemoveItem(Resource.Id.rn_popup_update);
+                        popup.Menu.RemoveItem(Resource.Id.rn_popup_update);
                 }
                 else
-                    _ = popup.Menu.RemoveItem(Resource.Id.rn_popup_update);
+                    popup.Menu.RemoveItem(Resource.Id.rn_popup_update);
 
                 popup.MenuItemClick += OnPopupMenuItemClick;
                 // Dismissal clears Selected, so the click handler takes its own copy first.
@@ -334,7 +334,7 @@ namespace SpeedtrapAlertAndroid.Activities
                                 .SetNegativeButton(Resources.GetString(Resource.String.ask_dialog_no), static (s, e) => { })
                                 .Show();
                         else
-                            _ = Toast.MakeText(RoadNetworksList.Context, Resource.String.communication_results_AnotherDownload, ToastLength.Short).Show();
+                            Toast.MakeText(RoadNetworksList.Context, Resource.String.communication_results_AnotherDownload, ToastLength.Short).Show();
                     }
                     break;
                 case Resource.Id.rn_popup_cancel:

@@ -31,14 +31,14 @@ namespace SpeedtrapAlertAndroid.UIHelpers
                     // If a source is changed, reload icons, if any were loaded.
                     source.IterateViewModels(vm =>
                     {
-                        vm.OnDataContextChange(eDataContextChangeAction.IconsRefreshed);
+                        vm.OnDataContextChange((int)RadarSourceChangedValues.All, null);
                     });
                 }
 
                 // Update views after changes
                 source.IterateViewModels(vm =>
                 {
-                    vm.OnDataContextChange(eDataContextChangeAction.ListItemPropertyChanged);
+                    vm.OnDataContextChange((int)RadarSourceChangedValues.All, null);
                 });
             }
             else

@@ -13,6 +13,9 @@ namespace AndroidX.Core.Content
             Platform.GrantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
 
         public static int GetColor(Context context, int id) => context.Resources.GetColor(id, context.Theme);
+
+        /// <summary>Starts a service that promises to go to the foreground.</summary>
+        public static void StartForegroundService(Context context, Intent intent) => context.StartService(intent);
     }
 }
 

@@ -262,6 +262,9 @@ namespace Android.App
         {
         }
 
+        /// <summary>The binder handed to the bound clients, made by the first bind.</summary>
+        internal Android.OS.IBinder Binder { get; set; }
+
         /// <summary>The notification the service runs in the foreground with, if any.</summary>
         public Notification ForegroundNotification { get; private set; }
 

@@ -20,6 +20,7 @@ namespace Android.Content
 
         public const string AudioService = "audio";
         public const string BluetoothService = "bluetooth";
+        public const string ConnectivityService = "connectivity";
         public const string InputMethodService = "input_method";
         public const string LocationService = "location";
         public const string NotificationService = "notification";
@@ -52,6 +53,10 @@ namespace Android.Content
         public abstract ComponentName StartService(Intent intent);
 
         public abstract bool StopService(Intent intent);
+
+        public abstract bool BindService(Intent service, IServiceConnection conn, Bind flags);
+
+        public abstract void UnbindService(IServiceConnection conn);
 
         public abstract void SendBroadcast(Intent intent);
     }
@@ -96,6 +101,10 @@ namespace Android.Content
         public override ComponentName StartService(Intent intent) => Platform.StartService(this, intent);
 
         public override bool StopService(Intent intent) => Platform.StopService(intent);
+
+        public override bool BindService(Intent service, IServiceConnection conn, Bind flags) => Platform.BindService(this, service, conn, flags);
+
+        public override void UnbindService(IServiceConnection conn) => Platform.UnbindService(conn);
 
         public override void SendBroadcast(Intent intent) => Platform.SendBroadcast(this, intent);
     }
@@ -363,6 +372,12 @@ namespace Android.Content
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context context, Intent intent);
+    }
+
+    [Flags]
+    public enum Bind
+    {
+        AutoCreate = 1,
     }
 
     public interface IServiceConnection : Runtime.IJavaObject

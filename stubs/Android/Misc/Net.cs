@@ -1,5 +1,6 @@
 // Stand-in for the Android platform: URIs and the content resolver. A document the user picks is a
-// content URI naming a file of this machine; opening it opens that file.
+// content URI naming a file of this machine; opening it opens that file. The connectivity service
+// reports the network the host says the phone is on (Platform.NetworkTransport).
 using Android.Content;
 using Android.Database;
 
@@ -149,11 +150,59 @@ namespace Android.Database
     }
 }
 
+namespace Android.Net
+{
+    public enum TransportType
+    {
+        Cellular = 0,
+        Wifi = 1,
+    }
+
+    public sealed class Network : Java.Lang.Object
+    {
+        internal Network(TransportType transport) => Transport = transport;
+
+        internal TransportType Transport { get; }
+    }
+
+    public sealed class NetworkCapabilities : Java.Lang.Object
+    {
+        private readonly TransportType _Transport;
+
+        internal NetworkCapabilities(TransportType transport) => _Transport = transport;
+
+        public bool HasTransport(TransportType transportType) => transportType == _Transport;
+    }
+
+    /// <summary>The connectivity service: the active network, if the phone is on one.</summary>
+    public class ConnectivityManager : Java.Lang.Object
+    {
+        public Network ActiveNetwork => Android.StandIn.Platform.NetworkTransport is TransportType transport ? new Network(transport) : null;
+
+        public NetworkCapabilities GetNetworkCapabilities(Network network) => network != null ? new NetworkCapabilities(network.Transport) : null;
+    }
+}
+
+namespace Android.StandIn
+{
+    public static partial class Platform
+    {
+        /// <summary>The network the phone is on (Wi-Fi unless the host says otherwise), null for none.</summary>
+        public static Net.TransportType? NetworkTransport { get; set; } = Net.TransportType.Wifi;
+    }
+}
+
 namespace Android.Provider
 {
     public static class OpenableColumns
     {
         public const string IDisplayName = "_display_name";
+    }
+
+    public static class Settings
+    {
+        /// <summary>The system screen where the user lets an app draw over other apps.</summary>
+        public const string ActionManageOverlayPermission = "android.settings.action.MANAGE_OVERLAY_PERMISSION";
     }
 }
 

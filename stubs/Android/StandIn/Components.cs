@@ -37,6 +37,7 @@ namespace Android.StandIn
             [Context.NotificationService] = _ => new NotificationManager(),
             [Context.WindowService] = _ => new WindowManager(),
             [Context.BluetoothService] = _ => new Bluetooth.BluetoothManager(),
+            [Context.ConnectivityService] = _ => new Net.ConnectivityManager(),
         };
 
         /// <summary>The activities of the task, bottom first.</summary>
@@ -346,6 +347,43 @@ namespace Android.StandIn
                 service.OnStartCommand(intent, 0, Interlocked.Increment(ref _StartId));
             });
             return new ComponentName(context, type);
+        }
+
+        /// <summary>Binds a connection to the service (created when AutoCreate asks it): its binder reaches the connection on the UI thread.</summary>
+        internal static bool BindService(Context context, Intent intent, IServiceConnection conn, Bind flags)
+        {
+            var type = ComponentsFor(intent, typeof(Service)).FirstOrDefault();
+            if (type == null)
+            {
+                return false;
+            }
+
+            Post(() =>
+            {
+                var service = RunningServices.FirstOrDefault(s => s.GetType() == type);
+                if (service == null && flags.HasFlag(Bind.AutoCreate))
+                {
+                    service = (Service)Activator.CreateInstance(type);
+                    lock (_Services)
+                    {
+                        _Services.Add(service);
+                    }
+
+                    service.OnCreate();
+                }
+
+                if (service != null)
+                {
+                    service.Binder ??= service.OnBind(intent);
+                    conn.OnServiceConnected(new ComponentName(context, type.Name), service.Binder);
+                }
+            });
+            return true;
+        }
+
+        /// <summary>No count of bindings is kept: a started service runs until it is stopped.</summary>
+        internal static void UnbindService(IServiceConnection conn)
+        {
         }
 
         internal static bool StopService(Intent intent)

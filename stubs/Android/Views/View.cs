@@ -270,9 +270,11 @@ namespace Android.Views
                 return false;
             }
 
+            // The listeners are those at the tap, even if one of them detaches them all.
+            var click = _Click;
             OnClicked();
-            _Click?.Invoke(this, EventArgs.Empty);
-            return _Click != null;
+            click?.Invoke(this, EventArgs.Empty);
+            return click != null;
         }
 
         public bool PerformLongClick()

@@ -70,6 +70,10 @@ namespace BraveRia.SpeedtrapAlert.Communication
         OnceIndeterminate,
         AlwaysIndeterminate,
         Once,
-        Always
+        Always,
+        /// <summary>
+        /// Progress on the client's own progress bar, with no other progress shown.
+        /// </summary>
+        ProgressBarWhenUnspecified
     }
 }

@@ -127,7 +127,11 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         /// Sources of the API server, whose POIs have feedback there.
         /// </summary>
         public bool SupportsStatsUpdate => SourceType == RadarSourceType.Personal || IsRealtime;
-        public bool AllowsReporting => SupportsStatsUpdate;
+        /// <summary>
+        /// Feedback on a POI goes to the API server with its id, database and position (PostFeedback),
+        /// whatever its database; only the server's own sources read their stats back.
+        /// </summary>
+        public bool AllowsReporting => true;
 
         /// <summary>
         /// Whether the source should be fetched rather than loaded from its cache, by its Schedule.
