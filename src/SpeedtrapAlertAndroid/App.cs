@@ -12,9 +12,11 @@ using BraveRia.SpeedtrapAlert.POI;
 using BraveRia.SpeedtrapAlert.RadarSources;
 using BraveRia.SpeedtrapAlert.RadarSources.Manager;
 using BraveRia.SpeedtrapAlert.RadarSources.Realtime;
+using BraveRia.SpeedtrapAlert.RoadNetwork;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.Telemetry;
+using BraveRia.SpeedtrapAlert.ViewModel;
 using BraveRia.Spherical;
 using SpeedtrapAlertAndroid.Activities;
 using SpeedtrapAlertAndroid.Audio;
@@ -257,6 +259,9 @@ namespace SpeedtrapAlertAndroid
             RadarSourcesManager.LoadRadarSourcesList();
             CommSystem.Idle += RadarSourcesManager.OnCommunicationIdle;
 
+            RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.size_units).Split(',');
+            RoadNetworkFileBase.CancelledByUserMessage = context.GetString(Resource.String.rn_cancelled);
+            RoadNetworkFileBase.InvalidFormatMessage = context.GetString(Resource.String.rn_invalid_format);
             RoadNetworkManager = new RoadNetworkManager<RoadNetworkFile>();
             RoadNetworkManager.DataReady += DetectionSystem.OnRoadNetworkDataReady;
             CommSystem.Idle += RoadNetworkManager.OnCommunicationIdle;

@@ -134,6 +134,9 @@ namespace AndroidHost
                 case "track":
                     Track(args[0], args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
                     break;
+                case "network":
+                    Platform.NetworkTransport = rest == "none" ? null : Enum.Parse<Android.Net.TransportType>(rest, true);
+                    break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));
                     break;

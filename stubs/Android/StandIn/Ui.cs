@@ -15,8 +15,17 @@ namespace Android.StandIn
             Platform.ShownDialogs.Reverse().Select(d => d.Window.FindViewById(id)).FirstOrDefault(v => v != null)
             ?? Platform.CurrentActivity?.FindViewById(id));
 
-        /// <summary>A tap on a view; nothing happens on a disabled or unclickable one.</summary>
-        public static bool Tap(View view) => Do(() => view.Enabled && view.Clickable && view.PerformClick());
+        /// <summary>A tap on a view; an unclickable one leaves it to the clickable view holding it (a list row), as a
+        /// touch does; nothing happens on a disabled one or where none is clickable.</summary>
+        public static bool Tap(View view) => Do(() =>
+        {
+            while (view != null && !view.Clickable)
+            {
+                view = view.ParentGroup;
+            }
+
+            return view != null && view.Enabled && view.PerformClick();
+        });
 
         public static bool LongPress(View view) => Do(() => view.PerformLongClick());
 
