@@ -19,7 +19,8 @@ namespace AndroidHost
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Platform.DataDirectory);
             try
             {
-                using var runner = new ScriptRunner(Console.Out);
+                // Files the script names are found beside it.
+                using var runner = new ScriptRunner(Console.Out, script != null ? Path.GetDirectoryName(Path.GetFullPath(script)) : Directory.GetCurrentDirectory());
                 runner.Start();
                 using var reader = script != null ? new StreamReader(script) : Console.In;
                 return runner.Run(reader) ? 0 : 1;

@@ -15,13 +15,15 @@ namespace AndroidHost
     public sealed class ScriptRunner : IDisposable
     {
         private readonly TextWriter _Out;
+        private readonly string _BaseDirectory;
         private readonly List<string> _Pending = new();
         private readonly ActivityListener _Http;
         private string _Overlays = "";
 
-        public ScriptRunner(TextWriter output)
+        public ScriptRunner(TextWriter output, string baseDirectory)
         {
             _Out = output;
+            _BaseDirectory = baseDirectory;
             Platform.Logged += OnLogged;
 
             // HTTP is .NET's own client; its requests are logged as they end, with their whole address.
@@ -119,7 +121,7 @@ namespace AndroidHost
 
                     break;
                 case "pick":
-                    Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest)), "no document picker open");
+                    Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
                     break;
                 case "grant" when rest.Length > 0:
                     Platform.GrantedPermissions.Add(rest.Contains('.') ? rest : "android.permission." + rest);
@@ -132,7 +134,7 @@ namespace AndroidHost
                     Fix(Number(args[0]), Number(args[1]), args.Length > 2 ? Number(args[2]) : double.NaN, args.Length > 3 ? Number(args[3]) : double.NaN, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                     break;
                 case "track":
-                    Track(args[0], args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
+                    Track(Path.GetFullPath(args[0], _BaseDirectory), args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
                     break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));

@@ -166,8 +166,9 @@ namespace Android.StandIn
                         Assembly.Load(AssemblyName.GetAssemblyName(path));
                     }
                 }
-                catch (BadImageFormatException)
+                catch (Exception ex) when (ex is BadImageFormatException or FileNotFoundException or FileLoadException)
                 {
+                    // Not an assembly this program can load (a test assembly beside a host it runs).
                 }
             }
         }
