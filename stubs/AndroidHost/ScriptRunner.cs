@@ -333,6 +333,7 @@ namespace AndroidHost
                 {
                     CompoundButton b => b.Checked ? " (on)" : " (off)",
                     ProgressBar p => $" ({p.Progress}/{p.Max})",
+                    SpeedtrapAlertAndroid.CustomViews.SpeedLimitSign s => $" ({s.SpeedLimit})",
                     _ => "",
                 };
                 _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");

@@ -245,7 +245,12 @@ namespace SpeedtrapAlertAndroid.Activities
                 RepeatPickerRequest = false;
             }
             else
+            {
                 RepeatPickerRequest = true;
+                // A list that could not be fetched is told; a cancelled one is not.
+                if (e.Status == CommunicationStatus.Failed)
+                    Toast.MakeText(this, Resource.String.communication_results_Error, ToastLength.Short).Show();
+            }
         }
 
         private async void OnRoadNetworkFileActivation(object sender, RoadNetworkFileActivationEventArgs e)

@@ -15,16 +15,16 @@ namespace Android.StandIn
             Platform.ShownDialogs.Reverse().Select(d => d.Window.FindViewById(id)).FirstOrDefault(v => v != null)
             ?? Platform.CurrentActivity?.FindViewById(id));
 
-        /// <summary>A tap on a view; an unclickable one leaves it to the clickable view holding it (a list row), as a
-        /// touch does; nothing happens on a disabled one or where none is clickable.</summary>
+        /// <summary>A tap on a view; as a touch, it goes up to the nearest clickable view (the row of a list around
+        /// its texts...). Nothing happens on a disabled one.</summary>
         public static bool Tap(View view) => Do(() =>
         {
-            while (view != null && !view.Clickable)
+            while (!view.Clickable && view.ParentGroup != null)
             {
                 view = view.ParentGroup;
             }
 
-            return view != null && view.Enabled && view.PerformClick();
+            return view.Enabled && view.Clickable && view.PerformClick();
         });
 
         public static bool LongPress(View view) => Do(() => view.PerformLongClick());
