@@ -8,9 +8,11 @@ using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 using BraveRia.RoadNetwork;
 using BraveRia.SpeedtrapAlert.Communication;
+using BraveRia.SpeedtrapAlert.RoadNetwork;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using SpeedtrapAlertAndroid;
 using SpeedtrapAlertAndroid.Activities;
+using SpeedtrapAlertAndroid.Communication;
 using SpeedtrapAlertAndroid.CustomViews;
 using SpeedtrapAlertAndroid.RoadNetwork;
 using Xunit;
@@ -64,19 +66,19 @@ public class RoadNetworksTests : IDisposable
     /// A zip in the server's folder holding a town's two ways: Main Street (30 km/h) from 50°N 10°E east to the
     /// junction at 10.01°E, then the Ring Road (70 km/h) to 10.02°E; dated as the server versions it.
     /// </summary>
-    string WriteTown(DateTime date)
+    void WriteTown(DateTime date)
     {
         var west = new OSMNode(50, 10);
         var junction = new OSMNode(50, 10.01);
         var east = new OSMNode(50, 10.02);
         var path = Path.Combine(_Data, "rn", "Town.zip");
+        File.Delete(path);
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
         using (var stream = zip.CreateEntry("town.rndb").Open())
             OSMRoadNetwork.Write(stream, [
                 new OSMWay { Id = 1, Name = "Main Street", MaxSpeedForward = 30, MaxSpeedBackward = 30, Nodes = [west, junction] },
                 new OSMWay { Id = 2, Name = "Ring Road", MaxSpeedForward = 70, MaxSpeedBackward = 70, Nodes = [junction, east] }]);
         File.SetLastWriteTimeUtc(path, date);
-        return path;
     }
 
     void StartServer() => _Server = ApiServer.Server.StartAsync(ApiServer.Server.DefaultPort, _Data).Result;
@@ -159,8 +161,8 @@ public class RoadNetworksTests : IDisposable
 
     /// <summary>
     /// The main screen's speed limit sign (null while hidden) after the next fixes of a drive east along Main Street
-    /// at 50 km/h, a fix a second, until it shows the limit or ten fixes have passed (the
-    /// tracking takes some to trust the heading).
+    /// at 50 km/h, a fix a second, until it shows the limit or ten fixes have passed (the tracking takes some to trust
+    /// the heading).
     /// </summary>
     string DriveOn(string limit)
     {
@@ -202,7 +204,7 @@ public class RoadNetworksTests : IDisposable
         Pick();
         Assert.True(Ui.TapDialogButton(-1));
 
-        Until(() => App.Current.RoadNetworkManager.Files.Count == 1 && Town.LoadState == BraveRia.SpeedtrapAlert.RoadNetwork.RoadNetworkFileLoadState.Loaded);
+        Until(() => App.Current.RoadNetworkManager.Files.Count == 1 && Town.LoadState == RoadNetworkFileLoadState.Loaded);
         var row = Row(Resource.Id.roadNetworksList, 0);
         Until(() => Platform.RunOnUiThread(() => View<CompoundButton>(row, Resource.Id.isActive).Checked));
         Assert.Equal("Town", Text(row, Resource.Id.name));
@@ -221,5 +223,94 @@ public class RoadNetworksTests : IDisposable
         Assert.Null(DriveOn(null));
         Switch(true);
         Assert.Equal("30", DriveOn("30"));
+    }
+
+    /// <summary>
+    /// A catalogue version newer than the downloaded one offers the update, which downloads it again; then the
+    /// network is deleted, with the question first: gone from the list, the storage and the stored list.
+    /// </summary>
+    [Fact]
+    public void A_newer_version_in_the_catalogue_is_offered_and_updated_and_the_network_deleted()
+    {
+        WriteTown(DateTime.UtcNow.AddDays(-1));
+        StartServer();
+        Open();
+        Pick();
+        Until(() => App.Current.RoadNetworkManager.Files.Count == 1 && Town.LoadState == RoadNetworkFileLoadState.Loaded);
+        Assert.False(Shown(Row(Resource.Id.roadNetworksList, 0), Resource.Id.update));
+        var downloaded = Text(Row(Resource.Id.roadNetworksList, 0), Resource.Id.version);
+        Close();
+
+        var today = DateTime.UtcNow;
+        WriteTown(today);
+        Open();
+        Until(() => Shown(Row(Resource.Id.roadNetworksList, 0), Resource.Id.update));
+        Assert.Contains($"ver. {today.Year}.{today.DayOfYear} ", Text(Row(Resource.Id.roadNetworksList, 0), Resource.Id.version));
+        Assert.NotEqual(downloaded, Text(Row(Resource.Id.roadNetworksList, 0), Resource.Id.version));
+        Ui.Tap(View<ImageButton>(Row(Resource.Id.roadNetworksList, 0), Resource.Id.update));
+        Until(() => !Town.UpdateRequired && Town.LoadState == RoadNetworkFileLoadState.Loaded
+            && !Shown(Row(Resource.Id.roadNetworksList, 0), Resource.Id.update));
+        Until(() => StoredList().Contains($"<Version>{(today.Year << 16) + today.DayOfYear}</Version>"));
+        var fileName = Town.FileName;
+        Assert.True(Stored(fileName));
+
+        Ui.Tap(View<ImageButton>(Row(Resource.Id.roadNetworksList, 0), Resource.Id.contextMenu));
+        Assert.True(Ui.SelectPopupItem(Resource.Id.rn_popup_delete));
+        Assert.Equal("Delete this road network?", Platform.RunOnUiThread(() => ((AndroidX.AppCompat.App.AlertDialog)Platform.ShownDialogs.Last()).Message));
+        Assert.True(Ui.TapDialogButton(-1));
+        Until(() => App.Current.RoadNetworkManager.Files.Count == 0 && Row(Resource.Id.roadNetworksList, 0) == null);
+        Assert.False(Stored(fileName));
+        Assert.DoesNotContain("<Name>", StoredList());
+    }
+
+    /// <summary>
+    /// A catalogue that can't be fetched (no server) is told, and again on Add; a download cancelled from its row's
+    /// menu while it is being unpacked leaves no network and tells why.
+    /// </summary>
+    [Fact]
+    public void An_unreachable_catalogue_is_told_and_a_cancelled_download_leaves_no_network()
+    {
+        int logged = Platform.Log.Count;
+        Open();
+        Until(() => Platform.Log.Skip(logged).Contains("toast: Download failed."));
+        Assert.True(Platform.SelectOptionsItem(Resource.Id.menu_rn_action_add));
+        Until(() => Platform.Log.Skip(logged).Count(l => l == "toast: Download failed.") == 2);
+        Close();
+
+        // The network's file: 2 MB that the unpacking reads for a while.
+        using (var zip = ZipFile.Open(Path.Combine(_Data, "rn", "Town.zip"), ZipArchiveMode.Create))
+        using (var stream = zip.CreateEntry("town.rndb").Open())
+            stream.Write(new byte[2 << 20]);
+        StartServer();
+        // The unpacking, on its own thread, is held at its start until the cancel has been tapped.
+        using var unpacking = new ManualResetEventSlim();
+        using var cancelled = new ManualResetEventSlim();
+        EventHandler<CommSystemVisualizationEventArgs> hold = (s, e) =>
+        {
+            if (e.Status == CommunicationStatus.Progress && !Platform.IsUiThread)
+            {
+                unpacking.Set();
+                cancelled.Wait(10000);
+            }
+        };
+        App.Current.CommSystem.Visualization += hold;
+        try
+        {
+            Open();
+            Pick();
+            Assert.True(unpacking.Wait(10000));
+            Ui.Tap(View<ImageButton>(Row(Resource.Id.roadNetworksList, 0), Resource.Id.contextMenu));
+            Assert.True(Ui.SelectPopupItem(Resource.Id.rn_popup_cancel));
+        }
+        finally
+        {
+            cancelled.Set();
+            App.Current.CommSystem.Visualization -= hold;
+        }
+
+        Until(() => Text(Row(Resource.Id.roadNetworksList, 0), Resource.Id.error) == "Download cancelled.");
+        Assert.Equal(RoadNetworkFileLoadState.NotLoaded, Town.LoadState);
+        Assert.False(Stored(Town.FileName));
+        Assert.False(Platform.RunOnUiThread(() => View<CompoundButton>(Row(Resource.Id.roadNetworksList, 0), Resource.Id.isActive).Checked));
     }
 }
