@@ -14,54 +14,43 @@ using SpeedtrapAlertAndroid.UIHelpers;
 namespace SpeedtrapAlertAndroid.Activities;
 
 /// <summary>
-/// Creates an alert for the POI type whose code comes in the extra "CODE": the user names it and
-/// picks the POI types it applies to. Started by POIActivity for ActivitiesRequestCode.Alerts; the
-/// result is Ok once the alert is saved.
+/// Makes the alert profile of a POI type that has none (extra "CODE"): its name and the POI types it
+/// applies to are edited here, the other values are the defaults of a new alert.
 /// </summary>
 [Activity]
 public class AlertActivity : BaseActivity
 {
-    const int RES_ID_LAYOUT_ACTIVITY = Resource.Layout.activity_alert;
-
-    Alert _Alert;
+    POIType _POI;
 
     EditText Name;
     RecyclerView POITypesList;
     POITypesSelectorAdapter Adapter;
 
-    protected override int LayoutResource { get { return RES_ID_LAYOUT_ACTIVITY; } }
+    protected override int LayoutResource { get { return Resource.Layout.activity_alert; } }
 
     protected override void OnCreate(Bundle savedInstanceState)
     {
         base.OnCreate(savedInstanceState);
 
-        var manager = App.Current.AlertsManager;
-        var code = Intent.GetIntExtra("CODE", -1);
-        _Alert = new Alert(code, null, manager.RegionSystem.Units);
-        // The alert's look wins over the type's on the map, so it starts with the type's own.
-        if (manager.POITypes.TryGetValue(code, out POIType poi))
-        {
-            _Alert.Name = poi.Name;
-            _Alert.IconIndex = poi.IconIndex;
-            _Alert.ColorArgb = poi.ColorArgb;
-        }
+        SupportActionBar.SetHomeAsUpIndicator(Resource.Drawable.ic_toolbar_close);
+        SupportActionBar.Title = "";
 
         Name = FindViewById<EditText>(Resource.Id.activity_alert_et_name);
-        Name.Text = _Alert.Name;
 
-        // The same types as POITypesActivity lists, without negative codes, which never get an
-        // alert; codes another alert applies to cannot be chosen.
-        var types = manager.POITypes.OrderBy(p => p.Key).Select(p => p.Value).Where(p => !p.Hidden && p.Code > -1).ToList();
-        var taken = manager.Alerts.Where(a => a.Codes is not null).SelectMany(a => a.Codes);
+        // A missing or unknown code leaves nothing to make; the save item then only closes the screen.
+        if (App.Current.AlertsManager.POITypes.TryGetValue(Intent.GetIntExtra("CODE", -1), out _POI))
+        {
+            Name.Text = _POI.Name;
+        }
+
+        // The types POITypesActivity lists, without negative codes, which never get an alert; the
+        // codes of other alerts cannot be chosen.
+        var types = App.Current.AlertsManager.POITypes.OrderBy(p => p.Key).Select(p => p.Value).Where(p => !p.Hidden && p.Code > -1).ToList();
+        var taken = App.Current.AlertsManager.Alerts.Where(a => a.Codes is not null).SelectMany(a => a.Codes);
         POITypesList = FindViewById<RecyclerView>(Resource.Id.activity_alert_poitypes);
         POITypesList.SetLayoutManager(new LinearLayoutManager(this));
-        Adapter = new POITypesSelectorAdapter(types, App.Current.GraphicSystem.SpeedtrapMarkerIcons, _Alert.Codes, taken);
+        Adapter = new POITypesSelectorAdapter(types, App.Current.GraphicSystem.SpeedtrapMarkerIcons, _POI is not null ? [_POI.Code] : [], taken);
         POITypesList.SetAdapter(Adapter);
-
-        FindViewById<Button>(Resource.Id.activity_alert_save).Click += OnSave;
-
-        Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
-        ExitEdgeToEdge(Resource.Id.layout_activity_container);
 
         App.Current.LocationServiceStopped += OnLocationServiceStopped;
     }
@@ -72,33 +61,41 @@ public class AlertActivity : BaseActivity
         base.OnDestroy();
     }
 
-    public override bool OnOptionsItemSelected(IMenuItem item)
+    public override bool OnCreateOptionsMenu(IMenu menu)
     {
-        if (item.ItemId == Android.Resource.Id.Home)
-        {
-            Finish();
-            return true;
-        }
-        else
-            return base.OnOptionsItemSelected(item);
+        MenuInflater.Inflate(Resource.Menu.menu_activity_alert, menu);
+        return base.OnCreateOptionsMenu(menu);
     }
 
-    void OnSave(object sender, EventArgs e)
+    public override bool OnOptionsItemSelected(IMenuItem item)
     {
-        if (string.IsNullOrWhiteSpace(Name.Text))
+        switch (item.ItemId)
         {
-            Toast.MakeText(this, Resource.String.activity_poi_et_name_empty, ToastLength.Short).Show();
-            return;
+            case Android.Resource.Id.Home:
+                Finish();
+                return true;
+            case Resource.Id.menu_alert_save:
+                if (string.IsNullOrWhiteSpace(Name.Text))
+                {
+                    Toast.MakeText(this, Resource.String.activity_poi_et_name_empty, ToastLength.Short).Show();
+                }
+                else
+                {
+                    if (_POI is not null)
+                    {
+                        // The alert's look wins over the type's on the map, so it takes the type's own.
+                        App.Current.AlertsManager.AddAlert(new Alert(_POI.Code, Name.Text, App.Current.RegionSystem.Units) { Codes = Adapter.Selection.ToArray(), IconIndex = _POI.IconIndex, ColorArgb = _POI.ColorArgb });
+                        App.Current.AlertsManager.SaveAlertsList();
+                        // The speedtraps of the chosen types take their new alert.
+                        App.Current.DetectionSystem.ForceSpeedtrapsUpdate();
+                        SetResult(Result.Ok);
+                    }
+
+                    Finish();
+                }
+                return true;
+            default:
+                return base.OnOptionsItemSelected(item);
         }
-
-        _Alert.Name = Name.Text;
-        _Alert.Codes = Adapter.Selection.ToArray();
-        App.Current.AlertsManager.AddAlert(_Alert);
-        App.Current.AlertsManager.SaveAlertsList();
-        // The speedtraps of the chosen types take the new alert.
-        App.Current.DetectionSystem.ForceSpeedtrapsUpdate();
-
-        SetResult(Result.Ok);
-        Finish();
     }
 }
