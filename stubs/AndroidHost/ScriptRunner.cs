@@ -214,6 +214,14 @@ namespace AndroidHost
         /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
         private static View View(string name)
         {
+            // ID:N is the N-th view with the id in the top dialog or the screen, as in the rows of a list.
+            if (name.Split(':') is [var row, var number])
+            {
+                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView)
+                    .Select(root => Views(root).Where(v => v.Id == Id(row)).ElementAtOrDefault(int.Parse(number) - 1)).FirstOrDefault(v => v != null))
+                    ?? throw new InvalidOperationException("no view " + name + " on the screen");
+            }
+
             var id = Id(name);
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))

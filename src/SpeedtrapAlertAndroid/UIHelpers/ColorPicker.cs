@@ -8,6 +8,8 @@ using Android.Widget;
 using AndroidX.AppCompat.App;
 using AndroidX.RecyclerView.Widget;
 
+using BraveRia.Helpers;
+
 namespace SpeedtrapAlertAndroid.UIHelpers
 {
     /// <summary>The holder for the the color items</summary>
@@ -105,9 +107,20 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             // Attach to the click event for forwarding
             holder.Click += OnClick;
 
-            // The adapter never binds items, so Index keeps its default of -1 and ItemView_Click
-            // ignores taps until something assigns a valid index.
             return holder;
+        }
+
+        /// <summary>Shows the color of a position in a view holder</summary>
+        /// <param name="holder">The view holder to fill</param>
+        /// <param name="position">Color index of the item</param>
+        public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
+        {
+            var viewHolder = holder as ColorItemViewHolder;
+            // The index a click on the item reports
+            viewHolder.Index = position;
+            uint argb = ViewModel[position];
+            (viewHolder.ColorItem.Background as Android.Graphics.Drawables.GradientDrawable).SetColor(Android.Graphics.Color.Argb(argb.Alpha(), argb.Red(), argb.Green(), argb.Blue()));
+            viewHolder.ColorItem.Selected = (position == Selected);
         }
 
         /// <summary>Invoked when the color item was clicked</summary>

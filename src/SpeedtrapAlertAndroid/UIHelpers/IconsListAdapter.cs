@@ -1,4 +1,5 @@
 using AndroidX.RecyclerView.Widget;
+using BraveRia.Helpers;
 using SpeedtrapAlertAndroid.Graphics;
 
 namespace SpeedtrapAlertAndroid.UIHelpers
@@ -32,6 +33,16 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             // to this one adapter event.
             holder.Click += OnClick;
             return holder;
+        }
+
+        public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
+        {
+            var viewHolder = holder as IconItemViewHolder;
+            // A click on the cell reports this index.
+            viewHolder.Index = position;
+            viewHolder.Icon.SetImageBitmap(ViewModel[position].Icon);
+            (viewHolder.IconFrame.Background as Android.Graphics.Drawables.GradientDrawable).SetColor(Android.Graphics.Color.Argb(IconBackgroundColor.Alpha(), IconBackgroundColor.Red(), IconBackgroundColor.Green(), IconBackgroundColor.Blue()));
+            viewHolder.Container.Selected = (position == Selected);
         }
 
         private void OnClick(object sender, int index)

@@ -15,8 +15,17 @@ namespace Android.StandIn
             Platform.ShownDialogs.Reverse().Select(d => d.Window.FindViewById(id)).FirstOrDefault(v => v != null)
             ?? Platform.CurrentActivity?.FindViewById(id));
 
-        /// <summary>A tap on a view; nothing happens on a disabled or unclickable one.</summary>
-        public static bool Tap(View view) => Do(() => view.Enabled && view.Clickable && view.PerformClick());
+        /// <summary>A tap on a view; as a touch, it goes up to the nearest clickable view (the row of a list around
+        /// its texts...). Nothing happens on a disabled one.</summary>
+        public static bool Tap(View view) => Do(() =>
+        {
+            while (!view.Clickable && view.ParentGroup != null)
+            {
+                view = view.ParentGroup;
+            }
+
+            return view.Enabled && view.Clickable && view.PerformClick();
+        });
 
         public static bool LongPress(View view) => Do(() => view.PerformLongClick());
 
