@@ -200,6 +200,7 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            POIType.HiddenOnMapLabel = Alert.HiddenOnMapLabel;
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
             AlertsManager.LoadPOITypes();
             AlertsManager.LoadAlertsList();

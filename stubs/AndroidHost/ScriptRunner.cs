@@ -283,6 +283,11 @@ namespace AndroidHost
             var activity = Platform.CurrentActivity;
             _Out.WriteLine("  activity " + activity?.GetType().Name);
             Print(activity?.Window.DecorView, 2);
+            foreach (var map in (activity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().Select(f => f.Map).Where(m => m != null) ?? [])
+            {
+                _Out.WriteLine("  map markers: " + string.Join(" ", map.Markers.Select(m => FormattableString.Invariant($"{m.Position.Latitude:0.000000},{m.Position.Longitude:0.000000}"))));
+            }
+
             PrintMenu("menu", activity?.OptionsMenu);
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
@@ -340,6 +345,8 @@ namespace AndroidHost
                     ProgressBar p => $" ({p.Progress}/{p.Max})",
                     _ => "",
                 };
+                // A shape the app colours (the background of an icon...) shows its colour.
+                state += view.Background is Android.Graphics.Drawables.GradientDrawable shape ? $" ({shape.Color})" : "";
                 _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");
                 indent += 2;
             }

@@ -70,6 +70,9 @@ namespace Android.Gms.Maps
             new Widget.FrameLayout(inflater.Context);
 
         public void GetMapAsync(IOnMapReadyCallback callback) => Platform.Post(() => callback.OnMapReady(_Map ??= new GoogleMap(Options)));
+
+        /// <summary>The map once ready, for the host.</summary>
+        public GoogleMap Map => _Map;
     }
 
     public sealed class UiSettings : Java.Lang.Object
