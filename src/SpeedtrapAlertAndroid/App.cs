@@ -15,6 +15,7 @@ using BraveRia.SpeedtrapAlert.RadarSources.Realtime;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.Telemetry;
+using BraveRia.SpeedtrapAlert.ViewModel;
 using BraveRia.Spherical;
 using SpeedtrapAlertAndroid.Activities;
 using SpeedtrapAlertAndroid.Audio;
@@ -200,6 +201,8 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
+            RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.zipfileopendialog_filesize_cat).Split(',');
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
             AlertsManager.LoadPOITypes();
             AlertsManager.LoadAlertsList();
@@ -272,10 +275,10 @@ namespace SpeedtrapAlertAndroid
             IsRunning = true;
 
             // The databases and road networks the user has switched on: from their caches, or fetched
-            // when they have none yet.
+            // when they have none yet or their update is due.
             foreach (var source in RadarSourcesManager.Sources.Where(s => s.Active))
             {
-                if (source.LastUpdated != DateTime.MinValue)
+                if (!source.UpdateDue)
                 {
                     Task.Run(() => RadarSourcesManager.LoadFromBinaryFiles(source));
                 }

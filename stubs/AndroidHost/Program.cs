@@ -2,7 +2,7 @@
 // plays the user's and the device's part from a script of steps (a file, or standard input).
 //   AndroidHost [--data <folder>] [script]
 // Without --data the app starts fresh, as just installed, in a temporary folder that is removed at the end;
-// the folder holds the app's preferences and its isolated storage.
+// the folder holds the app's preferences, its isolated storage and the permissions granted to it.
 using Android.StandIn;
 
 namespace AndroidHost
@@ -17,6 +17,14 @@ namespace AndroidHost
 
             // The app's isolated storage (its lists and caches) lives in the same folder, as on the phone.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Platform.DataDirectory);
+
+            // The phone remembers the permissions granted to the app.
+            var granted = Path.Combine(Platform.DataDirectory, "granted_permissions.txt");
+            if (File.Exists(granted))
+            {
+                Platform.GrantedPermissions.UnionWith(File.ReadAllLines(granted));
+            }
+
             try
             {
                 // Files the script names are found beside it.
@@ -30,6 +38,11 @@ namespace AndroidHost
                 if (data == null && Directory.Exists(Platform.DataDirectory))
                 {
                     Directory.Delete(Platform.DataDirectory, true);
+                }
+                else if (data != null)
+                {
+                    Directory.CreateDirectory(data);
+                    File.WriteAllLines(granted, Platform.GrantedPermissions);
                 }
             }
         }

@@ -105,6 +105,10 @@ namespace AndroidHost
                     var which = rest switch { "positive" => -1, "negative" => -2, "neutral" => -3, _ => throw new ArgumentException("button positive|negative|neutral") };
                     Check(Ui.TapDialogButton(which), "no dialog button " + rest);
                     break;
+                case "pref":
+                    var choice = rest.Split('=', 2, StringSplitOptions.TrimEntries);
+                    Check(choice.Length > 1 ? Ui.ChoosePreference(choice[0], choice[1]) : Ui.TapPreference(rest), "no preference " + choice[0]);
+                    break;
                 case "snackbar":
                     Check(Ui.TapSnackbarAction(), "no snackbar action");
                     break;
@@ -279,6 +283,11 @@ namespace AndroidHost
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
                 PrintMenu("drawer", navigation.Menu);
+            }
+
+            foreach (var preference in Ui.Preferences())
+            {
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)
