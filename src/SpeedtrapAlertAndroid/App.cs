@@ -266,10 +266,12 @@ namespace SpeedtrapAlertAndroid
             RoadNetworkManager.LoadRoadNetworksList();
 
             _ServiceConnection.ServiceConnected += OnServiceConnected;
+            RegionSystem.CurrentConfig = context.Resources.Configuration;
             if (context is AppPlus application)
             {
                 application.Monitor.Background += OnBackground;
                 application.Monitor.Foreground += OnForeground;
+                application.ConfigChanged += OnConfigChanged;
             }
 
             IsRunning = true;
@@ -308,6 +310,11 @@ namespace SpeedtrapAlertAndroid
             }
 
             _LaunchMethod = method;
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = false;
+            }
+
             _LocProvider = new GenericLocationProvider(Context, Settings.UseFusedLocationProvider);
             var intent = new Intent(Context, typeof(SpeedtrapAlertLocationService));
             ContextCompat.StartForegroundService(Context, new Intent(intent).SetAction(SpeedtrapAlertLocationService.ACTION_STARTFOREGROUND));
@@ -330,6 +337,8 @@ namespace SpeedtrapAlertAndroid
             service.StartTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
             ServiceIsRunning = true;
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
+            // A run with the service counts towards the rate-the-app prompt.
+            Settings.IncrementTicksForRateOnce();
         }
 
         private void OnServiceStopped(object sender, EventArgs e)
@@ -343,6 +352,12 @@ namespace SpeedtrapAlertAndroid
                 service.StopTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
                 service.LocProvider.LocationChanged -= TrackingSystem.OnLocationChanged;
                 Context.UnbindService(_ServiceConnection);
+            }
+
+            // The app closes with its service: a Bluetooth auto-start may open it again.
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = true;
             }
 
             WarningSystem.Shutdown();
@@ -480,6 +495,19 @@ namespace SpeedtrapAlertAndroid
         {
             SendSpeedtrapFeedback(e.Speedtrap, e.EventType == SpeedtrapVotingEvent.Like ? SpeedtrapFeedbackType.Confirmed : SpeedtrapFeedbackType.NotHere,
                 SpeedtrapFeedbackMethod.Alert, null);
+        }
+
+        /// <summary>
+        /// The device's language changed: the texts follow it.
+        /// </summary>
+        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
+        {
+            if (RegionSystem.LocaleChanged(e))
+            {
+                RegionSystem.Language = RegionSystemBase.SafeLanguageCode(AppSettings.DeviceLanguage);
+            }
+
+            RegionSystem.CurrentConfig = e;
         }
 
         private void OnBackground(object sender, EventArgs e)
