@@ -65,7 +65,7 @@ namespace AndroidHost
                 {
                     Step(line);
                 }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException or IndexOutOfRangeException)
                 {
                     Flush();
                     _Out.WriteLine("! " + ex.Message);
@@ -78,7 +78,7 @@ namespace AndroidHost
             return Platform.Crashes.Count == 0;
         }
 
-        public void Step(string line)
+        private void Step(string line)
         {
             var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
