@@ -65,7 +65,7 @@ namespace AndroidHost
                 {
                     Step(line);
                 }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException or IndexOutOfRangeException)
                 {
                     Flush();
                     _Out.WriteLine("! " + ex.Message);
@@ -78,7 +78,7 @@ namespace AndroidHost
             return Platform.Crashes.Count == 0;
         }
 
-        public void Step(string line)
+        private void Step(string line)
         {
             var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
@@ -104,6 +104,10 @@ namespace AndroidHost
                 case "button":
                     var which = rest switch { "positive" => -1, "negative" => -2, "neutral" => -3, _ => throw new ArgumentException("button positive|negative|neutral") };
                     Check(Ui.TapDialogButton(which), "no dialog button " + rest);
+                    break;
+                case "pref":
+                    var choice = rest.Split('=', 2, StringSplitOptions.TrimEntries);
+                    Check(choice.Length > 1 ? Ui.ChoosePreference(choice[0], choice[1]) : Ui.TapPreference(rest), "no preference " + choice[0]);
                     break;
                 case "snackbar":
                     Check(Ui.TapSnackbarAction(), "no snackbar action");
@@ -292,6 +296,11 @@ namespace AndroidHost
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
                 PrintMenu("drawer", navigation.Menu);
+            }
+
+            foreach (var preference in Ui.Preferences())
+            {
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)

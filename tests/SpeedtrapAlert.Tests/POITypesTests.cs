@@ -7,8 +7,9 @@ using Xunit;
 namespace SpeedtrapAlert.Tests;
 
 /// <summary>
-/// The POI types screen (opened by its settings action), the POI type screen and the alert screen it
-/// starts, used as the user does through the device's part (stubs/AndroidHost), in en-US.
+/// The POI types screen (from the settings, or by the action their item opens it with), the POI type
+/// screen and the alert screen it starts, used as the user does through the device's part
+/// (stubs/AndroidHost), in en-US.
 /// </summary>
 public class POITypesTests : IDisposable
 {
@@ -62,10 +63,10 @@ public class POITypesTests : IDisposable
     public void A_type_switched_off_is_not_warned_about_and_switched_on_again_is()
     {
         string output = Host(FirstRun +
-            "start com.braveria.speedtraps.settings.poitypes\nswitch swtIsActive:2 off\nback\ntrack drive.txt x20\n" +
-            "start com.braveria.speedtraps.settings.poitypes\nswitch swtIsActive:2 on\nback\ntrack drive.txt x20\n");
+            "drawer navigation_settings\npref POI types\nswitch swtIsActive:2 off\nback\nback\ntrack drive.txt x20\n" +
+            "drawer navigation_settings\npref POI types\nswitch swtIsActive:2 on\nback\nback\ntrack drive.txt x20\n");
 
-        string off = output.Substring(0, output.LastIndexOf("> start"));
+        string off = output.Substring(0, output.LastIndexOf("> drawer"));
         Assert.Contains("> track", off);
         Assert.DoesNotContain("speech: Fixed speed camera", off);
         Assert.Contains("speech: Fixed speed camera, speed limit 60", After(output, "track"));
@@ -100,7 +101,7 @@ public class POITypesTests : IDisposable
     public void A_type_hidden_on_the_map_hides_its_markers()
     {
         string output = Host(FirstRun + "fix 50.0 10.0\ntap trackmeButton\nscreen\n" +
-            "start com.braveria.speedtraps.settings.poitypes\ntap txtName:2\nswitch activity_poi_hidemap on\nmenu menu_poi_save\nback\nscreen\n");
+            "drawer navigation_settings\npref POI types\ntap txtName:2\nswitch activity_poi_hidemap on\nmenu menu_poi_save\nback\nback\nscreen\n");
 
         var markers = Regex.Matches(output, "map markers: (.*)").Select(m => m.Groups[1].Value).ToList();
         Assert.Equal(2, markers.Count);
