@@ -183,7 +183,7 @@ namespace SpeedtrapAlertAndroid.Activities
 			SpeedLimit.DigitsFont = App.NumericFont;
 			SpeedLimit.DarkMode = true;
 			// Sample limit for the opening fade, chosen by the region's unit system.
-			SpeedLimit.SpeedLimit = (App.Current.RegionSystem.Units == BraveRia.SpeedtrapAlert.Metrics.MetricSystem.Metric ? "130" : "70");
+			SpeedLimit.SpeedLimit = (App.Current.RegionSystem.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? "130" : "70");
 
 			Pictogram = FindViewById<ImageView>(Resource.Id.hudPictogram);
 			Pictogram.SetImageBitmap(poiIcon);
@@ -364,8 +364,8 @@ namespace SpeedtrapAlertAndroid.Activities
 
 					// Speed is converted from km/h to mph when needed, e.g. 100 km/h becomes about
 					// 62.1 mph.
-					Gauge.SetTrackingValues(TrackingSysViewModel.Units == TrackingSystemViewModel.SpeedUnits.KmH ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
-											warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.Metrics.MetricSystem.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
+					Gauge.SetTrackingValues(TrackingSysViewModel.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
+											warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
 											TrackingSysViewModel.SpeedFormatted,
 											TrackingSysViewModel.AverageSpeedFormatted,
 											warningSys.GenericSpeedAlert,
@@ -397,8 +397,8 @@ namespace SpeedtrapAlertAndroid.Activities
 			{
 				WarningSystem warningSys = App.Current.WarningSystem;
 
-				Gauge.SetTrackingValues(TrackingSysViewModel.Units == TrackingSystemViewModel.SpeedUnits.KmH ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
-										warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.Metrics.MetricSystem.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
+				Gauge.SetTrackingValues(TrackingSysViewModel.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
+										warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
 										TrackingSysViewModel.SpeedFormatted,
 										TrackingSysViewModel.AverageSpeedFormatted,
 										warningSys.GenericSpeedAlert,

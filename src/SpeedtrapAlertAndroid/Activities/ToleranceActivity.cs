@@ -149,8 +149,8 @@ public class ToleranceActivity : BaseActivity
 
         // ToleranceUsage is a bit set of Tolerance.Usage flags, with one checkbox for each flag.
         var tolerance_usage = (uint)App.Current.Settings.ToleranceUsage;
-        ApplyToRadars.Checked = (tolerance_usage & (uint)Tolerance.Usage.SpeedCamera) != 0;
-        ApplyToAvgSpeed.Checked = (tolerance_usage & (uint)Tolerance.Usage.AverageSpeed) != 0;
+        ApplyToRadars.Checked = (tolerance_usage & (uint)Tolerance.Usage.Radars) != 0;
+        ApplyToAvgSpeed.Checked = (tolerance_usage & (uint)Tolerance.Usage.AvgSpeedCheck) != 0;
 
         // display activity edge-to-edge
         Window!.AddFlags(WindowManagerFlags.LayoutNoLimits);
@@ -296,11 +296,11 @@ public class ToleranceActivity : BaseActivity
         {
             // Each handler sets its own flag or, when unchecked, keeps only the other flag, then
             // pushes the combined value to WarningSystem.
-            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.SpeedCamera;
+            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.Radars;
         }
         else
         {
-            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.AverageSpeed;
+            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.AvgSpeedCheck;
         }
 
         App.Current.WarningSystem!.Tolerance.AppliesTo = (Tolerance.Usage)App.Current.Settings.ToleranceUsage;
@@ -310,11 +310,11 @@ public class ToleranceActivity : BaseActivity
     {
         if (e.IsChecked)
         {
-            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.AverageSpeed;
+            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.AvgSpeedCheck;
         }
         else
         {
-            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.SpeedCamera;
+            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.Radars;
         }
 
         App.Current.WarningSystem!.Tolerance.AppliesTo = (Tolerance.Usage)App.Current.Settings.ToleranceUsage;
