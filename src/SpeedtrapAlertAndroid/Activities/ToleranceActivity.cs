@@ -296,11 +296,11 @@ public class ToleranceActivity : BaseActivity
         {
             // Each handler sets its own flag or, when unchecked, keeps only the other flag, then
             // pushes the combined value to WarningSystem.
-            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.Radars;
+            App.Current!.Settings!.ToleranceUsage |= (int)Tolerance.Usage.Radars;
         }
         else
         {
-            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.AvgSpeedCheck;
+            App.Current!.Settings!.ToleranceUsage &= (int)Tolerance.Usage.AvgSpeedCheck;
         }
 
         App.Current.WarningSystem!.Tolerance.AppliesTo = (Tolerance.Usage)App.Current.Settings.ToleranceUsage;
@@ -310,11 +310,11 @@ public class ToleranceActivity : BaseActivity
     {
         if (e.IsChecked)
         {
-            App.Current!.Settings!.ToleranceUsage |= (uint)Tolerance.Usage.AvgSpeedCheck;
+            App.Current!.Settings!.ToleranceUsage |= (int)Tolerance.Usage.AvgSpeedCheck;
         }
         else
         {
-            App.Current!.Settings!.ToleranceUsage &= (uint)Tolerance.Usage.Radars;
+            App.Current!.Settings!.ToleranceUsage &= (int)Tolerance.Usage.Radars;
         }
 
         App.Current.WarningSystem!.Tolerance.AppliesTo = (Tolerance.Usage)App.Current.Settings.ToleranceUsage;
