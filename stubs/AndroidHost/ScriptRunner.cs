@@ -118,6 +118,21 @@ namespace AndroidHost
                     }
 
                     break;
+                case "slide":
+                    Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "pref":
+                    Check(Ui.TapPreference(rest), "no preference " + rest);
+                    break;
+                case "choose":
+                    Check(Ui.ChoosePreference(args[0], rest.Substring(args[0].Length).Trim()), "no preference " + args[0]);
+                    break;
+                case "pair":
+                    Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
+                    break;
+                case "bluetooth":
+                    Platform.SetBluetoothConnected(args[0], args[1] == "on");
+                    break;
                 case "pick":
                     Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest)), "no document picker open");
                     break;
@@ -273,6 +288,12 @@ namespace AndroidHost
             var activity = Platform.CurrentActivity;
             _Out.WriteLine("  activity " + activity?.GetType().Name);
             Print(activity?.Window.DecorView, 2);
+            foreach (var preference in Ui.Preferences())
+            {
+                var stored = preference.Key != null && preference.SharedPreferences.All.TryGetValue(preference.Key, out var value) ? $" [{value}]" : "";
+                _Out.WriteLine($"  pref {preference.Key ?? "-"} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : $" = {preference.Summary}")}{stored}");
+            }
+
             PrintMenu("menu", activity?.OptionsMenu);
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
