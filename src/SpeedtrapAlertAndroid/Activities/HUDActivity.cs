@@ -365,7 +365,7 @@ namespace SpeedtrapAlertAndroid.Activities
 					// Speed is converted from km/h to mph when needed, e.g. 100 km/h becomes about
 					// 62.1 mph.
 					Gauge.SetTrackingValues(TrackingSysViewModel.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
-											warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
+											warningSys.UnsafeSpeed,
 											TrackingSysViewModel.SpeedFormatted,
 											TrackingSysViewModel.AverageSpeedFormatted,
 											warningSys.GenericSpeedAlert,
@@ -398,7 +398,7 @@ namespace SpeedtrapAlertAndroid.Activities
 				WarningSystem warningSys = App.Current.WarningSystem;
 
 				Gauge.SetTrackingValues(TrackingSysViewModel.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? TrackingSysViewModel.Speed : TrackingSysViewModel.Speed * 0.621427,
-										warningSys.RegionSystem.Units == BraveRia.SpeedtrapAlert.UnitsType.Metric ? warningSys.UnsafeSpeed : warningSys.UnsafeSpeed * 0.621427,
+										warningSys.UnsafeSpeed,
 										TrackingSysViewModel.SpeedFormatted,
 										TrackingSysViewModel.AverageSpeedFormatted,
 										warningSys.GenericSpeedAlert,
