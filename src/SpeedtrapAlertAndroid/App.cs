@@ -223,7 +223,7 @@ namespace SpeedtrapAlertAndroid
                 VoiceChannelVolume = Settings.VoiceChannelVolume,
                 SecondaryChannelVolume = Settings.SecondaryChannelVolume,
                 ManageSecondaryChannelVolume = Settings.SecondaryChannelManageVolume,
-                IncallModeOnlyWithoutMusic = !Settings.BluetoothIncallMusic,
+                IncallModeOnlyWithoutMusic = Settings.BluetoothIncallMusic,
                 IncallModeWaitSCO = Settings.BluetoothIncallWaitSCO
             };
             AudioSystem.Initialize(Settings.DefaultAudioChannel, Settings.SecondaryAudioChannel, Settings.MuteOnCall,

@@ -121,6 +121,9 @@ namespace AndroidHost
                 case "slide":
                     Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
                     break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
                 case "pref":
                     Check(Ui.TapPreference(rest), "no preference " + rest);
                     break;

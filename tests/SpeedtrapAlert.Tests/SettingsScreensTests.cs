@@ -264,23 +264,26 @@ public class SettingsScreensTests : IDisposable
     }
 
     /// <summary>
-    /// After a few fixes the status screen shows the location events, position and speed, and
-    /// shares them as text.
+    /// After a few fixes the status screen shows the location events, position and speed, and the
+    /// web requests (the realtime feed asked on the first fix), and shares them as text.
     /// </summary>
     [Fact]
     public void StatusShowsTheFixesAndSharesThemAsText()
     {
         using var drive = new Drive();
-        var status = (StatusActivity)Platform.Launch(typeof(StatusActivity));
+        Platform.Launch(typeof(StatusActivity));
         drive.To(4);
 
         Assert.Equal("4", View<TextView>(Resource.Id.events).Text);
         Assert.Equal("11.000000", View<TextView>(Resource.Id.longitude).Text);
         Assert.Equal(App.Current.RegionSystem.ConvertAndFormatSpeed(100), View<TextView>(Resource.Id.speed).Text);
+        var web = View<TextView>(Resource.Id.web_stats);
+        Assert.True(SpinWait.SpinUntil(() => Platform.RunOnUiThread(() => web.Text).Split(" / ")[0] != "0", 10000));
         Assert.True(Platform.SelectOptionsItem(Resource.Id.share_menu));
         var shared = Platform.ExternalRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent) as Intent;
         Assert.Equal(Intent.ActionSend, shared.Action);
         Assert.Contains("Location events: 4", shared.GetStringExtra(Intent.ExtraText));
+        Assert.Contains("Web: " + web.Text, shared.GetStringExtra(Intent.ExtraText));
     }
 
     /// <summary>
