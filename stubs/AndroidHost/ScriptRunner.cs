@@ -124,6 +124,18 @@ namespace AndroidHost
                     }
 
                     break;
+                case "slide":
+                    Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "pair":
+                    Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
+                    break;
+                case "bluetooth":
+                    Platform.SetBluetoothConnected(args[0], args[1] == "on");
+                    break;
                 case "pick":
                     Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
                     break;
@@ -300,7 +312,8 @@ namespace AndroidHost
 
             foreach (var preference in Ui.Preferences())
             {
-                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
+                var state = preference.Key != null && preference.SharedPreferences.All.TryGetValue(preference.Key, out var value) && value is bool on ? (on ? " (on)" : " (off)") : "";
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}{state}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)
