@@ -65,7 +65,7 @@ namespace AndroidHost
                 {
                     Step(line);
                 }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException or IndexOutOfRangeException)
                 {
                     Flush();
                     _Out.WriteLine("! " + ex.Message);
@@ -78,7 +78,7 @@ namespace AndroidHost
             return Platform.Crashes.Count == 0;
         }
 
-        public void Step(string line)
+        private void Step(string line)
         {
             var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
@@ -105,6 +105,10 @@ namespace AndroidHost
                     var which = rest switch { "positive" => -1, "negative" => -2, "neutral" => -3, _ => throw new ArgumentException("button positive|negative|neutral") };
                     Check(Ui.TapDialogButton(which), "no dialog button " + rest);
                     break;
+                case "pref":
+                    var choice = rest.Split('=', 2, StringSplitOptions.TrimEntries);
+                    Check(choice.Length > 1 ? Ui.ChoosePreference(choice[0], choice[1]) : Ui.TapPreference(rest), "no preference " + choice[0]);
+                    break;
                 case "snackbar":
                     Check(Ui.TapSnackbarAction(), "no snackbar action");
                     break;
@@ -119,6 +123,18 @@ namespace AndroidHost
                         Check(button.Checked == (args[1] == "on"), "the switch " + args[0] + " can't be set");
                     }
 
+                    break;
+                case "slide":
+                    Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "pair":
+                    Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
+                    break;
+                case "bluetooth":
+                    Platform.SetBluetoothConnected(args[0], args[1] == "on");
                     break;
                 case "pick":
                     Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
@@ -217,6 +233,14 @@ namespace AndroidHost
         /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
         private static View View(string name)
         {
+            // ID:N is the N-th view with the id in the top dialog or the screen, as in the rows of a list.
+            if (name.Split(':') is [var row, var number])
+            {
+                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView)
+                    .Select(root => Views(root).Where(v => v.Id == Id(row)).ElementAtOrDefault(int.Parse(number) - 1)).FirstOrDefault(v => v != null))
+                    ?? throw new InvalidOperationException("no view " + name + " on the screen");
+            }
+
             var id = Id(name);
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
@@ -278,10 +302,21 @@ namespace AndroidHost
             var activity = Platform.CurrentActivity;
             _Out.WriteLine("  activity " + activity?.GetType().Name);
             Print(activity?.Window.DecorView, 2);
+            foreach (var map in (activity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().Select(f => f.Map).Where(m => m != null) ?? [])
+            {
+                _Out.WriteLine("  map markers: " + string.Join(" ", map.Markers.Select(m => FormattableString.Invariant($"{m.Position.Latitude:0.000000},{m.Position.Longitude:0.000000}"))));
+            }
+
             PrintMenu("menu", activity?.OptionsMenu);
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
                 PrintMenu("drawer", navigation.Menu);
+            }
+
+            foreach (var preference in Ui.Preferences())
+            {
+                var state = preference.Key != null && preference.SharedPreferences.All.TryGetValue(preference.Key, out var value) && value is bool on ? (on ? " (on)" : " (off)") : "";
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}{state}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)
@@ -336,6 +371,8 @@ namespace AndroidHost
                     SpeedtrapAlertAndroid.CustomViews.SpeedLimitSign s => $" ({s.SpeedLimit})",
                     _ => "",
                 };
+                // A shape the app colours (the background of an icon...) shows its colour.
+                state += view.Background is Android.Graphics.Drawables.GradientDrawable shape ? $" ({shape.Color})" : "";
                 _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");
                 indent += 2;
             }
