@@ -15,6 +15,7 @@ using SpeedtrapAlertAndroid.Activities;
 using SpeedtrapAlertAndroid.Communication;
 using SpeedtrapAlertAndroid.CustomViews;
 using SpeedtrapAlertAndroid.RoadNetwork;
+using SpeedtrapAlertAndroid.Services;
 using Xunit;
 
 namespace SpeedtrapAlert.Tests;
@@ -30,12 +31,13 @@ public class RoadNetworksTests : IDisposable
     readonly long _Start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     int _Fixes;
     ApiServer.Server _Server;
+    Android.App.Activity _Main;
 
     public RoadNetworksTests()
     {
         if (Platform.Application == null)
         {
-            Platform.DataDirectory = Path.Combine(Path.GetTempPath(), "roadnetworks-tests-appdata");
+            Platform.DataDirectory = Path.Combine(Path.GetTempPath(), "roadnetworks-tests-" + Environment.ProcessId);
             Platform.StartApplication();
         }
 
@@ -46,8 +48,15 @@ public class RoadNetworksTests : IDisposable
     public void Dispose()
     {
         Platform.NetworkTransport = Android.Net.TransportType.Wifi;
-        while (Platform.CurrentActivity is RoadNetworksActivity)
-            Close();
+        Close();
+        if (_Main != null)
+        {
+            Platform.RunOnUiThread(_Main.Finish);
+            App.Context.StartService(new Intent(App.Context, typeof(SpeedtrapAlertLocationService)).SetAction(SpeedtrapAlertLocationService.ACTION_STOPFOREGROUND));
+            Platform.WaitIdle();
+            Platform.GrantedPermissions.Remove(Android.Manifest.Permission.AccessFineLocation);
+            Platform.GrantedPermissions.Remove(Android.Manifest.Permission.BluetoothConnect);
+        }
         var manager = App.Current.RoadNetworkManager;
         foreach (var file in manager.Files.ToArray())
         {
@@ -90,10 +99,13 @@ public class RoadNetworksTests : IDisposable
         Assert.IsType<RoadNetworksActivity>(Platform.CurrentActivity);
     }
 
+    /// <summary>
+    /// Back until the screen is left: a dialog on it takes a press first.
+    /// </summary>
     static void Close()
     {
-        Platform.PressBack();
-        Platform.WaitIdle();
+        for (int i = 0; i < 3 && Platform.CurrentActivity is RoadNetworksActivity; i++)
+            Platform.PressBack();
     }
 
     static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(() =>
@@ -160,7 +172,7 @@ public class RoadNetworksTests : IDisposable
     }
 
     /// <summary>
-    /// The main screen's speed limit sign (null while hidden) after the next fixes of a drive east along Main Street
+    /// The main screen's speed limit sign (null while hidden, "no sign" off the main screen) after the next fixes of a drive east along Main Street
     /// at 50 km/h, a fix a second, until it shows the limit or ten fixes have passed (the tracking takes some to trust
     /// the heading).
     /// </summary>
@@ -177,7 +189,8 @@ public class RoadNetworksTests : IDisposable
             SpinWait.SpinUntil(() =>
             {
                 Platform.WaitIdle();
-                shown = Platform.RunOnUiThread(() => Ui.Find(Resource.Id.speedLimitSign) is SpeedLimitSign sign && sign.Visibility == ViewStates.Visible ? sign.SpeedLimit : null);
+                shown = Platform.RunOnUiThread(() => Platform.CurrentActivity.FindViewById(Resource.Id.speedLimitSign) is not SpeedLimitSign sign ? "no sign"
+                    : sign.Visibility == ViewStates.Visible ? sign.SpeedLimit : null);
                 return shown == limit;
             }, 1000);
         }
@@ -214,9 +227,14 @@ public class RoadNetworksTests : IDisposable
         Close();
         Platform.GrantedPermissions.Add(Android.Manifest.Permission.AccessFineLocation);
         Platform.GrantedPermissions.Add(Android.Manifest.Permission.BluetoothConnect);
-        if (Platform.CurrentActivity is not MainActivity)
-            Platform.Launch();
+        _Main = Platform.Launch();
         Until(() => App.ServiceIsRunning);
+        // The first run's other questions (background location, no databases yet): not now.
+        while (Platform.AnswerPermissionRequest(false))
+        {
+        }
+        if (Platform.RunOnUiThread(() => Platform.ShownDialogs.Count) > 0)
+            Assert.True(Ui.TapDialogButton(-2));
         Assert.Equal("30", DriveOn("30"));
 
         Switch(false);
