@@ -327,6 +327,9 @@ namespace SpeedtrapAlertAndroid
             service.StartTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
             ServiceIsRunning = true;
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
+
+            // A run with the service counts once towards the rate prompt, after the main screen has checked it.
+            Settings.IncrementTicksForRateOnce();
         }
 
         private void OnServiceStopped(object sender, EventArgs e)

@@ -140,6 +140,30 @@ namespace AndroidHost
                 case "back":
                     Platform.PressBack();
                     break;
+                case "item":
+                    var list = View(args[0]);
+                    var position = (int)Number(args[1]);
+                    Check(list is AdapterView adapterView ? Ui.TapListItem(adapterView, position)
+                        : Platform.RunOnUiThread(() => position < ((ViewGroup)list).ChildCount ? ((ViewGroup)list).GetChildAt(position) : null) is View item && Ui.Tap(item),
+                        "no item " + args[1] + " in " + args[0]);
+                    break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), (int)Number(args[1]));
+                    break;
+                case "map":
+                    Platform.RunOnUiThread(PrintMap);
+                    break;
+                case "marker":
+                    // The marker nearest the point; of markers at one place, the one on top (added last).
+                    var marker = Platform.RunOnUiThread(() => ShownMap()?.Markers.Reverse().MinBy(m => Math.Pow(m.Position.Latitude - Number(args[0]), 2) + Math.Pow(m.Position.Longitude - Number(args[1]), 2)));
+                    Check(marker != null, "no marker on the map");
+                    Platform.RunOnUiThread(() => ShownMap().PerformMarkerClick(marker));
+                    break;
+                case "pan":
+                    var map = Platform.RunOnUiThread(ShownMap) ?? throw new InvalidOperationException("no map on the screen");
+                    Platform.RunOnUiThread(() => map.PerformGesture(new Android.Gms.Maps.Model.CameraPosition(new Android.Gms.Maps.Model.LatLng(Number(args[0]), Number(args[1])),
+                        args.Length > 2 ? (float)Number(args[2]) : map.CameraPosition.Zoom, map.CameraPosition.Tilt, map.CameraPosition.Bearing)));
+                    break;
                 case "screen":
                     Platform.RunOnUiThread(PrintScreen);
                     break;
@@ -321,7 +345,7 @@ namespace AndroidHost
             }
 
             var name = view.Id != Android.Views.View.NoId ? ResourceTable.NameOf(view.Id)?.Name : null;
-            var text = (view as TextView)?.Text;
+            var text = (view as TextView)?.Text ?? DrawnText(view);
             if (name != null || !string.IsNullOrEmpty(text))
             {
                 var state = view switch
@@ -361,6 +385,47 @@ namespace AndroidHost
                         yield return child;
                     }
                 }
+            }
+        }
+
+        /// <summary>The texts that one of the app's own views draws.</summary>
+        private static string DrawnText(View view)
+        {
+            if (view.GetType().Assembly == typeof(View).Assembly)
+            {
+                return null;
+            }
+
+            var canvas = new Android.Graphics.Canvas();
+            view.Draw(canvas);
+            return string.Join(" ", canvas.Texts.Select(t => t.Trim()).Where(t => t.Length > 0));
+        }
+
+        /// <summary>The map of the current activity, once it is ready.</summary>
+        private static Android.Gms.Maps.GoogleMap ShownMap() =>
+            (Platform.CurrentActivity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().LastOrDefault()?.Map;
+
+        /// <summary>Prints the camera, the markers (with their icon when it is a drawable) and the lines of the map.</summary>
+        private void PrintMap()
+        {
+            var map = ShownMap();
+            if (map == null)
+            {
+                _Out.WriteLine("  no map");
+                return;
+            }
+
+            var camera = map.CameraPosition;
+            _Out.WriteLine(FormattableString.Invariant($"  camera {camera.Target.Latitude:0.000000},{camera.Target.Longitude:0.000000} zoom {camera.Zoom:0.0} bearing {camera.Bearing:0}{(map.MapType == Android.Gms.Maps.GoogleMap.MapTypeSatellite ? " satellite" : "")}{(map.TrafficEnabled ? " traffic" : "")}"));
+            foreach (var marker in map.Markers)
+            {
+                var icon = marker.Icon?.ResourceId > 0 ? ResourceTable.NameOf(marker.Icon.ResourceId)?.Name : "bitmap";
+                _Out.WriteLine(FormattableString.Invariant($"  marker {marker.Position.Latitude:0.000000},{marker.Position.Longitude:0.000000} {icon}"));
+            }
+
+            foreach (var line in map.Polylines)
+            {
+                _Out.WriteLine(FormattableString.Invariant($"  line #{line.Color:X8} {string.Join(" ", line.Points.Select(p => FormattableString.Invariant($"{p.Latitude:0.000000},{p.Longitude:0.000000}")))}"));
             }
         }
 

@@ -21,6 +21,11 @@ namespace AndroidX.RecyclerView.Widget
 
         public RecyclerView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            // app:layoutManager names the layout manager the list makes for itself (a linear one in the app's layouts).
+            if (attrs?.GetAttributeValue(null, "layoutManager") != null)
+            {
+                CurrentLayoutManager = new LinearLayoutManager(context, attrs.GetAttributeValue(ResourceTable.AndroidNamespace, "orientation") == "horizontal" ? LinearLayoutManager.Horizontal : LinearLayoutManager.Vertical, false);
+            }
         }
 
         public RecyclerView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)

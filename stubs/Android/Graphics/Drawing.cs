@@ -1,6 +1,6 @@
 // Stand-in for the Android platform: drawing in Android.Graphics (canvas, paint, paths, rectangles) and the
 // bitmaps read from the app's drawables. Bitmaps have their real size and blank pixels; a canvas keeps
-// no pixels, so drawing on it changes nothing. Text is measured by an average glyph width.
+// no pixels, so drawing on it changes nothing but the list of texts drawn. Text is measured by an average glyph width.
 using System.IO.Compression;
 using System.Xml.Linq;
 using Android.Content.Res;
@@ -175,13 +175,12 @@ namespace Android.Graphics
         /// <summary>The bitmap drawn into, if any.</summary>
         public Bitmap Bitmap { get; }
 
-        public void DrawText(string text, float x, float y, Paint paint)
-        {
-        }
+        /// <summary>The texts drawn, in order: what a host reads off a view that draws its own text.</summary>
+        public List<string> Texts { get; } = new();
 
-        public void DrawText(string text, int start, int end, float x, float y, Paint paint)
-        {
-        }
+        public void DrawText(string text, float x, float y, Paint paint) => Texts.Add(text);
+
+        public void DrawText(string text, int start, int end, float x, float y, Paint paint) => Texts.Add(text.Substring(start, end - start));
 
         public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint)
         {

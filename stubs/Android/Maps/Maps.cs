@@ -64,6 +64,9 @@ namespace Android.Gms.Maps
 
         public GoogleMapOptions Options { get; private set; }
 
+        /// <summary>The map once it is ready (for a host).</summary>
+        public GoogleMap Map => _Map;
+
         public static SupportMapFragment NewInstance(GoogleMapOptions options) => new() { Options = options };
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, OS.Bundle savedInstanceState) =>

@@ -294,14 +294,15 @@ namespace Android.StandIn
             WaitIdle();
         }
 
-        /// <summary>Selects an options menu item (or the Up button, Android.Resource.Id.Home) of the current activity.</summary>
+        /// <summary>Selects an options menu item (or the Up button, Android.Resource.Id.Home) of the current activity; false when it shows no such item.</summary>
         public static bool SelectOptionsItem(int itemId)
         {
             var result = RunOnUiThread(() =>
             {
                 var activity = CurrentActivity;
                 var item = activity?.OptionsMenu?.FindItem(itemId) ?? (itemId == Android.Resource.Id.Home ? new MenuItem(itemId, null) : null);
-                return item != null && activity.OnOptionsItemSelected(item);
+                // The tap reaches the activity whatever it answers (an item it leaves to its base answers false).
+                return item != null && (activity.OnOptionsItemSelected(item) || true);
             });
             WaitIdle();
             return result;

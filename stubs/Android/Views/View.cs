@@ -240,6 +240,8 @@ namespace Android.Views
         {
         }
 
+        public void Draw(Graphics.Canvas canvas) => OnDraw(canvas);
+
         public void RequestLayout()
         {
         }
