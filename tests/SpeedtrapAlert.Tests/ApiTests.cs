@@ -1,10 +1,7 @@
-using System.Net.Http;
+using Android.StandIn;
 using ApiServer;
 using BraveRia.SpeedtrapAlert.Communication;
 using BraveRia.SpeedtrapAlert.Dto;
-using BraveRia.SpeedtrapAlert.RadarSources;
-using BraveRia.SpeedtrapAlert.RadarSources.Realtime;
-using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.Telemetry;
 using SpeedtrapAlertAndroid.Communication;
 using Xunit;
@@ -12,7 +9,7 @@ using Xunit;
 namespace SpeedtrapAlert.Tests;
 
 /// <summary>
-/// The replacement API server, started in this process on a free port of 127.0.0.1 with an empty data folder.
+/// The replacement API server, started in this process on 127.0.0.1 with an empty data folder.
 /// </summary>
 public sealed class ApiServerFixture : IAsyncLifetime
 {
@@ -20,7 +17,8 @@ public sealed class ApiServerFixture : IAsyncLifetime
 
     public Server Server { get; private set; }
 
-    public async Task InitializeAsync() => Server = await Server.StartAsync(0, _Folder);
+    // On the port of the app's setting api_host, where the app sends its calls.
+    public async Task InitializeAsync() => Server = await Server.StartAsync(int.Parse(ResourceTable.Text("@string/api_host").Split(':')[1]), _Folder);
 
     public async Task DisposeAsync()
     {
@@ -44,20 +42,6 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _CommSystem.Idle += (s, e) => done.TrySetResult();
         return done.Task.WaitAsync(TimeSpan.FromSeconds(20));
-    }
-
-    /// <summary>
-    /// A request of the app's kind through the communication system; its answer.
-    /// </summary>
-    async Task<WebClientOperationCompletedEventArgs> Send(HttpMethod method, string path, string data = null)
-    {
-        var done = new TaskCompletionSource<WebClientOperationCompletedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var client = new SimpleCommClient { Method = method, AuthRequired = true, RequestData = data, Url = $"https://{_Server.Host}{path}" };
-        client.OperationCompleted += (s, e) => done.TrySetResult(e);
-        _CommSystem.AddClient(client);
-        var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        Assert.Equal(CommunicationStatus.Success, result.CompleteStatus);
-        return result;
     }
 
     int TelemetryEntries(string viewMode) =>
@@ -95,46 +79,47 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         Assert.Equal(1, TelemetryEntries("dashboard"));
     }
 
+    /// <summary>
+    /// A driver reports a hazard from the main screen (its report window, posted by App); another driver nearby gets it
+    /// from the realtime feed, as a marker on the map.
+    /// </summary>
     [Fact]
-    public async Task FeedbackIsCountedAndReturnedToThePoiDialog()
+    public void ReportFromTheMainScreenComesBackToDriversAroundIt()
     {
-        var speedtrap = new Speedtrap { Id = "poi-7", SpeedtrapType = 1, Longitude = 30.52, Latitude = 50.45 };
-        // What App.SendSpeedtrapFeedback posts: two likes, one with a comment, and a "not here".
-        foreach (var (type, comments) in new[] { (SpeedtrapFeedbackType.Confirmed, "seen today"), (SpeedtrapFeedbackType.Confirmed, null), (SpeedtrapFeedbackType.NotHere, null) })
+        using (var reporter = new Phone())
         {
-            var feedback = new PostFeedback { SpeedtrapId = speedtrap.Id, SpeedtrapType = 1, Method = SpeedtrapFeedbackMethod.Map, Type = type, Comments = comments, Longitude = speedtrap.Longitude, Latitude = speedtrap.Latitude };
-            await Send(HttpMethod.Post, "/v1/poi/feedback", feedback.Serialize());
+            var output = reporter.Run(Phone.FirstRun + "button negative\nsnackbar\ngrant\nfix 52.52 13.395 50 90\nwait 2\nfix 52.52 13.3957 50 90\n" +
+                "tap fab\nitem poilist 2\nswitch directionRight on\ntap sendReport\nwait 2\n");
+            Assert.Contains("overlay: Road danger | Left | Ahead | Right | Send", Phone.Step(output, "item poilist 2"));
         }
 
-        // The POI dialog's query and parser (MainActivity.ShowPIProperties).
-        var answer = await Send(HttpMethod.Get, $"/v1/poi/feedback?id={speedtrap.Id}");
-        GeoJsonSpeedtrapFeedback updated = null;
-        SpeedtrapStats.UpdateStats([speedtrap], SpeedtrapStats.GetFeedbacks(answer.Result), (f, sp) => updated = f);
+        var report = Assert.Single(_Server.Store.Snapshot(_Server.Store.Reports), r => r.Region == "GB");
+        Assert.Equal((100526, 2, 13.3957, 52.52), (report.SpeedtrapType, report.DirType, report.Lon, report.Lat));
 
-        Assert.Equal((2, 1, 1 / 3.0), (speedtrap.Likes, speedtrap.Dislikes, speedtrap.Reliability));
-        Assert.Equal(["seen today"], speedtrap.Comments);
-        Assert.InRange(DateTimeOffset.UtcNow - updated.LastLike.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        using var other = new Phone();
+        var map = Phone.Step(other.Run(Phone.FirstRun + "button negative\nfix 52.52 13.39 50 90\nwait 3\nmap\n"), "map");
+        Assert.Contains("marker 52.520000,13.395700 bitmap", map);
     }
 
+    /// <summary>
+    /// Tapping a realtime camera's marker opens its properties with the statistics fetched from the server; the driver
+    /// confirms it with a comment (App.SendSpeedtrapFeedback), and the dialog opened again shows the like and the comment.
+    /// </summary>
     [Fact]
-    public async Task RealtimeReportComesBackAroundItsPosition()
+    public void FeedbackFromThePoiDialogIsCountedAndShownThere()
     {
-        // What App posts for ReportWindow's ReportPost.
-        var report = new PostRealtime { SpeedtrapType = 5, Longitude = 30.52, Latitude = 50.45, Speed = 64, Direction = 90, DirType = 1, SpeedLimit = 60, Region = "UA" };
-        await Send(HttpMethod.Post, "/v1/poi/realtime", report.Serialize());
+        _Server.Store.Add(_Server.Store.Reports, new Report("poi-7", 5, 11.582, 48.14, 60, 90, 1, 50, "DE", "someone", DateTime.UtcNow));
 
-        // What TrackingSystem asks a little further on (TrackingSystem.REALTIME_SMALL_DISTANCE_NAME).
-        RadarSource.APIHost = _Server.Host;
-        var realtime = new RealtimeSource();
-        realtime.SetLocationRange(30.53, 50.451, "small");
-        var idle = Idle();
-        _CommSystem.AddClient(realtime);
-        await idle;
+        using var driver = new Phone();
+        var output = driver.Run(Phone.FirstRun + "button negative\nfix 48.14 11.578 50 90\nwait 3\nmarker 48.14 11.582\nwait 1\nscreen\n" +
+            "select pi_feedback_type 4\ntype pi_meta_input seen today\nbutton neutral\nwait 1\nmarker 48.14 11.582\nwait 2\nscreen\n");
 
-        var speedtrap = Assert.Single(realtime.Speedtraps);
-        Assert.True(speedtrap.IsRealtime);
-        Assert.Equal((5, 60.0, 90.0, 1), (speedtrap.SpeedtrapType, speedtrap.SpeedLimit, speedtrap.Direction, speedtrap.DirType));
-        Assert.Equal((30.52, 50.45), (speedtrap.Longitude, speedtrap.Latitude));
-        Assert.InRange(DateTime.UtcNow - speedtrap.Lifetime, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        Assert.Contains($"GET https://{_Server.Host}/v1/poi/feedback?id=poi-7 -> 200", output);
+        Assert.Contains("pi_meta_general TextView \"Id : poi-7", Phone.Step(output, "screen"));
+        var feedback = Assert.Single(_Server.Store.Snapshot(_Server.Store.Feedbacks));
+        Assert.Equal(("poi-7", (int)SpeedtrapFeedbackType.Confirmed, (int)SpeedtrapFeedbackMethod.Map, "seen today"), (feedback.SpeedtrapId, feedback.Type, feedback.Method, feedback.Comments));
+        var reopened = Phone.Step(output, "screen", 1);
+        Assert.Contains("pi_meta_likes_value TextView \"1\"", reopened);
+        Assert.Contains("pi_meta_comment_value TextView \"seen today\"", reopened);
     }
 }
