@@ -88,8 +88,10 @@ public class ApiTests : IClassFixture<ApiServerFixture>
     {
         using (var reporter = new Phone())
         {
-            var output = reporter.Run(Phone.FirstRun + "button negative\nsnackbar\ngrant\nfix 52.52 13.395 50 90\nwait 2\nfix 52.52 13.3957 50 90\n" +
+            // Without the permission to draw over other apps, the report button leads to its settings screen.
+            var output = reporter.Run(Phone.FirstRun + "button negative\ntap fab\nsnackbar\ngrant SYSTEM_ALERT_WINDOW\nfix 52.52 13.395 50 90\nwait 2\nfix 52.52 13.3957 50 90\n" +
                 "tap fab\nitem poilist 2\nswitch directionRight on\ntap sendReport\nwait 2\n");
+            Assert.Contains("intent: Intent { act=android.settings.action.MANAGE_OVERLAY_PERMISSION", Phone.Step(output, "snackbar"));
             Assert.Contains("overlay: Road danger | Left | Ahead | Right | Send", Phone.Step(output, "item poilist 2"));
         }
 
@@ -111,11 +113,14 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         _Server.Store.Add(_Server.Store.Reports, new Report("poi-7", 5, 11.582, 48.14, 60, 90, 1, 50, "DE", "someone", DateTime.UtcNow));
 
         using var driver = new Phone();
+        // "Not here" without a comment asks first; cancelled, nothing is sent.
         var output = driver.Run(Phone.FirstRun + "button negative\nfix 48.14 11.578 50 90\nwait 3\nmarker 48.14 11.582\nwait 1\nscreen\n" +
+            "select pi_feedback_type 0\nbutton neutral\nbutton negative\nmarker 48.14 11.582\n" +
             "select pi_feedback_type 4\ntype pi_meta_input seen today\nbutton neutral\nwait 1\nmarker 48.14 11.582\nwait 2\nscreen\n");
 
         Assert.Contains($"GET https://{_Server.Host}/v1/poi/feedback?id=poi-7 -> 200", output);
         Assert.Contains("pi_meta_general TextView \"Id : poi-7", Phone.Step(output, "screen"));
+        Assert.Contains("dialog: Warning", Phone.Step(output, "button neutral"));
         var feedback = Assert.Single(_Server.Store.Snapshot(_Server.Store.Feedbacks));
         Assert.Equal(("poi-7", (int)SpeedtrapFeedbackType.Confirmed, (int)SpeedtrapFeedbackMethod.Map, "seen today"), (feedback.SpeedtrapId, feedback.Type, feedback.Method, feedback.Comments));
         var reopened = Phone.Step(output, "screen", 1);

@@ -121,9 +121,9 @@ public class MainScreenTests : IDisposable
     public void MapAndDashboardFollowTheDriveAndTheDrawer()
     {
         _Phone.WriteFile("cams.txt", Cameras);
-        _Phone.WriteTrack("drive.txt", 13.396, 50, 50, 50, 50);
+        _Phone.WriteTrack("drive.txt", 13.395, 50, 50, 50, 50, 50, 50);
         var output = _Phone.Run(Phone.FirstRun + "button positive\ngrant\npick cams.txt\ntrack drive.txt x4\nwait 1\nscreen\n" +
-            "pan 52.521 13.400\nscreen\ntap zoomplusButton\nscreen\ntap trackmeButton\nmap\n" +
+            "pan 52.520 13.400\nscreen\ntap zoomplusButton\nscreen\ntap trackmeButton\nmap\n" +
             "drawer navigation_map_mode\nswitch mapmode_3_RadioButton on\nbutton positive\ndrawer navigation_traffic\nmap\n" +
             "drawer navigation_dashboard\nscreen\n" +
             "drawer navigation_headsup\nscreen\nback\ndrawer navigation_status\nscreen\nback\ndrawer navigation_settings\nscreen\nback\ndrawer navigation_about\nscreen\nback\n" +
@@ -132,7 +132,7 @@ public class MainScreenTests : IDisposable
         var driving = Phone.Step(output, "screen");
         Assert.Matches(@"gauge DashboardGauge ""mph AVG [\d.]+ 31""", driving);
         Assert.DoesNotContain("speedLimitSign", driving);
-        Assert.Matches(@"mapCenterCross MapCenterCross ""[\d.]+ yd""", Phone.Step(output, "screen", 1));
+        Assert.Matches(@"mapCenterCross MapCenterCross ""[\d.]+ yd \d+ s""", Phone.Step(output, "screen", 1));
         Assert.Contains("zoom_indicator TextView \"17.5\"", Phone.Step(output, "screen", 2));
         Assert.Matches(@"camera 52\.52\d*,13\.3\d* zoom 17\.0", Phone.Step(output, "map"));
         Assert.Contains("satellite traffic", Phone.Step(output, "map", 1));
