@@ -201,6 +201,7 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            POIType.HiddenOnMapLabel = Alert.HiddenOnMapLabel;
             RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
             RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.zipfileopendialog_filesize_cat).Split(',');
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
@@ -226,7 +227,7 @@ namespace SpeedtrapAlertAndroid
                 VoiceChannelVolume = Settings.VoiceChannelVolume,
                 SecondaryChannelVolume = Settings.SecondaryChannelVolume,
                 ManageSecondaryChannelVolume = Settings.SecondaryChannelManageVolume,
-                IncallModeOnlyWithoutMusic = !Settings.BluetoothIncallMusic,
+                IncallModeOnlyWithoutMusic = Settings.BluetoothIncallMusic,
                 IncallModeWaitSCO = Settings.BluetoothIncallWaitSCO
             };
             AudioSystem.Initialize(Settings.DefaultAudioChannel, Settings.SecondaryAudioChannel, Settings.MuteOnCall,
@@ -266,10 +267,12 @@ namespace SpeedtrapAlertAndroid
             RoadNetworkManager.LoadRoadNetworksList();
 
             _ServiceConnection.ServiceConnected += OnServiceConnected;
+            RegionSystem.CurrentConfig = context.Resources.Configuration;
             if (context is AppPlus application)
             {
                 application.Monitor.Background += OnBackground;
                 application.Monitor.Foreground += OnForeground;
+                application.ConfigChanged += OnConfigChanged;
             }
 
             IsRunning = true;
@@ -308,6 +311,11 @@ namespace SpeedtrapAlertAndroid
             }
 
             _LaunchMethod = method;
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = false;
+            }
+
             _LocProvider = new GenericLocationProvider(Context, Settings.UseFusedLocationProvider);
             var intent = new Intent(Context, typeof(SpeedtrapAlertLocationService));
             ContextCompat.StartForegroundService(Context, new Intent(intent).SetAction(SpeedtrapAlertLocationService.ACTION_STARTFOREGROUND));
@@ -330,8 +338,7 @@ namespace SpeedtrapAlertAndroid
             service.StartTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
             ServiceIsRunning = true;
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
-
-            // A run with the service counts once towards the rate prompt, after the main screen has checked it.
+            // A run with the service counts towards the rate-the-app prompt.
             Settings.IncrementTicksForRateOnce();
         }
 
@@ -346,6 +353,12 @@ namespace SpeedtrapAlertAndroid
                 service.StopTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
                 service.LocProvider.LocationChanged -= TrackingSystem.OnLocationChanged;
                 Context.UnbindService(_ServiceConnection);
+            }
+
+            // The app closes with its service: a Bluetooth auto-start may open it again.
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = true;
             }
 
             WarningSystem.Shutdown();
@@ -483,6 +496,19 @@ namespace SpeedtrapAlertAndroid
         {
             SendSpeedtrapFeedback(e.Speedtrap, e.EventType == SpeedtrapVotingEvent.Like ? SpeedtrapFeedbackType.Confirmed : SpeedtrapFeedbackType.NotHere,
                 SpeedtrapFeedbackMethod.Alert, null);
+        }
+
+        /// <summary>
+        /// The device's language changed: the texts follow it.
+        /// </summary>
+        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
+        {
+            if (RegionSystem.LocaleChanged(e))
+            {
+                RegionSystem.Language = RegionSystemBase.SafeLanguageCode(AppSettings.DeviceLanguage);
+            }
+
+            RegionSystem.CurrentConfig = e;
         }
 
         private void OnBackground(object sender, EventArgs e)

@@ -65,7 +65,7 @@ namespace AndroidHost
                 {
                     Step(line);
                 }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException or IndexOutOfRangeException)
                 {
                     Flush();
                     _Out.WriteLine("! " + ex.Message);
@@ -78,7 +78,7 @@ namespace AndroidHost
             return Platform.Crashes.Count == 0;
         }
 
-        public void Step(string line)
+        private void Step(string line)
         {
             var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
@@ -124,6 +124,18 @@ namespace AndroidHost
                     }
 
                     break;
+                case "slide":
+                    Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "pair":
+                    Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
+                    break;
+                case "bluetooth":
+                    Platform.SetBluetoothConnected(args[0], args[1] == "on");
+                    break;
                 case "pick":
                     Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
                     break;
@@ -145,16 +157,6 @@ namespace AndroidHost
                     break;
                 case "back":
                     Platform.PressBack();
-                    break;
-                case "item":
-                    var list = View(args[0]);
-                    var position = (int)Number(args[1]);
-                    Check(list is AdapterView adapterView ? Ui.TapListItem(adapterView, position)
-                        : Platform.RunOnUiThread(() => position < ((ViewGroup)list).ChildCount ? ((ViewGroup)list).GetChildAt(position) : null) is View item && Ui.Tap(item),
-                        "no item " + args[1] + " in " + args[0]);
-                    break;
-                case "select":
-                    Ui.Select((AdapterView)View(args[0]), (int)Number(args[1]));
                     break;
                 case "map":
                     Platform.RunOnUiThread(PrintMap);
@@ -242,6 +244,14 @@ namespace AndroidHost
         /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
         private static View View(string name)
         {
+            // ID:N is the N-th view with the id in the top dialog, the screen or an overlay window, as in the rows of a list.
+            if (name.Split(':') is [var row, var number])
+            {
+                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView).Concat(Platform.Overlays.Reverse())
+                    .Select(root => Views(root).Where(v => v.Id == Id(row)).ElementAtOrDefault(int.Parse(number) - 1)).FirstOrDefault(v => v != null))
+                    ?? throw new InvalidOperationException("no view " + name + " on the screen");
+            }
+
             var id = Id(name);
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
@@ -303,6 +313,11 @@ namespace AndroidHost
             var activity = Platform.CurrentActivity;
             _Out.WriteLine("  activity " + activity?.GetType().Name);
             Print(activity?.Window.DecorView, 2);
+            foreach (var map in (activity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().Select(f => f.Map).Where(m => m != null) ?? [])
+            {
+                _Out.WriteLine("  map markers: " + string.Join(" ", map.Markers.Select(m => FormattableString.Invariant($"{m.Position.Latitude:0.000000},{m.Position.Longitude:0.000000}"))));
+            }
+
             PrintMenu("menu", activity?.OptionsMenu);
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
@@ -311,7 +326,8 @@ namespace AndroidHost
 
             foreach (var preference in Ui.Preferences())
             {
-                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
+                var state = preference.Key != null && preference.SharedPreferences.All.TryGetValue(preference.Key, out var value) && value is bool on ? (on ? " (on)" : " (off)") : "";
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}{state}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)
@@ -365,6 +381,8 @@ namespace AndroidHost
                     ProgressBar p => $" ({p.Progress}/{p.Max})",
                     _ => "",
                 };
+                // A shape the app colours (the background of an icon...) shows its colour.
+                state += view.Background is Android.Graphics.Drawables.GradientDrawable shape ? $" ({shape.Color})" : "";
                 _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");
                 indent += 2;
             }

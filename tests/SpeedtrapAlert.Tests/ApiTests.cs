@@ -90,9 +90,9 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         {
             // Without the permission to draw over other apps, the report button leads to its settings screen.
             var output = reporter.Run(Phone.FirstRun + "button negative\ntap fab\nsnackbar\ngrant SYSTEM_ALERT_WINDOW\nfix 52.52 13.395 50 90\nwait 2\nfix 52.52 13.3957 50 90\n" +
-                "tap fab\nitem poilist 2\nswitch directionRight on\ntap sendReport\nwait 2\n");
+                "tap fab\ntap icon:3\nswitch directionRight on\ntap sendReport\nwait 2\n");
             Assert.Contains("intent: Intent { act=android.settings.action.MANAGE_OVERLAY_PERMISSION", Phone.Step(output, "snackbar"));
-            Assert.Contains("overlay: Road danger | Left | Ahead | Right | Send", Phone.Step(output, "item poilist 2"));
+            Assert.Contains("overlay: Road danger | Left | Ahead | Right | Send", Phone.Step(output, "tap icon:3"));
         }
 
         var report = Assert.Single(_Server.Store.Snapshot(_Server.Store.Reports), r => r.Region == "GB");

@@ -64,15 +64,15 @@ namespace Android.Gms.Maps
 
         public GoogleMapOptions Options { get; private set; }
 
-        /// <summary>The map once it is ready (for a host).</summary>
-        public GoogleMap Map => _Map;
-
         public static SupportMapFragment NewInstance(GoogleMapOptions options) => new() { Options = options };
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, OS.Bundle savedInstanceState) =>
             new Widget.FrameLayout(inflater.Context);
 
         public void GetMapAsync(IOnMapReadyCallback callback) => Platform.Post(() => callback.OnMapReady(_Map ??= new GoogleMap(Options)));
+
+        /// <summary>The map once ready, for the host.</summary>
+        public GoogleMap Map => _Map;
     }
 
     public sealed class UiSettings : Java.Lang.Object
