@@ -118,6 +118,8 @@ namespace Android.Gms.Maps
         private ILocationSource _LocationSource;
         private bool _MyLocationEnabled;
         private int _NextId;
+        private int _MovesUnderWay;
+        private int _MoveReason;
 
         internal GoogleMap(GoogleMapOptions options)
         {
@@ -266,17 +268,30 @@ namespace Android.Gms.Maps
 
         internal void Remove(TileOverlay overlay) => _TileOverlays.Remove(overlay);
 
-        /// <summary>Puts the camera at the position (zoom kept in the map's bounds) and reports the move in order on the UI thread.</summary>
+        /// <summary>Puts the camera at the position (zoom kept in the map's bounds) and reports the move in order on the UI thread.
+        /// A move made while another is under way (not yet reported) goes on from it: its start is reported only when the
+        /// reason changes, and the camera is idle once the last of them has been reported.</summary>
         private void MoveCamera(CameraPosition position, int reason, ICancelableCallback callback)
         {
             var zoom = Math.Clamp(position.Zoom, MinZoomLevel, MaxZoomLevel);
             var bearing = ((position.Bearing % 360) + 360) % 360;
             CameraPosition = new CameraPosition(position.Target, zoom, Math.Clamp(position.Tilt, 0f, 90f), bearing);
+            var started = _MovesUnderWay == 0 || _MoveReason != reason;
+            _MovesUnderWay++;
+            _MoveReason = reason;
             Platform.Post(() =>
             {
-                CameraMoveStarted?.Invoke(this, new CameraMoveStartedEventArgs(reason));
+                if (started)
+                {
+                    CameraMoveStarted?.Invoke(this, new CameraMoveStartedEventArgs(reason));
+                }
+
                 CameraMove?.Invoke(this, EventArgs.Empty);
-                CameraIdle?.Invoke(this, EventArgs.Empty);
+                if (--_MovesUnderWay == 0)
+                {
+                    CameraIdle?.Invoke(this, EventArgs.Empty);
+                }
+
                 callback?.OnFinish();
             });
         }
