@@ -1,3 +1,4 @@
+using Android.Appwidget;
 using Android.Graphics;
 using Android.Net;
 using AndroidX.Core.Content;
@@ -29,6 +30,7 @@ using SpeedtrapAlertAndroid.Services;
 using SpeedtrapAlertAndroid.Settings;
 using SpeedtrapAlertAndroid.UIHelpers;
 using SpeedtrapAlertAndroid.Warning;
+using SpeedtrapAlertAndroid.Widgets;
 using BraveRia.SpeedtrapAlert.Warning;
 
 namespace SpeedtrapAlertAndroid
@@ -44,6 +46,11 @@ namespace SpeedtrapAlertAndroid
         /// Regions that drive on the left, where the driver sits on the right.
         /// </summary>
         private static readonly HashSet<string> RightHandDriveRegions = ["GB", "IE", "MT", "CY", "AU", "NZ", "JP", "IN", "ZA", "HK", "SG", "MY", "TH", "ID"];
+
+        /// <summary>
+        /// The floating widget's side in dp at the relative size 1.
+        /// </summary>
+        private const int FloatingWidgetBaseSize = 100;
 
         private static readonly object _LockObject = new object();
         private static App _Current;
@@ -326,6 +333,15 @@ namespace SpeedtrapAlertAndroid
             service.StartLocationUpdates();
             service.StartTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
             ServiceIsRunning = true;
+            UpdateAppWidgets();
+
+            // Started with no screen shown (from the home-screen widget or the car's Bluetooth): the app runs in the
+            // background from the start.
+            if (Context is AppPlus application && application.RunningActivities <= 0)
+            {
+                OnBackground(this, EventArgs.Empty);
+            }
+
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
         }
 
@@ -334,6 +350,7 @@ namespace SpeedtrapAlertAndroid
             var service = _Service;
             _Service = null;
             ServiceIsRunning = false;
+            UpdateAppWidgets();
             if (service != null)
             {
                 service.ServiceStopped -= OnServiceStopped;
@@ -348,6 +365,16 @@ namespace SpeedtrapAlertAndroid
             SendTelemetry();
             TrackingSystem.ResetState();
             LocationServiceStopped?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Redraws the home-screen widgets: their icon is opaque while the service runs.
+        /// </summary>
+        private static void UpdateAppWidgets()
+        {
+            var manager = AppWidgetManager.GetInstance(Context);
+            var provider = new ComponentName(Context, Java.Lang.Class.FromType(typeof(AppWidget)).Name);
+            manager.UpdateAppWidget(provider, AppWidget.BuildRemoteViews(Context, manager.GetAppWidgetIds(provider), ServiceIsRunning ? 0xFF : 0x80));
         }
 
         public string FormatDialogValue(string key) => Settings.FormatDialogValue(key);
@@ -486,7 +513,7 @@ namespace SpeedtrapAlertAndroid
             WarningSystem.BackgroundMode = true;
             if (ServiceIsRunning && Settings.UseFloatingWidget && !_FloatingWidgetSuppressed)
             {
-                int size = (int)Settings.FloatingWidgetSize;
+                int size = (int)(FloatingWidgetBaseSize * Settings.FloatingWidgetSize);
                 _FloatingWidget = (FloatingWidgetType)Settings.FloatingWidgetContent switch
                 {
                     FloatingWidgetType.Gauge => FloatingWidget.CreateGauge(Resource.Layout.window_floating_gauge, Context, TrackingSystem, WarningSystem, RegionSystem, size),
@@ -496,6 +523,9 @@ namespace SpeedtrapAlertAndroid
                 };
                 if (_FloatingWidget != null)
                 {
+                    int theme = Settings.FloatingWidgetTheme;
+                    _FloatingWidget.ApplySettings(theme == 1 || (theme == 2 && !TrackingSystem.DayTime), theme == 2, RegionSystem.SpeedUnits,
+                        Context.GetString(Resource.String.dashboard_average_label), Settings.SpeedometerScaleShow, Settings.SpeedometerScaleRangeValue);
                     _FloatingWidget.ActionLightLayoutId = Resource.Layout.window_floating_action_light;
                     _FloatingWidget.ActionDarkLayoutId = Resource.Layout.window_floating_action_dark;
                     _FloatingWidget.Click += OnFloatingWidgetReturnToMap;

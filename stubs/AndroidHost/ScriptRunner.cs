@@ -89,7 +89,7 @@ namespace AndroidHost
                     StartActivity(args[0], args.Length > 1 ? args[1] : null);
                     break;
                 case "tap":
-                    Check(Ui.Tap(View(rest)), "nothing happens on a tap of " + rest);
+                    Check(Ui.Tap(View(rest)) || Window(rest) is View window && Ui.Touch(window, 0, 0, 0), "nothing happens on a tap of " + rest);
                     break;
                 case "menu":
                     Check(Platform.SelectOptionsItem(rest == "home" ? Android.Resource.Id.Home : Id(rest)), "no menu item " + rest);
@@ -151,6 +151,39 @@ namespace AndroidHost
                         _Out.WriteLine("  " + entry);
                     }
 
+                    break;
+                case "press":
+                    Check(Ui.LongPress(View(rest)) || Window(rest) is View pressed && Ui.Touch(pressed, 0, 0, 700), "nothing happens on a long press of " + rest);
+                    break;
+                case "drag":
+                    Check(Window(args[0]) is View dragged && Ui.Touch(dragged, (int)Number(args[1]), (int)Number(args[2]), 0), "no window with " + args[0] + " to drag");
+                    break;
+                case "home":
+                    Platform.PressHome();
+                    break;
+                case "remove" when rest == "task":
+                    Platform.RemoveTask();
+                    break;
+                case "notification":
+                    var notification = Platform.RunningServices.Select(s => s.ForegroundNotification).FirstOrDefault(n => n != null);
+                    var intent = rest.Length == 0 ? notification?.ContentIntent : notification?.Actions.FirstOrDefault(a => a.Title == rest).Intent;
+                    Check(intent != null, "no notification" + (rest.Length == 0 ? "" : " action " + rest));
+                    Platform.RunOnUiThread(intent.Send);
+                    break;
+                case "widget":
+                    var provider = Platform.Application.GetType().Assembly.GetTypes().First(t => typeof(Android.Appwidget.AppWidgetProvider).IsAssignableFrom(t));
+                    if (rest == "add")
+                    {
+                        Platform.AddAppWidget(provider);
+                    }
+                    else
+                    {
+                        Check(Platform.RunOnUiThread(() => Android.Appwidget.AppWidgetManager.GetInstance(Platform.Application).ViewsOf(provider)?.PerformClick(Id(rest)) == true), "no widget view " + rest);
+                    }
+
+                    Platform.WaitIdle();
+                    var views = Android.Appwidget.AppWidgetManager.GetInstance(Platform.Application).ViewsOf(provider);
+                    _Out.WriteLine($"  widget: icon alpha {views?.ValueOf(Id("icon"), "setImageAlpha")}");
                     break;
                 default:
                     throw new ArgumentException("unknown step " + parts[0]);
@@ -218,6 +251,13 @@ namespace AndroidHost
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
                 ?? throw new InvalidOperationException("no view " + name + " on the screen");
+        }
+
+        /// <summary>The overlay window that holds the view with the id.</summary>
+        private static View Window(string name)
+        {
+            var id = Id(name);
+            return Platform.RunOnUiThread(() => Platform.Overlays.Reverse().FirstOrDefault(o => o.FindViewById(id) != null));
         }
 
         private static void StartActivity(string name, string data)
@@ -292,7 +332,8 @@ namespace AndroidHost
 
             foreach (var overlay in Platform.Overlays)
             {
-                _Out.WriteLine("  overlay");
+                var at = overlay.LayoutParameters as WindowManagerLayoutParams;
+                _Out.WriteLine(at != null ? $"  overlay at {at.X},{at.Y} size {at.Width}x{at.Height}" : "  overlay");
                 Print(overlay, 4);
             }
 

@@ -221,6 +221,7 @@ namespace Android.Appwidget
 
         private static readonly AppWidgetManager _Instance = new();
         private readonly Dictionary<string, RemoteViews> _Views = new();
+        private readonly Dictionary<string, List<int>> _Ids = new();
 
         private AppWidgetManager()
         {
@@ -228,11 +229,37 @@ namespace Android.Appwidget
 
         public static AppWidgetManager GetInstance(Context context) => _Instance;
 
+        /// <summary>Sets the views of the provider's widgets on the home screen; without any, nothing is shown.</summary>
         public void UpdateAppWidget(ComponentName provider, RemoteViews views)
         {
             lock (_Views)
             {
-                _Views[provider.ClassName] = views;
+                if (_Ids.ContainsKey(provider.ClassName))
+                {
+                    _Views[provider.ClassName] = views;
+                }
+            }
+        }
+
+        /// <summary>The ids of the provider's widgets the user has put on the home screen.</summary>
+        public int[] GetAppWidgetIds(ComponentName provider)
+        {
+            lock (_Views)
+            {
+                return _Ids.TryGetValue(provider.ClassName, out var ids) ? ids.ToArray() : Array.Empty<int>();
+            }
+        }
+
+        internal void Add(Type provider, int id)
+        {
+            lock (_Views)
+            {
+                if (!_Ids.TryGetValue(provider.FullName, out var ids))
+                {
+                    _Ids[provider.FullName] = ids = new List<int>();
+                }
+
+                ids.Add(id);
             }
         }
 
@@ -375,6 +402,7 @@ namespace Android.StandIn
         public static int AddAppWidget(Type provider)
         {
             var id = Interlocked.Increment(ref _NextWidgetId);
+            AppWidgetManager.GetInstance(Application).Add(provider, id);
             var intent = new Intent(Application.Context, provider).SetAction(AppWidgetManager.ActionAppwidgetUpdate)
                 .PutExtra(AppWidgetManager.ExtraAppwidgetIds, new[] { id });
             SendBroadcast(null, intent);

@@ -126,6 +126,17 @@ namespace Android.StandIn
                 }
 
                 WriteLog("intent", intent.ToString());
+
+                // A picker the app waits on covers it: the app goes to the background until it answers.
+                if (caller != null && requestCode >= 0)
+                {
+                    Post(() =>
+                    {
+                        Pause(caller);
+                        Stop(caller);
+                    });
+                }
+
                 return;
             }
 
@@ -270,7 +281,23 @@ namespace Android.StandIn
 
             if (request.Caller != null && request.RequestCode >= 0)
             {
-                Post(() => request.Caller.PerformActivityResult(request.RequestCode, result, data));
+                // The result comes once the caller is started again, before it is resumed, as on a phone.
+                Post(() =>
+                {
+                    var caller = request.Caller;
+                    if (caller.State == ActivityState.Stopped)
+                    {
+                        caller.PerformStart();
+                        caller.State = ActivityState.Started;
+                        Dispatch(c => c.OnActivityStarted(caller));
+                    }
+
+                    caller.PerformActivityResult(request.RequestCode, result, data);
+                    if (CurrentActivity == caller)
+                    {
+                        Resume(caller);
+                    }
+                });
             }
 
             WaitIdle();
@@ -289,6 +316,21 @@ namespace Android.StandIn
                 else
                 {
                     CurrentActivity?.OnBackPressed();
+                }
+            });
+            WaitIdle();
+        }
+
+        /// <summary>The home key: the app's shown activity is paused and stopped, the app goes to the background.</summary>
+        public static void PressHome()
+        {
+            RunOnUiThread(() =>
+            {
+                var top = CurrentActivity;
+                if (top != null)
+                {
+                    Pause(top);
+                    Stop(top);
                 }
             });
             WaitIdle();

@@ -20,6 +20,28 @@ namespace Android.StandIn
 
         public static bool LongPress(View view) => Do(() => view.PerformLongClick());
 
+        /// <summary>
+        /// A finger on a window shown over other apps (its touch listener hears it): down at its centre, held for a
+        /// while, moved by (dx, dy) when either is not 0, and lifted.
+        /// </summary>
+        public static bool Touch(View window, int dx, int dy, int holdMs)
+        {
+            var start = Platform.RunOnUiThread(() => window.LayoutParameters is WindowManagerLayoutParams lp ? (lp.X + lp.Width / 2f, lp.Y + lp.Height / 2f) : (0f, 0f));
+            if (!Do(() => window.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, start.Item1, start.Item2, 0))))
+            {
+                return false;
+            }
+
+            Thread.Sleep(holdMs);
+            Platform.WaitIdle();
+            if (dx != 0 || dy != 0)
+            {
+                Do(() => window.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Move, start.Item1 + dx, start.Item2 + dy, 0)));
+            }
+
+            return Do(() => window.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, start.Item1 + dx, start.Item2 + dy, 0)));
+        }
+
         /// <summary>Types a text into a field, replacing what it held.</summary>
         public static void Type(TextView field, string text) => Do(() => field.Text = text);
 
