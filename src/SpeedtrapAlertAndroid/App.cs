@@ -274,6 +274,7 @@ namespace SpeedtrapAlertAndroid
             {
                 application.Monitor.Background += OnBackground;
                 application.Monitor.Foreground += OnForeground;
+                application.ConfigChanged += OnConfigChanged;
             }
 
             IsRunning = true;
@@ -543,6 +544,14 @@ namespace SpeedtrapAlertAndroid
             _Telemetry.StopBackground();
             WarningSystem.BackgroundMode = false;
             RemoveFloatingWidget();
+        }
+
+        /// <summary>
+        /// The screen turned: the floating widget goes to the place kept for the new orientation.
+        /// </summary>
+        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
+        {
+            _FloatingWidget?.AdjustScreenOrientation(e.Orientation == Android.Content.Res.Orientation.Portrait);
         }
 
         private void RemoveFloatingWidget()

@@ -161,6 +161,13 @@ namespace AndroidHost
                 case "home":
                     Platform.PressHome();
                     break;
+                case "rotate":
+                    var landscape = rest == "landscape";
+                    Platform.DisplayRotation = landscape ? SurfaceOrientation.Rotation90 : SurfaceOrientation.Rotation0;
+                    var configuration = new Android.Content.Res.Configuration { Orientation = landscape ? Android.Content.Res.Orientation.Landscape : Android.Content.Res.Orientation.Portrait };
+                    (configuration.ScreenWidthDp, configuration.ScreenHeightDp) = landscape ? (configuration.ScreenHeightDp, configuration.ScreenWidthDp) : (configuration.ScreenWidthDp, configuration.ScreenHeightDp);
+                    Platform.ChangeConfiguration(configuration);
+                    break;
                 case "remove" when rest == "task":
                     Platform.RemoveTask();
                     break;
