@@ -16,6 +16,7 @@ using BraveRia.SpeedtrapAlert.RadarSources.Realtime;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.Telemetry;
+using BraveRia.SpeedtrapAlert.ViewModel;
 using BraveRia.Spherical;
 using SpeedtrapAlertAndroid.Activities;
 using SpeedtrapAlertAndroid.Audio;
@@ -207,6 +208,9 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            POIType.HiddenOnMapLabel = Alert.HiddenOnMapLabel;
+            RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
+            RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.zipfileopendialog_filesize_cat).Split(',');
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
             AlertsManager.LoadPOITypes();
             AlertsManager.LoadAlertsList();
@@ -230,7 +234,7 @@ namespace SpeedtrapAlertAndroid
                 VoiceChannelVolume = Settings.VoiceChannelVolume,
                 SecondaryChannelVolume = Settings.SecondaryChannelVolume,
                 ManageSecondaryChannelVolume = Settings.SecondaryChannelManageVolume,
-                IncallModeOnlyWithoutMusic = !Settings.BluetoothIncallMusic,
+                IncallModeOnlyWithoutMusic = Settings.BluetoothIncallMusic,
                 IncallModeWaitSCO = Settings.BluetoothIncallWaitSCO
             };
             AudioSystem.Initialize(Settings.DefaultAudioChannel, Settings.SecondaryAudioChannel, Settings.MuteOnCall,
@@ -270,6 +274,7 @@ namespace SpeedtrapAlertAndroid
             RoadNetworkManager.LoadRoadNetworksList();
 
             _ServiceConnection.ServiceConnected += OnServiceConnected;
+            RegionSystem.CurrentConfig = context.Resources.Configuration;
             if (context is AppPlus application)
             {
                 application.Monitor.Background += OnBackground;
@@ -280,10 +285,10 @@ namespace SpeedtrapAlertAndroid
             IsRunning = true;
 
             // The databases and road networks the user has switched on: from their caches, or fetched
-            // when they have none yet.
+            // when they have none yet or their update is due.
             foreach (var source in RadarSourcesManager.Sources.Where(s => s.Active))
             {
-                if (source.LastUpdated != DateTime.MinValue)
+                if (!source.UpdateDue)
                 {
                     Task.Run(() => RadarSourcesManager.LoadFromBinaryFiles(source));
                 }
@@ -313,6 +318,11 @@ namespace SpeedtrapAlertAndroid
             }
 
             _LaunchMethod = method;
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = false;
+            }
+
             _LocProvider = new GenericLocationProvider(Context, Settings.UseFusedLocationProvider);
             var intent = new Intent(Context, typeof(SpeedtrapAlertLocationService));
             ContextCompat.StartForegroundService(Context, new Intent(intent).SetAction(SpeedtrapAlertLocationService.ACTION_STARTFOREGROUND));
@@ -344,6 +354,8 @@ namespace SpeedtrapAlertAndroid
             }
 
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
+            // A run with the service counts towards the rate-the-app prompt.
+            Settings.IncrementTicksForRateOnce();
         }
 
         private void OnServiceStopped(object sender, EventArgs e)
@@ -358,6 +370,12 @@ namespace SpeedtrapAlertAndroid
                 service.StopTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
                 service.LocProvider.LocationChanged -= TrackingSystem.OnLocationChanged;
                 Context.UnbindService(_ServiceConnection);
+            }
+
+            // The app closes with its service: a Bluetooth auto-start may open it again.
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = true;
             }
 
             WarningSystem.Shutdown();
@@ -507,6 +525,22 @@ namespace SpeedtrapAlertAndroid
                 SpeedtrapFeedbackMethod.Alert, null);
         }
 
+        /// <summary>
+        /// The device's language changed: the texts follow it.
+        /// </summary>
+        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
+        {
+            if (RegionSystem.LocaleChanged(e))
+            {
+                RegionSystem.Language = RegionSystemBase.SafeLanguageCode(AppSettings.DeviceLanguage);
+            }
+
+            RegionSystem.CurrentConfig = e;
+
+            // The screen turned: the floating widget goes to the place kept for the new orientation.
+            _FloatingWidget?.AdjustScreenOrientation(e.Orientation == Android.Content.Res.Orientation.Portrait);
+        }
+
         private void OnBackground(object sender, EventArgs e)
         {
             _InBackground = true;
@@ -544,14 +578,6 @@ namespace SpeedtrapAlertAndroid
             _Telemetry.StopBackground();
             WarningSystem.BackgroundMode = false;
             RemoveFloatingWidget();
-        }
-
-        /// <summary>
-        /// The screen turned: the floating widget goes to the place kept for the new orientation.
-        /// </summary>
-        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
-        {
-            _FloatingWidget?.AdjustScreenOrientation(e.Orientation == Android.Content.Res.Orientation.Portrait);
         }
 
         private void RemoveFloatingWidget()

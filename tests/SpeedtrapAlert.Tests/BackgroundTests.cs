@@ -14,12 +14,6 @@ namespace SpeedtrapAlert.Tests;
 public class BackgroundTests : IDisposable
 {
     /// <summary>
-    /// A later start: location and Bluetooth allowed again (the stand-in keeps no grants across runs), background
-    /// location not, popups allowed.
-    /// </summary>
-    const string Grants = "tap button\ngrant\ntap button\ngrant\ndeny\ngrant SYSTEM_ALERT_WINDOW\n";
-
-    /// <summary>
     /// The first run: location and Bluetooth allowed, background location not, no database for now, popups allowed.
     /// </summary>
     const string FirstRun = "tap button\ngrant\ntap button\ngrant\ndeny\nbutton negative\nsnackbar\ngrant\n";
@@ -31,12 +25,13 @@ public class BackgroundTests : IDisposable
     public void Dispose() => Directory.Delete(_Folder, true);
 
     /// <summary>
-    /// Plays a script in the host on the app's data folder; what the host printed.
+    /// Plays a script in the host on the app's data folder, its API server the one given (by default none: its calls
+    /// fail at once); what the host printed.
     /// </summary>
-    string Run(string script)
+    string Run(string script, string apiHost = "127.0.0.1:1")
     {
         File.WriteAllText(Path.Combine(_Folder, "script.txt"), script);
-        var host = Process.Start(new ProcessStartInfo("dotnet", [typeof(AndroidHost.ScriptRunner).Assembly.Location, "--data", Data, Path.Combine(_Folder, "script.txt")])
+        var host = Process.Start(new ProcessStartInfo("dotnet", [typeof(AndroidHost.ScriptRunner).Assembly.Location, "--data", Data, "--api", apiHost, Path.Combine(_Folder, "script.txt")])
         {
             RedirectStandardOutput = true
         });
@@ -97,7 +92,8 @@ public class BackgroundTests : IDisposable
 
         // East on the road at 50 km/h, a fix every 2 s (28 m).
         File.WriteAllLines(Path.Combine(_Folder, "road.txt"), Enumerable.Range(0, 10).Select(i => FormattableString.Invariant($"50, {10.001 + 0.0004 * i:F4}, 50, 90, {2 * i}")));
-        output = Run(Grants + "home\ntrack road.txt x20\nscreen\npress speedometerView\ntap stopServiceButton\n");
+        // The next start asks again for the background location only.
+        output = Run("deny\nhome\ntrack road.txt x20\nscreen\npress speedometerView\ntap stopServiceButton\n");
 
         // The sign goes above the speedometer: the window grows by 9/16 of its side and moves up as much.
         Assert.Contains($"overlay at {x - 200},{y + 300 - 210} size 375x585\n    speedometerView Speedometer\n    speedLimitSign SpeedLimitSign\n", Step(output, "screen"));
@@ -146,23 +142,10 @@ public class BackgroundTests : IDisposable
     public async Task Telemetry_sends_the_share_in_the_background_once_a_run()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_Folder, "api")).FullName;
-        // The app's api_host names this port; another run on this machine may hold it for a while.
-        Server server = null;
-        for (int i = 0; server == null; i++)
-        {
-            try
-            {
-                server = await Server.StartAsync(Server.DefaultPort, folder);
-            }
-            catch (IOException) when (i < 60)
-            {
-                await Task.Delay(1000);
-            }
-        }
-
+        var server = await Server.StartAsync(0, folder);
         try
         {
-            Run(FirstRun + "wait 1\nhome\nwait 2\nnotification Stop\nwait 3\nwidget add\nwidget icon\nwait 1\nremove task\nwait 2\n");
+            Run(FirstRun + "wait 1\nhome\nwait 2\nnotification Stop\nwait 3\nwidget add\nwidget icon\nwait 1\nremove task\nwait 2\n", server.Host);
 
             var entries = server.Store.Telemetry.Select(e => e.GetProperty("background").GetDouble()).ToList();
             Assert.Equal(2, entries.Count);

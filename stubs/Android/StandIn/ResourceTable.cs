@@ -230,6 +230,16 @@ namespace Android.StandIn
             }
         }
 
+        /// <summary>Gives a string resource another value on this device (the host points api_host at a server).</summary>
+        public static void SetString(string name, string text)
+        {
+            Value("string", name);
+            lock (_Lock)
+            {
+                _Values[("string", name)] = new XElement("string", new XAttribute("name", name), text);
+            }
+        }
+
         internal static XElement Value(int id, string type)
         {
             var name = NameOf(id);
