@@ -1,8 +1,9 @@
 // The device's part (a stand-in for the phone): starts the app in the Android stand-in as the phone would and
 // plays the user's and the device's part from a script of steps (a file, or standard input).
-//   AndroidHost [--data <folder>] [script]
+//   AndroidHost [--data <folder>] [--api <host:port>] [script]
 // Without --data the app starts fresh, as just installed, in a temporary folder that is removed at the end;
 // the folder holds the app's preferences, its isolated storage and the permissions granted to it.
+// --api points the app's api_host setting at another API server of this machine.
 using Android.StandIn;
 
 namespace AndroidHost
@@ -11,8 +12,20 @@ namespace AndroidHost
     {
         public static int Main(string[] args)
         {
-            var data = args.Length >= 2 && args[0] == "--data" ? args[1] : null;
-            var script = args.Skip(data != null ? 2 : 0).FirstOrDefault();
+            string data = null, api = null;
+            int start = 0;
+            for (; start + 1 < args.Length && args[start].StartsWith("--"); start += 2)
+            {
+                data = args[start] == "--data" ? args[start + 1] : data;
+                api = args[start] == "--api" ? args[start + 1] : api;
+            }
+
+            var script = args.Skip(start).FirstOrDefault();
+            if (api != null)
+            {
+                ResourceTable.SetString("api_host", api);
+            }
+
             Platform.DataDirectory = data ?? Path.Combine(Path.GetTempPath(), "androidhost-" + Environment.ProcessId);
 
             // The app's isolated storage (its lists and caches) lives in the same folder, as on the phone.

@@ -1,4 +1,3 @@
-using Android.StandIn;
 using ApiServer;
 using BraveRia.SpeedtrapAlert.Communication;
 using BraveRia.SpeedtrapAlert.Dto;
@@ -9,7 +8,7 @@ using Xunit;
 namespace SpeedtrapAlert.Tests;
 
 /// <summary>
-/// The replacement API server, started in this process on 127.0.0.1 with an empty data folder.
+/// The replacement API server, started in this process on a free port of 127.0.0.1 with an empty data folder.
 /// </summary>
 public sealed class ApiServerFixture : IAsyncLifetime
 {
@@ -17,8 +16,7 @@ public sealed class ApiServerFixture : IAsyncLifetime
 
     public Server Server { get; private set; }
 
-    // On the port of the app's setting api_host, where the app sends its calls.
-    public async Task InitializeAsync() => Server = await Server.StartAsync(int.Parse(ResourceTable.Text("@string/api_host").Split(':')[1]), _Folder);
+    public async Task InitializeAsync() => Server = await Server.StartAsync(0, _Folder);
 
     public async Task DisposeAsync()
     {
@@ -90,7 +88,7 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         {
             // Without the permission to draw over other apps, the report button leads to its settings screen.
             var output = reporter.Run(Phone.FirstRun + "button negative\ntap fab\nsnackbar\ngrant SYSTEM_ALERT_WINDOW\nfix 52.52 13.395 50 90\nwait 2\nfix 52.52 13.3957 50 90\n" +
-                "tap fab\ntap icon:3\nswitch directionRight on\ntap sendReport\nwait 2\n");
+                "tap fab\ntap icon:3\nswitch directionRight on\ntap sendReport\nwait 2\n", _Server.Host);
             Assert.Contains("intent: Intent { act=android.settings.action.MANAGE_OVERLAY_PERMISSION", Phone.Step(output, "snackbar"));
             Assert.Contains("overlay: Road danger | Left | Ahead | Right | Send", Phone.Step(output, "tap icon:3"));
         }
@@ -99,7 +97,7 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         Assert.Equal((100526, 2, 13.3957, 52.52), (report.SpeedtrapType, report.DirType, report.Lon, report.Lat));
 
         using var other = new Phone();
-        var map = Phone.Step(other.Run(Phone.FirstRun + "button negative\nfix 52.52 13.39 50 90\nwait 3\nmap\n"), "map");
+        var map = Phone.Step(other.Run(Phone.FirstRun + "button negative\nfix 52.52 13.39 50 90\nwait 3\nmap\n", _Server.Host), "map");
         Assert.Contains("marker 52.520000,13.395700 bitmap", map);
     }
 
@@ -116,7 +114,7 @@ public class ApiTests : IClassFixture<ApiServerFixture>
         // "Not here" without a comment asks first; cancelled, nothing is sent.
         var output = driver.Run(Phone.FirstRun + "button negative\nfix 48.14 11.578 50 90\nwait 3\nmarker 48.14 11.582\nwait 1\nscreen\n" +
             "select pi_feedback_type 0\nbutton neutral\nbutton negative\nmarker 48.14 11.582\n" +
-            "select pi_feedback_type 4\ntype pi_meta_input seen today\nbutton neutral\nwait 1\nmarker 48.14 11.582\nwait 2\nscreen\n");
+            "select pi_feedback_type 4\ntype pi_meta_input seen today\nbutton neutral\nwait 1\nmarker 48.14 11.582\nwait 2\nscreen\n", _Server.Host);
 
         Assert.Contains($"GET https://{_Server.Host}/v1/poi/feedback?id=poi-7 -> 200", output);
         Assert.Contains("pi_meta_general TextView \"Id : poi-7", Phone.Step(output, "screen"));

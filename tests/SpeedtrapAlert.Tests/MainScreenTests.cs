@@ -19,11 +19,12 @@ public sealed class Phone : IDisposable
 
     string PreferencesFile => Path.Combine(Folder, "data", "shared_prefs", "com.braveria.speedtrapalert_preferences.xml");
 
-    /// <summary>Runs the script (files it names are in Folder); its output, once every step has been played.</summary>
-    public string Run(string script)
+    /// <summary>Runs the script (files it names are in Folder) with the app's API server the one given (by default none: its
+    /// calls fail at once); its output, once every step has been played.</summary>
+    public string Run(string script, string apiHost = "127.0.0.1:1")
     {
         File.WriteAllText(Path.Combine(Folder, "script.txt"), script);
-        var start = new ProcessStartInfo("dotnet", [typeof(AndroidHost.ScriptRunner).Assembly.Location, "--data", Path.Combine(Folder, "data"), Path.Combine(Folder, "script.txt")])
+        var start = new ProcessStartInfo("dotnet", [typeof(AndroidHost.ScriptRunner).Assembly.Location, "--data", Path.Combine(Folder, "data"), "--api", apiHost, Path.Combine(Folder, "script.txt")])
         {
             RedirectStandardOutput = true
         };
