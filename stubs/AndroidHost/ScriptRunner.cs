@@ -158,6 +158,9 @@ namespace AndroidHost
                 case "back":
                     Platform.PressBack();
                     break;
+                case "item":
+                    Check(Ui.TapListItem((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture)), "no item " + args[1] + " in " + args[0]);
+                    break;
                 case "map":
                     Platform.RunOnUiThread(PrintMap);
                     break;

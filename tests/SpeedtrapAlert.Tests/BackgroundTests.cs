@@ -62,7 +62,7 @@ public class BackgroundTests : IDisposable
         string output = Run(FirstRun + "home\nscreen\ndrag dashboardGaugeView -200 300\ntap dashboardGaugeView\nscreen\nhome\nscreen\n"
             + "rotate landscape\nscreen\nrotate portrait\nscreen\npress dashboardGaugeView\ntap returnToMapButton\n");
 
-        var at = Regex.Match(Step(output, "screen"), @"overlay at (\d+),(\d+) size (\d+)x\3\n *dashboardGaugeView DashboardGauge\n");
+        var at = Regex.Match(Step(output, "screen"), @"overlay at (\d+),(\d+) size (\d+)x\3\n *dashboardGaugeView DashboardGauge ""[^""\n]*""\n");
         Assert.True(at.Success, output);
         int x = int.Parse(at.Groups[1].Value), y = int.Parse(at.Groups[2].Value);
         // 100 dp at the default relative size 1.25 on a screen of density 3.
@@ -96,7 +96,7 @@ public class BackgroundTests : IDisposable
         output = Run("deny\nhome\ntrack road.txt x20\nscreen\npress speedometerView\ntap stopServiceButton\n");
 
         // The sign goes above the speedometer: the window grows by 9/16 of its side and moves up as much.
-        Assert.Contains($"overlay at {x - 200},{y + 300 - 210} size 375x585\n    speedometerView Speedometer\n    speedLimitSign SpeedLimitSign\n", Step(output, "screen"));
+        Assert.Matches($"overlay at {x - 200},{y + 300 - 210} size 375x585\n    speedometerView Speedometer \"[^\"\n]*\"\n    speedLimitSign SpeedLimitSign \"50\"\n", Step(output, "screen"));
         Assert.Contains("foreground service stopped", Step(output, "tap stopServiceButton"));
         Assert.Contains("overlay: none", Step(output, "tap stopServiceButton"));
     }

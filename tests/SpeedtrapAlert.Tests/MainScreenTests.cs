@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using ApiServer;
 using Xunit;
 
 namespace SpeedtrapAlert.Tests;
@@ -181,6 +182,32 @@ public class MainScreenTests : IDisposable
 
         var again = _Phone.Run("screen\n" + Phone.FirstRun.Replace("tap button\ngrant\n", ""));
         Assert.Contains("dialog: No speed camera databases", again);
+    }
+
+    /// <summary>
+    /// "Update the databases" downloads the online sources in use again: a camera added to the server's file since is
+    /// counted.
+    /// </summary>
+    [Fact]
+    public async Task UpdateDatabasesDownloadsTheOnlineSourcesAgain()
+    {
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_Phone.Folder, "server", "db")).FullName, "SpeedcamOnlineRusIgo8ExVer1");
+        File.WriteAllText(file, "X,Y,TYPE,SPEED,DIRTYPE,DIRECTION\n13.42,52.52,1,50,0,0\n");
+        var server = await Server.StartAsync(0, Path.Combine(_Phone.Folder, "server"));
+        try
+        {
+            _Phone.Run(Phone.FirstRun + "button negative\nstart com.braveria.speedtraps.settings.databases\nmenu menu_dblist_predefined\nitem dbinfo_list 0\nwait 2\n", server.Host);
+            File.AppendAllText(file, "13.43,52.52,1,50,0,0\n");
+            var output = _Phone.Run("tap button2\nwait 1\nscreen\nmenu actionUpdateDatabases\nwait 2\nscreen\n", server.Host);
+
+            Assert.Contains("nav_stat_total_data TextView \"1\"", Phone.Step(output, "screen"));
+            Assert.Contains($"http: GET https://{server.Host}/v1/db/SpeedcamOnlineRusIgo8ExVer1 -> 200", Phone.Step(output, "menu actionUpdateDatabases") + Phone.Step(output, "wait", 1));
+            Assert.Contains("nav_stat_total_data TextView \"2\"", Phone.Step(output, "screen", 1));
+        }
+        finally
+        {
+            await server.App.DisposeAsync();
+        }
     }
 
     /// <summary>
