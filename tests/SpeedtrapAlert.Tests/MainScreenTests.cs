@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ApiServer;
+using BraveRia.RoadNetwork;
 using Xunit;
 
 namespace SpeedtrapAlert.Tests;
@@ -51,6 +52,19 @@ public sealed class Phone : IDisposable
 
         File.WriteAllLines(Path.Combine(Folder, name), lines);
         return longitude;
+    }
+
+    /// <summary>A road network of these ways, switched on, in the app's own list (which a first run has made).</summary>
+    public void AddRoadNetwork(params OSMWay[] ways)
+    {
+        var list = Directory.GetFiles(Path.Combine(Folder, "data"), "road-networks.xml", SearchOption.AllDirectories).Single();
+        var id = Guid.NewGuid();
+        using (var stream = File.Create(Path.Combine(Path.GetDirectoryName(list), $"rn_{id}.rndb")))
+        {
+            OSMRoadNetwork.Write(stream, ways);
+        }
+
+        new XElement("Contents", new XElement("File", new XAttribute("Id", id), new XElement("Active", "true"), new XElement("Name", "Berlin"))).Save(list);
     }
 
     public string Preference(string key) =>
@@ -155,6 +169,28 @@ public class MainScreenTests : IDisposable
         Assert.Contains("activity AboutActivity", Phone.Step(output, "screen", 7));
         Assert.Contains("intent: Intent { act=android.intent.action.VIEW dat=http://127.0.0.1/help }", Phone.Step(output, "drawer navigation_help"));
         Assert.Equal(("false", "3", "true", "true"), (_Phone.Preference("Map_AutoRotate"), _Phone.Preference("Map_Mode"), _Phone.Preference("Map_Traffic"), _Phone.Preference("Mode_Dashboard")));
+    }
+
+    /// <summary>
+    /// On a road of a road network, the sign shows its limit and the map the road ahead in the colour of each stretch's
+    /// limit, with the limit's sign where it starts.
+    /// </summary>
+    [Fact]
+    public void RouteAheadShowsItsSpeedLimits()
+    {
+        _Phone.Run(Phone.FirstRun + "button negative\n");
+        var (west, middle, east) = (new OSMNode(52.52, 13.39), new OSMNode(52.52, 13.40), new OSMNode(52.52, 13.41));
+        _Phone.AddRoadNetwork(new OSMWay { Id = 1, Name = "Unter den Linden", MaxSpeedForward = 50, MaxSpeedBackward = 50, Nodes = [west, middle] },
+            new OSMWay { Id = 2, Name = "Karl-Marx-Allee", MaxSpeedForward = 100, MaxSpeedBackward = 100, Nodes = [middle, east] });
+        _Phone.WriteTrack("drive.txt", 13.392, 50, 50, 50, 50, 50, 50);
+
+        var output = _Phone.Run("tap button2\ndeny\ntrack drive.txt x4\nwait 1\nscreen\nmap\n");
+
+        Assert.Contains("speedLimitSign SpeedLimitSign \"50\"", Phone.Step(output, "screen"));
+        var map = Phone.Step(output, "map");
+        Assert.Matches(@"line #FFFF0000 52\.520000,13\.39\d+ 52\.520000,13\.400000\n", map);
+        Assert.Contains("line #FF9ACD32 52.520000,13.400000 52.520000,13.410000\n", map);
+        Assert.Contains("marker 52.520000,13.400000 bitmap", map);
     }
 
     /// <summary>
