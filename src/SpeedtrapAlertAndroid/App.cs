@@ -200,6 +200,7 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            BraveRia.SpeedtrapAlert.ViewModel.RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
             AlertsManager.LoadPOITypes();
             AlertsManager.LoadAlertsList();

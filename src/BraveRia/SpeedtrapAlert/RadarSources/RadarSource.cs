@@ -95,7 +95,10 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         /// </summary>
         public string Password { get; set; }
         public RadarSourceUpdate Schedule { get; set; }
-        public bool Active { get; set; }
+        /// <summary>
+        /// A new source is on: the screens that add one fetch it at once.
+        /// </summary>
+        public bool Active { get; set; } = true;
         /// <summary>
         /// Priority: the position in the sources list, 0 first.
         /// </summary>
