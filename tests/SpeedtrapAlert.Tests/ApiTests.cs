@@ -16,16 +16,16 @@ namespace SpeedtrapAlert.Tests;
 /// </summary>
 public sealed class ApiServerFixture : IAsyncLifetime
 {
-    readonly string _Folder = Directory.CreateTempSubdirectory("api").FullName;
+    public string Folder { get; } = Directory.CreateTempSubdirectory("api").FullName;
 
     public Server Server { get; private set; }
 
-    public async Task InitializeAsync() => Server = await Server.StartAsync(0, _Folder);
+    public async Task InitializeAsync() => Server = await Server.StartAsync(0, Folder);
 
     public async Task DisposeAsync()
     {
         await Server.App.DisposeAsync();
-        Directory.Delete(_Folder, true);
+        Directory.Delete(Folder, true);
     }
 }
 
