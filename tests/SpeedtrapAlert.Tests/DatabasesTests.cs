@@ -210,8 +210,8 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
 
     /// <summary>
     /// The menu of a file source reloads it, points it at another file and deletes it after asking; its properties
-    /// dialog renames it and gives its speedtraps a default limit. A source still downloading can't be deleted until
-    /// its update is stopped.
+    /// dialog renames it and gives its speedtraps a default limit. A source still downloading goes on with a reload
+    /// and can't be deleted until its update is stopped.
     /// </summary>
     [Fact]
     public void The_menu_of_an_entry_reloads_changes_the_file_deletes_and_the_properties_dialog_edits()
@@ -256,9 +256,15 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Assert.NotNull(Popup(1).FindItem(Resource.Id.dbentry_update));
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_delete));
         Assert.Equal("toast: The database could not be read.", Platform.Log[^1]);
+        // A reload while it downloads leaves the download going, with nothing to report.
+        var logged = Platform.Log.Count;
+        Popup(1);
+        Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_remove));
+        Assert.True(online.Downloading);
         Popup(1);
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_update));
         Until(() => !online.Downloading);
+        Assert.DoesNotContain("toast: The database could not be read.", Platform.Log.Skip(logged));
 
         Popup(1);
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_delete));

@@ -905,11 +905,11 @@ namespace SpeedtrapAlertAndroid.Activities
 
                         int added = App.Current.CommSystem.AddClient(source, App.Context);
 
-                        // AddClient returns -2 for a read error. Any other negative value counts
-                        // as a general failure.
+                        // AddClient returns -2 for a source already being read. Any other negative
+                        // value counts as a general failure.
                         if (added == -2)
                         {
-                            Toast.MakeText(RadarsList.Context, Resource.String.db_read_error, ToastLength.Short).Show();
+                            // Already being read: its row shows the download.
                         }
                         else if (added < 0)
                         {
@@ -1092,7 +1092,7 @@ namespace SpeedtrapAlertAndroid.Activities
 
                         if (added == -2)
                         {
-                            Toast.MakeText(RadarsList.Context, Resource.String.db_read_error, ToastLength.Short).Show();
+                            // Already being read: its row shows the download.
                         }
                         else if (added < 0)
                         {
@@ -1192,7 +1192,7 @@ namespace SpeedtrapAlertAndroid.Activities
 
                         if (added == -2)
                         {
-                            Toast.MakeText(RadarsList.Context, Resource.String.db_read_error, ToastLength.Short).Show();
+                            // Already being read: its row shows the download.
                         }
                         else if (added < 0)
                         {
