@@ -15,6 +15,7 @@ using BraveRia.SpeedtrapAlert.RadarSources.Realtime;
 using BraveRia.SpeedtrapAlert.RoadNetwork.Manager;
 using BraveRia.SpeedtrapAlert.Speedtraps;
 using BraveRia.SpeedtrapAlert.Telemetry;
+using BraveRia.SpeedtrapAlert.ViewModel;
 using BraveRia.Spherical;
 using SpeedtrapAlertAndroid.Activities;
 using SpeedtrapAlertAndroid.Audio;
@@ -200,7 +201,8 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
-            BraveRia.SpeedtrapAlert.ViewModel.RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
+            RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
+            RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.zipfileopendialog_filesize_cat).Split(',');
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
             AlertsManager.LoadPOITypes();
             AlertsManager.LoadAlertsList();
@@ -264,19 +266,21 @@ namespace SpeedtrapAlertAndroid
             RoadNetworkManager.LoadRoadNetworksList();
 
             _ServiceConnection.ServiceConnected += OnServiceConnected;
+            RegionSystem.CurrentConfig = context.Resources.Configuration;
             if (context is AppPlus application)
             {
                 application.Monitor.Background += OnBackground;
                 application.Monitor.Foreground += OnForeground;
+                application.ConfigChanged += OnConfigChanged;
             }
 
             IsRunning = true;
 
             // The databases and road networks the user has switched on: from their caches, or fetched
-            // when they have none yet.
+            // when they have none yet or their update is due.
             foreach (var source in RadarSourcesManager.Sources.Where(s => s.Active))
             {
-                if (source.LastUpdated != DateTime.MinValue)
+                if (!source.UpdateDue)
                 {
                     Task.Run(() => RadarSourcesManager.LoadFromBinaryFiles(source));
                 }
@@ -306,6 +310,11 @@ namespace SpeedtrapAlertAndroid
             }
 
             _LaunchMethod = method;
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = false;
+            }
+
             _LocProvider = new GenericLocationProvider(Context, Settings.UseFusedLocationProvider);
             var intent = new Intent(Context, typeof(SpeedtrapAlertLocationService));
             ContextCompat.StartForegroundService(Context, new Intent(intent).SetAction(SpeedtrapAlertLocationService.ACTION_STARTFOREGROUND));
@@ -328,6 +337,8 @@ namespace SpeedtrapAlertAndroid
             service.StartTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
             ServiceIsRunning = true;
             _Telemetry.ResetState(DateTime.UtcNow, _InBackground);
+            // A run with the service counts towards the rate-the-app prompt.
+            Settings.IncrementTicksForRateOnce();
         }
 
         private void OnServiceStopped(object sender, EventArgs e)
@@ -341,6 +352,12 @@ namespace SpeedtrapAlertAndroid
                 service.StopTimerUpdates(TrackingSystem.OnNextTimerInterval, null);
                 service.LocProvider.LocationChanged -= TrackingSystem.OnLocationChanged;
                 Context.UnbindService(_ServiceConnection);
+            }
+
+            // The app closes with its service: a Bluetooth auto-start may open it again.
+            if (Context is AppPlus application)
+            {
+                application.IsClosing = true;
             }
 
             WarningSystem.Shutdown();
@@ -478,6 +495,19 @@ namespace SpeedtrapAlertAndroid
         {
             SendSpeedtrapFeedback(e.Speedtrap, e.EventType == SpeedtrapVotingEvent.Like ? SpeedtrapFeedbackType.Confirmed : SpeedtrapFeedbackType.NotHere,
                 SpeedtrapFeedbackMethod.Alert, null);
+        }
+
+        /// <summary>
+        /// The device's language changed: the texts follow it.
+        /// </summary>
+        private void OnConfigChanged(object sender, Android.Content.Res.Configuration e)
+        {
+            if (RegionSystem.LocaleChanged(e))
+            {
+                RegionSystem.Language = RegionSystemBase.SafeLanguageCode(AppSettings.DeviceLanguage);
+            }
+
+            RegionSystem.CurrentConfig = e;
         }
 
         private void OnBackground(object sender, EventArgs e)

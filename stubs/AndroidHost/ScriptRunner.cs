@@ -15,13 +15,15 @@ namespace AndroidHost
     public sealed class ScriptRunner : IDisposable
     {
         private readonly TextWriter _Out;
+        private readonly string _BaseDirectory;
         private readonly List<string> _Pending = new();
         private readonly ActivityListener _Http;
         private string _Overlays = "";
 
-        public ScriptRunner(TextWriter output)
+        public ScriptRunner(TextWriter output, string baseDirectory)
         {
             _Out = output;
+            _BaseDirectory = baseDirectory;
             Platform.Logged += OnLogged;
 
             // HTTP is .NET's own client; its requests are logged as they end, with their whole address.
@@ -63,7 +65,7 @@ namespace AndroidHost
                 {
                     Step(line);
                 }
-                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException)
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FormatException or IOException or InvalidCastException or IndexOutOfRangeException)
                 {
                     Flush();
                     _Out.WriteLine("! " + ex.Message);
@@ -76,7 +78,7 @@ namespace AndroidHost
             return Platform.Crashes.Count == 0;
         }
 
-        public void Step(string line)
+        private void Step(string line)
         {
             var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
@@ -103,6 +105,10 @@ namespace AndroidHost
                     var which = rest switch { "positive" => -1, "negative" => -2, "neutral" => -3, _ => throw new ArgumentException("button positive|negative|neutral") };
                     Check(Ui.TapDialogButton(which), "no dialog button " + rest);
                     break;
+                case "pref":
+                    var choice = rest.Split('=', 2, StringSplitOptions.TrimEntries);
+                    Check(choice.Length > 1 ? Ui.ChoosePreference(choice[0], choice[1]) : Ui.TapPreference(rest), "no preference " + choice[0]);
+                    break;
                 case "snackbar":
                     Check(Ui.TapSnackbarAction(), "no snackbar action");
                     break;
@@ -119,7 +125,7 @@ namespace AndroidHost
 
                     break;
                 case "pick":
-                    Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest)), "no document picker open");
+                    Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
                     break;
                 case "grant" when rest.Length > 0:
                     Platform.GrantedPermissions.Add(rest.Contains('.') ? rest : "android.permission." + rest);
@@ -132,7 +138,7 @@ namespace AndroidHost
                     Fix(Number(args[0]), Number(args[1]), args.Length > 2 ? Number(args[2]) : double.NaN, args.Length > 3 ? Number(args[3]) : double.NaN, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                     break;
                 case "track":
-                    Track(args[0], args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
+                    Track(Path.GetFullPath(args[0], _BaseDirectory), args.Length > 1 ? Number(args[1].TrimStart('x')) : 1);
                     break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));
@@ -277,6 +283,11 @@ namespace AndroidHost
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
                 PrintMenu("drawer", navigation.Menu);
+            }
+
+            foreach (var preference in Ui.Preferences())
+            {
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)

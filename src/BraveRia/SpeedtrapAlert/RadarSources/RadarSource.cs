@@ -96,7 +96,7 @@ namespace BraveRia.SpeedtrapAlert.RadarSources
         public string Password { get; set; }
         public RadarSourceUpdate Schedule { get; set; }
         /// <summary>
-        /// A new source is on: the screens that add one fetch it at once.
+        /// A source the user adds is in use (the screens that add one load it at once).
         /// </summary>
         public bool Active { get; set; } = true;
         /// <summary>
