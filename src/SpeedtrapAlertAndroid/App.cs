@@ -201,6 +201,7 @@ namespace SpeedtrapAlertAndroid
             };
 
             POIType.POITypeNames = POITypeNames.International;
+            POIType.HiddenOnMapLabel = Alert.HiddenOnMapLabel;
             RadarSourceViewModel.DBTypeLabels = context.Resources.GetStringArray(Resource.Array.db_type_labels);
             RoadNetworkFileViewModel.SizeUnits = context.GetString(Resource.String.zipfileopendialog_filesize_cat).Split(',');
             AlertsManager = new AlertsManager { RegionSystem = RegionSystem };
@@ -226,7 +227,7 @@ namespace SpeedtrapAlertAndroid
                 VoiceChannelVolume = Settings.VoiceChannelVolume,
                 SecondaryChannelVolume = Settings.SecondaryChannelVolume,
                 ManageSecondaryChannelVolume = Settings.SecondaryChannelManageVolume,
-                IncallModeOnlyWithoutMusic = !Settings.BluetoothIncallMusic,
+                IncallModeOnlyWithoutMusic = Settings.BluetoothIncallMusic,
                 IncallModeWaitSCO = Settings.BluetoothIncallWaitSCO
             };
             AudioSystem.Initialize(Settings.DefaultAudioChannel, Settings.SecondaryAudioChannel, Settings.MuteOnCall,

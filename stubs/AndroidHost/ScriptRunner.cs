@@ -124,6 +124,18 @@ namespace AndroidHost
                     }
 
                     break;
+                case "slide":
+                    Ui.Slide((SeekBar)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "select":
+                    Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
+                    break;
+                case "pair":
+                    Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
+                    break;
+                case "bluetooth":
+                    Platform.SetBluetoothConnected(args[0], args[1] == "on");
+                    break;
                 case "pick":
                     Check(Ui.PickDocument(rest == "cancel" ? null : Path.GetFullPath(rest, _BaseDirectory)), "no document picker open");
                     break;
@@ -218,6 +230,14 @@ namespace AndroidHost
         /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
         private static View View(string name)
         {
+            // ID:N is the N-th view with the id in the top dialog or the screen, as in the rows of a list.
+            if (name.Split(':') is [var row, var number])
+            {
+                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView)
+                    .Select(root => Views(root).Where(v => v.Id == Id(row)).ElementAtOrDefault(int.Parse(number) - 1)).FirstOrDefault(v => v != null))
+                    ?? throw new InvalidOperationException("no view " + name + " on the screen");
+            }
+
             var id = Id(name);
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
@@ -279,6 +299,11 @@ namespace AndroidHost
             var activity = Platform.CurrentActivity;
             _Out.WriteLine("  activity " + activity?.GetType().Name);
             Print(activity?.Window.DecorView, 2);
+            foreach (var map in (activity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().Select(f => f.Map).Where(m => m != null) ?? [])
+            {
+                _Out.WriteLine("  map markers: " + string.Join(" ", map.Markers.Select(m => FormattableString.Invariant($"{m.Position.Latitude:0.000000},{m.Position.Longitude:0.000000}"))));
+            }
+
             PrintMenu("menu", activity?.OptionsMenu);
             foreach (var navigation in Views(activity?.Window.DecorView).OfType<Google.Android.Material.Navigation.NavigationView>())
             {
@@ -287,7 +312,8 @@ namespace AndroidHost
 
             foreach (var preference in Ui.Preferences())
             {
-                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}");
+                var state = preference.Key != null && preference.SharedPreferences.All.TryGetValue(preference.Key, out var value) && value is bool on ? (on ? " (on)" : " (off)") : "";
+                _Out.WriteLine($"  preference {preference.Key} \"{preference.Title}\"{(string.IsNullOrEmpty(preference.Summary) ? "" : ": " + preference.Summary)}{state}");
             }
 
             foreach (var dialog in Platform.ShownDialogs)
@@ -341,6 +367,8 @@ namespace AndroidHost
                     ProgressBar p => $" ({p.Progress}/{p.Max})",
                     _ => "",
                 };
+                // A shape the app colours (the background of an icon...) shows its colour.
+                state += view.Background is Android.Graphics.Drawables.GradientDrawable shape ? $" ({shape.Color})" : "";
                 _Out.WriteLine($"{new string(' ', indent)}{name ?? "-"} {view.GetType().Name}{(string.IsNullOrEmpty(text) ? "" : $" \"{text}\"")}{state}{(view.Enabled ? "" : " (disabled)")}");
                 indent += 2;
             }
