@@ -261,6 +261,14 @@ namespace SpeedtrapAlertAndroid
             RadarSourcesManager.LoadRadarSourcesList();
             CommSystem.Idle += RadarSourcesManager.OnCommunicationIdle;
 
+            // At the first run in the UK or Australia the regional PocketGPSWorld database is listed, off: the main
+            // screen then offers its login (PocketGPSWorldSettings.TryToSetup).
+            var pocketGPSWorld = region == "GB" ? RadarSourceType.PocketGPSWorldUK : region == "AU" ? RadarSourceType.PocketGPSWorldAusNz : RadarSourceType.None;
+            if (PreviousVersion == 0 && pocketGPSWorld != RadarSourceType.None && !RadarSourcesManager.Sources.Any(s => s.SourceType == pocketGPSWorld))
+            {
+                RadarSourcesManager.AddRadarSource(RadarSourcesManager.CreateRadarSource(pocketGPSWorld, false));
+            }
+
             RoadNetworkManager = new RoadNetworkManager<RoadNetworkFile>();
             RoadNetworkManager.DataReady += DetectionSystem.OnRoadNetworkDataReady;
             CommSystem.Idle += RoadNetworkManager.OnCommunicationIdle;

@@ -130,6 +130,12 @@ namespace AndroidHost
                 case "select":
                     Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
                     break;
+                case "item":
+                    Check(Ui.TapListItem((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture)), "nothing happens on a tap of item " + rest);
+                    break;
+                case "drag":
+                    Check(Ui.Drag((AndroidX.RecyclerView.Widget.RecyclerView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture), int.Parse(args[2], CultureInfo.InvariantCulture)), "the list " + args[0] + " can't be dragged");
+                    break;
                 case "pair":
                     Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
                     break;

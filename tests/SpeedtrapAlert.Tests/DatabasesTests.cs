@@ -36,9 +36,9 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         _Server = fixture;
         RadarSource.APIHost = _Server.Server.Host;
 
-        if (Platform.Application == null)
+        if (Platform.Application is not AppPlus)
         {
-            Platform.DataDirectory = Path.Combine(Path.GetTempPath(), "databases-tests-appdata");
+            Platform.DataDirectory = Path.Combine(Path.GetTempPath(), "databases-tests-" + Environment.ProcessId);
             Platform.StartApplication();
         }
 
@@ -314,5 +314,33 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Until(() => isoStore.GetLastWriteTime(RadarSourcesManager.RADAR_SOURCES_FILENAME) > saved);
         var restarted = new RadarSourcesManager();
         Until(() => restarted.LoadRadarSourcesList() && restarted.Sources.Select(s => s.Id).SequenceEqual([second.Id, first.Id]));
+    }
+
+    /// <summary>
+    /// The first run in the UK lists the PocketGPSWorld UK database and asks for its login: given, the database is
+    /// switched on and fetched, its password stored encrypted.
+    /// </summary>
+    [Fact]
+    public void The_first_run_in_the_UK_asks_for_the_PocketGPSWorld_login()
+    {
+        File.WriteAllText(Path.Combine(_Folder, "script.txt"), "tap button\ngrant\ntap button\ngrant\ndeny\nscreen\nbutton positive\n" +
+            "type txtLogin subscriber\ntype txtPassw pass\nbutton positive\nwait 1\ndrawer navigation_settings\npref Databases\nscreen\n");
+        var data = Path.Combine(_Folder, "data");
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", [typeof(AndroidHost.ScriptRunner).Assembly.Location, "--data", data, Path.Combine(_Folder, "script.txt")])
+        {
+            RedirectStandardOutput = true
+        };
+        start.Environment["LC_ALL"] = "en_GB.UTF-8";
+        using var host = System.Diagnostics.Process.Start(start);
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+
+        Assert.True(host.ExitCode == 0, output);
+        Assert.Contains("dialog PocketGPSWorld setup Do you have a PocketGPSWorld account? [positive: Yes] [negative: No]", output);
+        Assert.Contains("http: GET https://127.0.0.1:5443/v1/db/PocketGPSWorldUK", output);
+        Assert.Matches("name TextView \"PocketGPSWorld UK\"\\s+isActive SwitchCompat \\(on\\)", output);
+        var stored = System.Xml.Linq.XElement.Load(Directory.GetFiles(data, RadarSourcesManager.RADAR_SOURCES_FILENAME, SearchOption.AllDirectories).Single()).Elements().Single();
+        Assert.Equal("subscriber", (string)stored.Element("Login"));
+        Assert.Equal("pass", Encrypt.DecryptString((string)stored.Element("Password"), new string(Encoding.ASCII.GetChars(RadarSource.Arcanum2))));
     }
 }
