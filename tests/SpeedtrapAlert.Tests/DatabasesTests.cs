@@ -1,11 +1,11 @@
 using System.IO.Compression;
 using System.IO.IsolatedStorage;
+using System.Text;
 using Android.Content;
 using Android.StandIn;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
-using System.Text;
 using BraveRia.Cryptography;
 using BraveRia.SpeedtrapAlert;
 using BraveRia.SpeedtrapAlert.RadarSources;
@@ -170,8 +170,9 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
     static string Password(RadarSource source) => Encrypt.DecryptString(source.Password, new string(Encoding.ASCII.GetChars(RadarSource.Arcanum2)));
 
     /// <summary>
-    /// An online source is added through its dialog and fetched; its password is stored encrypted. A predefined
-    /// source is fetched from the API server, and one that needs a subscription first opens the login dialog.
+    /// An online source is added through its dialog and fetched; its password is stored encrypted and shown again in
+    /// its properties. A predefined source that needs a subscription opens the login dialog, then is fetched from the
+    /// API server.
     /// </summary>
     [Fact]
     public void Online_and_predefined_sources_are_added_and_fetched()
@@ -193,6 +194,9 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Assert.Equal(("My cameras", "driver", RadarSourceUpdate.Weekly, RadarSourceFormat.Igo8), (online.Name, online.Login, online.Schedule, online.DBFormat));
         Assert.NotEqual("secret", online.Password);
         Assert.Equal("secret", Password(online));
+        Assert.True(Ui.Tap(Row(0)));
+        Assert.Equal("secret", ((TextView)Ui.Find(Resource.Id.dbinfo_password)).Text);
+        Assert.True(Ui.TapDialogButton(-2));
 
         Assert.True(Platform.SelectOptionsItem(Resource.Id.menu_dblist_predefined));
         Assert.True(Ui.TapListItem((AdapterView)Ui.Find(Resource.Id.dbinfo_list), 10));
