@@ -342,7 +342,8 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Assert.True(host.ExitCode == 0, output);
         Assert.Contains("dialog PocketGPSWorld setup Do you have a PocketGPSWorld account? [positive: Yes] [negative: No]", output);
         Assert.Contains("http: GET https://127.0.0.1:5443/v1/db/PocketGPSWorldUK", output);
-        Assert.Matches("name TextView \"PocketGPSWorld UK\"\\s+isActive SwitchCompat \\(on\\)", output);
+        // On, whether the server answered or not (the failure mark).
+        Assert.Matches("name TextView \"PocketGPSWorld UK\"\\s+(updateFailed TextView\\s+)?isActive SwitchCompat \\(on\\)", output);
         var stored = System.Xml.Linq.XElement.Load(Directory.GetFiles(data, RadarSourcesManager.RADAR_SOURCES_FILENAME, SearchOption.AllDirectories).Single()).Elements().Single();
         Assert.Equal("subscriber", (string)stored.Element("Login"));
         Assert.Equal("pass", Encrypt.DecryptString((string)stored.Element("Password"), new string(Encoding.ASCII.GetChars(RadarSource.Arcanum2))));
