@@ -133,7 +133,7 @@ namespace AndroidHost
                 case "item":
                     Check(Ui.TapListItem((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture)), "nothing happens on a tap of item " + rest);
                     break;
-                case "drag":
+                case "reorder":
                     Check(Ui.Drag((AndroidX.RecyclerView.Widget.RecyclerView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture), int.Parse(args[2], CultureInfo.InvariantCulture)), "the list " + args[0] + " can't be dragged");
                     break;
                 case "pair":
