@@ -181,7 +181,8 @@ public class RadarSourceTests : IDisposable
         Assert.Equal(CommunicationStatus.Failed, await completion);
         Assert.Equal(RadarSource.InvalidFormatMessage, online.LastError);
         Assert.Equal(2, online.Speedtraps.Count);
-        Assert.Equal(2, _CommSystem.WebRequestFails);
+        // The communication system counts a failure after the source has told its own listeners.
+        Assert.True(SpinWait.SpinUntil(() => _CommSystem.WebRequestFails == 2, 5000));
         Assert.True(online.LoadFromBinaryFile());
         Assert.Equal(["cam1", "cam2"], online.Speedtraps.Select(s => s.Id));
 
