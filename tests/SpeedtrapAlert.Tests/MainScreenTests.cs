@@ -9,11 +9,14 @@ using Xunit;
 namespace SpeedtrapAlert.Tests;
 
 /// <summary>
-/// A phone set to English (United Kingdom): the app started on it by the device's part (stubs/AndroidHost) in a process
-/// of its own, once for each script, with its data (preferences, isolated storage, permissions) kept between runs.
+/// A phone, set to English (United Kingdom) unless told otherwise: the app started on it by the device's part
+/// (stubs/AndroidHost) in a process of its own, once for each script, with its data (preferences, isolated storage,
+/// permissions) kept between runs.
 /// </summary>
 public sealed class Phone : IDisposable
 {
+    public string Locale { get; init; } = "en_GB.UTF-8";
+
     /// <summary>The first run up to the main screen: location allowed, Bluetooth skipped, background location not now.</summary>
     public const string FirstRun = "tap button\ngrant\ntap button2\ndeny\n";
 
@@ -30,7 +33,7 @@ public sealed class Phone : IDisposable
         {
             RedirectStandardOutput = true
         };
-        start.Environment["LC_ALL"] = start.Environment["LANG"] = "en_GB.UTF-8";
+        start.Environment["LC_ALL"] = start.Environment["LANG"] = Locale;
         using var host = Process.Start(start);
         string output = host.StandardOutput.ReadToEnd();
         host.WaitForExit();
@@ -114,8 +117,10 @@ public class MainScreenTests : IDisposable
             Assert.DoesNotContain("gauge", denied);
         }
 
-        _Phone.WriteFile("cams.txt", Cameras);
-        var output = _Phone.Run(Phone.FirstRun.Replace("tap button2", "tap button\ngrant") + "button positive\ngrant\npick cams.txt\nfix 52.52 13.398 50 90\nwait 2\nscreen\nmap\n");
+        // In the United States: the first run in the UK offers the PocketGPSWorld login instead (databases' tests).
+        using var phone = new Phone { Locale = "en_US.UTF-8" };
+        phone.WriteFile("cams.txt", Cameras);
+        var output = phone.Run(Phone.FirstRun.Replace("tap button2", "tap button\ngrant") + "button positive\ngrant\npick cams.txt\nfix 52.52 13.398 50 90\nwait 2\nscreen\nmap\n");
 
         Assert.Contains("permission request: android.permission.BLUETOOTH_CONNECT", output);
         Assert.Contains("dialog: No speed camera databases", output);
@@ -137,9 +142,10 @@ public class MainScreenTests : IDisposable
     [Fact]
     public void MapAndDashboardFollowTheDriveAndTheDrawer()
     {
-        _Phone.WriteFile("cams.txt", Cameras);
-        _Phone.WriteTrack("drive.txt", 13.395, 50, 50, 50, 50, 50, 50);
-        var output = _Phone.Run(Phone.FirstRun + "button positive\ngrant\npick cams.txt\ntrack drive.txt x4\nwait 1\nscreen\nmap\n" +
+        using var phone = new Phone { Locale = "en_US.UTF-8" };
+        phone.WriteFile("cams.txt", Cameras);
+        phone.WriteTrack("drive.txt", 13.395, 50, 50, 50, 50, 50, 50);
+        var output = phone.Run(Phone.FirstRun + "button positive\ngrant\npick cams.txt\ntrack drive.txt x4\nwait 1\nscreen\nmap\n" +
             "pan 52.520 13.400\nscreen\ntap zoomplusButton\nscreen\ntap trackmeButton\nmap\ndrawer navigation_followme_autorotate\nmap\n" +
             "drawer navigation_map_mode\nswitch mapmode_3_RadioButton on\nbutton positive\ndrawer navigation_traffic\nmap\n" +
             "drawer navigation_dashboard\nscreen\n" +
@@ -168,7 +174,7 @@ public class MainScreenTests : IDisposable
         Assert.Contains("activity SettingsActivity", Phone.Step(output, "screen", 6));
         Assert.Contains("activity AboutActivity", Phone.Step(output, "screen", 7));
         Assert.Contains("intent: Intent { act=android.intent.action.VIEW dat=http://127.0.0.1/help }", Phone.Step(output, "drawer navigation_help"));
-        Assert.Equal(("false", "3", "true", "true"), (_Phone.Preference("Map_AutoRotate"), _Phone.Preference("Map_Mode"), _Phone.Preference("Map_Traffic"), _Phone.Preference("Mode_Dashboard")));
+        Assert.Equal(("false", "3", "true", "true"), (phone.Preference("Map_AutoRotate"), phone.Preference("Map_Mode"), phone.Preference("Map_Traffic"), phone.Preference("Mode_Dashboard")));
     }
 
     /// <summary>
@@ -216,8 +222,9 @@ public class MainScreenTests : IDisposable
         Assert.InRange(Average(Phone.Step(output, "screen", 1)), 50, 62);
         Assert.Null(_Phone.Preference("App_ID"));
 
+        // The first run's offer in the UK: the PocketGPSWorld login.
         var again = _Phone.Run("screen\n" + Phone.FirstRun.Replace("tap button\ngrant\n", ""));
-        Assert.Contains("dialog: No speed camera databases", again);
+        Assert.Contains("dialog: PocketGPSWorld setup", again);
     }
 
     /// <summary>
