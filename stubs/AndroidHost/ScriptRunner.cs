@@ -89,7 +89,7 @@ namespace AndroidHost
                     StartActivity(args[0], args.Length > 1 ? args[1] : null);
                     break;
                 case "tap":
-                    Check(Ui.Tap(View(rest)), "nothing happens on a tap of " + rest);
+                    Check(Ui.Tap(View(rest)) || Window(rest) is View window && Ui.Touch(window, 0, 0, 0), "nothing happens on a tap of " + rest);
                     break;
                 case "menu":
                     Check(Platform.SelectOptionsItem(rest == "home" ? Android.Resource.Id.Home : Id(rest)), "no menu item " + rest);
@@ -130,6 +130,12 @@ namespace AndroidHost
                 case "select":
                     Ui.Select((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture));
                     break;
+                case "item":
+                    Check(Ui.TapListItem((AdapterView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture)), "nothing happens on a tap of item " + rest);
+                    break;
+                case "reorder":
+                    Check(Ui.Drag((AndroidX.RecyclerView.Widget.RecyclerView)View(args[0]), int.Parse(args[1], CultureInfo.InvariantCulture), int.Parse(args[2], CultureInfo.InvariantCulture)), "the list " + args[0] + " can't be dragged");
+                    break;
                 case "pair":
                     Platform.PairBluetoothDevice(rest.Substring(args[0].Length).Trim(), args[0]);
                     break;
@@ -161,6 +167,20 @@ namespace AndroidHost
                 case "back":
                     Platform.PressBack();
                     break;
+                case "map":
+                    Platform.RunOnUiThread(PrintMap);
+                    break;
+                case "marker":
+                    // The marker nearest the point; of markers at one place, the one on top (added last).
+                    var marker = Platform.RunOnUiThread(() => ShownMap()?.Markers.Reverse().MinBy(m => Math.Pow(m.Position.Latitude - Number(args[0]), 2) + Math.Pow(m.Position.Longitude - Number(args[1]), 2)));
+                    Check(marker != null, "no marker on the map");
+                    Platform.RunOnUiThread(() => ShownMap().PerformMarkerClick(marker));
+                    break;
+                case "pan":
+                    var map = Platform.RunOnUiThread(ShownMap) ?? throw new InvalidOperationException("no map on the screen");
+                    Platform.RunOnUiThread(() => map.PerformGesture(new Android.Gms.Maps.Model.CameraPosition(new Android.Gms.Maps.Model.LatLng(Number(args[0]), Number(args[1])),
+                        args.Length > 2 ? (float)Number(args[2]) : map.CameraPosition.Zoom, map.CameraPosition.Tilt, map.CameraPosition.Bearing)));
+                    break;
                 case "screen":
                     Platform.RunOnUiThread(PrintScreen);
                     break;
@@ -170,6 +190,46 @@ namespace AndroidHost
                         _Out.WriteLine("  " + entry);
                     }
 
+                    break;
+                case "press":
+                    Check(Ui.LongPress(View(rest)) || Window(rest) is View pressed && Ui.Touch(pressed, 0, 0, 700), "nothing happens on a long press of " + rest);
+                    break;
+                case "drag":
+                    Check(Window(args[0]) is View dragged && Ui.Touch(dragged, (int)Number(args[1]), (int)Number(args[2]), 0), "no window with " + args[0] + " to drag");
+                    break;
+                case "home":
+                    Platform.PressHome();
+                    break;
+                case "rotate":
+                    var landscape = rest == "landscape";
+                    Platform.DisplayRotation = landscape ? SurfaceOrientation.Rotation90 : SurfaceOrientation.Rotation0;
+                    var configuration = new Android.Content.Res.Configuration { Orientation = landscape ? Android.Content.Res.Orientation.Landscape : Android.Content.Res.Orientation.Portrait };
+                    (configuration.ScreenWidthDp, configuration.ScreenHeightDp) = landscape ? (configuration.ScreenHeightDp, configuration.ScreenWidthDp) : (configuration.ScreenWidthDp, configuration.ScreenHeightDp);
+                    Platform.ChangeConfiguration(configuration);
+                    break;
+                case "remove" when rest == "task":
+                    Platform.RemoveTask();
+                    break;
+                case "notification":
+                    var notification = Platform.RunningServices.Select(s => s.ForegroundNotification).FirstOrDefault(n => n != null);
+                    var intent = rest.Length == 0 ? notification?.ContentIntent : notification?.Actions.FirstOrDefault(a => a.Title == rest).Intent;
+                    Check(intent != null, "no notification" + (rest.Length == 0 ? "" : " action " + rest));
+                    Platform.RunOnUiThread(intent.Send);
+                    break;
+                case "widget":
+                    var provider = Platform.Application.GetType().Assembly.GetTypes().First(t => typeof(Android.Appwidget.AppWidgetProvider).IsAssignableFrom(t));
+                    if (rest == "add")
+                    {
+                        Platform.AddAppWidget(provider);
+                    }
+                    else
+                    {
+                        Check(Platform.RunOnUiThread(() => Android.Appwidget.AppWidgetManager.GetInstance(Platform.Application).ViewsOf(provider)?.PerformClick(Id(rest)) == true), "no widget view " + rest);
+                    }
+
+                    Platform.WaitIdle();
+                    var views = Android.Appwidget.AppWidgetManager.GetInstance(Platform.Application).ViewsOf(provider);
+                    _Out.WriteLine($"  widget: icon alpha {views?.ValueOf(Id("icon"), "setImageAlpha")}");
                     break;
                 default:
                     throw new ArgumentException("unknown step " + parts[0]);
@@ -233,10 +293,10 @@ namespace AndroidHost
         /// <summary>The view with the id in the top dialog or the current activity, else in an overlay window.</summary>
         private static View View(string name)
         {
-            // ID:N is the N-th view with the id in the top dialog or the screen, as in the rows of a list.
+            // ID:N is the N-th view with the id in the top dialog, the screen or an overlay window, as in the rows of a list.
             if (name.Split(':') is [var row, var number])
             {
-                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView)
+                return Platform.RunOnUiThread(() => Platform.ShownDialogs.Reverse().Select(d => d.Window.DecorView).Append(Platform.CurrentActivity?.Window.DecorView).Concat(Platform.Overlays.Reverse())
                     .Select(root => Views(root).Where(v => v.Id == Id(row)).ElementAtOrDefault(int.Parse(number) - 1)).FirstOrDefault(v => v != null))
                     ?? throw new InvalidOperationException("no view " + name + " on the screen");
             }
@@ -245,6 +305,13 @@ namespace AndroidHost
             return Ui.Find(id)
                 ?? Platform.RunOnUiThread(() => Platform.Overlays.Reverse().Select(o => o.FindViewById(id)).FirstOrDefault(v => v != null))
                 ?? throw new InvalidOperationException("no view " + name + " on the screen");
+        }
+
+        /// <summary>The overlay window that holds the view with the id.</summary>
+        private static View Window(string name)
+        {
+            var id = Id(name);
+            return Platform.RunOnUiThread(() => Platform.Overlays.Reverse().FirstOrDefault(o => o.FindViewById(id) != null));
         }
 
         private static void StartActivity(string name, string data)
@@ -330,7 +397,8 @@ namespace AndroidHost
 
             foreach (var overlay in Platform.Overlays)
             {
-                _Out.WriteLine("  overlay");
+                var at = overlay.LayoutParameters as WindowManagerLayoutParams;
+                _Out.WriteLine(at != null ? $"  overlay at {at.X},{at.Y} size {at.Width}x{at.Height}" : "  overlay");
                 Print(overlay, 4);
             }
 
@@ -361,14 +429,13 @@ namespace AndroidHost
             }
 
             var name = view.Id != Android.Views.View.NoId ? ResourceTable.NameOf(view.Id)?.Name : null;
-            var text = (view as TextView)?.Text;
+            var text = (view as TextView)?.Text ?? DrawnText(view);
             if (name != null || !string.IsNullOrEmpty(text))
             {
                 var state = view switch
                 {
                     CompoundButton b => b.Checked ? " (on)" : " (off)",
                     ProgressBar p => $" ({p.Progress}/{p.Max})",
-                    SpeedtrapAlertAndroid.CustomViews.SpeedLimitSign s => $" ({s.SpeedLimit})",
                     _ => "",
                 };
                 // A shape the app colours (the background of an icon...) shows its colour.
@@ -404,6 +471,47 @@ namespace AndroidHost
                         yield return child;
                     }
                 }
+            }
+        }
+
+        /// <summary>The texts that one of the app's own views draws.</summary>
+        private static string DrawnText(View view)
+        {
+            if (view.GetType().Assembly == typeof(View).Assembly)
+            {
+                return null;
+            }
+
+            var canvas = new Android.Graphics.Canvas();
+            view.Draw(canvas);
+            return string.Join(" ", canvas.Texts.Select(t => t.Trim()).Where(t => t.Length > 0));
+        }
+
+        /// <summary>The map of the current activity, once it is ready.</summary>
+        private static Android.Gms.Maps.GoogleMap ShownMap() =>
+            (Platform.CurrentActivity as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager.Fragments.OfType<Android.Gms.Maps.SupportMapFragment>().LastOrDefault()?.Map;
+
+        /// <summary>Prints the camera, the markers (with their icon when it is a drawable) and the lines of the map.</summary>
+        private void PrintMap()
+        {
+            var map = ShownMap();
+            if (map == null)
+            {
+                _Out.WriteLine("  no map");
+                return;
+            }
+
+            var camera = map.CameraPosition;
+            _Out.WriteLine(FormattableString.Invariant($"  camera {camera.Target.Latitude:0.000000},{camera.Target.Longitude:0.000000} zoom {camera.Zoom:0.0} bearing {camera.Bearing:0}{(map.MapType == Android.Gms.Maps.GoogleMap.MapTypeSatellite ? " satellite" : "")}{(map.TrafficEnabled ? " traffic" : "")}"));
+            foreach (var marker in map.Markers)
+            {
+                var icon = marker.Icon?.ResourceId > 0 ? ResourceTable.NameOf(marker.Icon.ResourceId)?.Name : "bitmap";
+                _Out.WriteLine(FormattableString.Invariant($"  marker {marker.Position.Latitude:0.000000},{marker.Position.Longitude:0.000000} {icon}"));
+            }
+
+            foreach (var line in map.Polylines)
+            {
+                _Out.WriteLine(FormattableString.Invariant($"  line #{line.Color:X8} {string.Join(" ", line.Points.Select(p => FormattableString.Invariant($"{p.Latitude:0.000000},{p.Longitude:0.000000}")))}"));
             }
         }
 

@@ -126,6 +126,17 @@ namespace Android.StandIn
                 }
 
                 WriteLog("intent", intent.ToString());
+
+                // A picker the app waits on covers it: the app goes to the background until it answers.
+                if (caller != null && requestCode >= 0)
+                {
+                    Post(() =>
+                    {
+                        Pause(caller);
+                        Stop(caller);
+                    });
+                }
+
                 return;
             }
 
@@ -270,7 +281,23 @@ namespace Android.StandIn
 
             if (request.Caller != null && request.RequestCode >= 0)
             {
-                Post(() => request.Caller.PerformActivityResult(request.RequestCode, result, data));
+                // The result comes once the caller is started again, before it is resumed, as on a phone.
+                Post(() =>
+                {
+                    var caller = request.Caller;
+                    if (caller.State == ActivityState.Stopped)
+                    {
+                        caller.PerformStart();
+                        caller.State = ActivityState.Started;
+                        Dispatch(c => c.OnActivityStarted(caller));
+                    }
+
+                    caller.PerformActivityResult(request.RequestCode, result, data);
+                    if (CurrentActivity == caller)
+                    {
+                        Resume(caller);
+                    }
+                });
             }
 
             WaitIdle();
@@ -294,15 +321,31 @@ namespace Android.StandIn
             WaitIdle();
         }
 
-        /// <summary>Selects an options menu item (or the Up button, Android.Resource.Id.Home) of the current activity; a
-        /// disabled item can't be selected.</summary>
+        /// <summary>The home key: the app's shown activity is paused and stopped, the app goes to the background.</summary>
+        public static void PressHome()
+        {
+            RunOnUiThread(() =>
+            {
+                var top = CurrentActivity;
+                if (top != null)
+                {
+                    Pause(top);
+                    Stop(top);
+                }
+            });
+            WaitIdle();
+        }
+
+        /// <summary>Selects an options menu item (or the Up button, Android.Resource.Id.Home) of the current activity; false
+        /// when it shows no such item or a disabled one.</summary>
         public static bool SelectOptionsItem(int itemId)
         {
             var result = RunOnUiThread(() =>
             {
                 var activity = CurrentActivity;
                 var item = activity?.OptionsMenu?.FindItem(itemId) ?? (itemId == Android.Resource.Id.Home ? new MenuItem(itemId, null) : null);
-                return item != null && item.IsEnabled && activity.OnOptionsItemSelected(item);
+                // An enabled item reaches the activity whatever it answers (an item it leaves to its base answers false).
+                return item != null && item.IsEnabled && (activity.OnOptionsItemSelected(item) || true);
             });
             WaitIdle();
             return result;
