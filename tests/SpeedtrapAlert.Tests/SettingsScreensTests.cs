@@ -279,6 +279,9 @@ public class SettingsScreensTests : IDisposable
         Assert.Equal(App.Current.RegionSystem.ConvertAndFormatSpeed(100), View<TextView>(Resource.Id.speed).Text);
         var web = View<TextView>(Resource.Id.web_stats);
         Assert.True(SpinWait.SpinUntil(() => Platform.RunOnUiThread(() => web.Text).Split(" / ")[0] != "0", 10000));
+        // The realtime request has ended (answered or failed) before the text is shared.
+        Assert.True(SpinWait.SpinUntil(() => App.Current.CommSystem.ActiveClients.Length == 0, 10000));
+        Platform.WaitIdle();
         Assert.True(Platform.SelectOptionsItem(Resource.Id.share_menu));
         var shared = Platform.ExternalRequests.Last().Intent.GetParcelableExtra(Intent.ExtraIntent) as Intent;
         Assert.Equal(Intent.ActionSend, shared.Action);

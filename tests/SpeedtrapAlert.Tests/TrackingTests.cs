@@ -46,6 +46,9 @@ public class TrackingTests
                 });
                 // The first fix waits for the region lookup; fixes arriving meanwhile would be dropped.
                 Assert.True(SpinWait.SpinUntil(() => tracking.GeolocatorEventsCount == i + 1, 5000));
+                // The heading is taken from the first leg on, not held at north until the start is over.
+                if (i >= 2)
+                    Assert.Equal(90, viewModel.Heading, 0.5);
             }
 
             Assert.False(viewModel.NoGPSSignal);

@@ -785,6 +785,7 @@ namespace BraveRia.SpeedtrapAlert.LocationTracking
                         _Locations[0].MeasuredSpeed = newLocation.MeasuredSpeed;
 
                         Speed = newLocation.MeasuredSpeed;
+                        Heading = heading;
                     }
 
                     //the heading is checked against the last valid point
