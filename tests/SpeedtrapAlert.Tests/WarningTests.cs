@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Android.App;
 using Android.Content;
 using Android.StandIn;
 using Android.Widget;
@@ -140,6 +141,28 @@ public class WarningTests
         {
             Platform.GrantedPermissions.Remove(Android.Manifest.Permission.SystemAlertWindow);
         }
+    }
+
+    /// <summary>
+    /// With the "Notifications" setting on, the warning of a camera ahead is also in the notification
+    /// area, with its name and falling distance, and is gone once the camera is passed; with it off,
+    /// nothing is posted.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AWarningIsInTheNotificationAreaWhileTheSettingIsOn(bool on)
+    {
+        var manager = (NotificationManager)new ContextWrapper(null).GetSystemService(Context.NotificationService);
+        using var drive = new Drive(Camera(1000), new AppSettings { ScreenNotifications = on });
+
+        drive.To(800, 72);
+        Assert.Equal(on, manager.PostedNotifications.TryGetValue(WarningSystem.ID_NOTIFICATION_WARNING, out var shown));
+        Assert.Equal(on ? "Fixed camera - 200" : null, shown?.ToString().TrimEnd());
+
+        drive.To(1050, 72);
+        Assert.False(manager.PostedNotifications.ContainsKey(WarningSystem.ID_NOTIFICATION_WARNING));
+        Assert.Equal(on, drive.Log.Any(l => l.StartsWith("notification cancelled")));
     }
 
     /// <summary>

@@ -135,8 +135,7 @@ namespace SpeedtrapAlertAndroid.Warning
                 window.Pictogram.Modifier = modifier >= 0 ? _GraphicSystem.MarkerModifiers?[modifier] : null;
             }
             window.SmallPictogram?.SetImageBitmap(Pictogram(s));
-            window.Distance?.SetDistance(_TimeToCameraMode && warning.Section == null ? RegionSystem.FormatTime(warning.TimeLeftToDisplay(speed), true, ' ') :
-                RegionSystem.ConvertAndFormatDistance(warning.DistanceToDisplay, true, ' '), ' ');
+            window.Distance?.SetDistance(DistanceText(warning, speed), ' ');
             if (window.Progress != null)
                 window.Progress.Progress = warning.Progress;
             if (window.SpeedLimit != null && warning.SpeedLimit > 0)
@@ -161,5 +160,12 @@ namespace SpeedtrapAlertAndroid.Warning
             }
             window.ClearSecondaryAlerts(used);
         }
+
+        /// <summary>
+        /// The distance to the warning's speedtrap, or the time left in time-to-camera mode.
+        /// </summary>
+        protected string DistanceText(SpeedtrapWarning warning, double speed) =>
+            _TimeToCameraMode && warning.Section == null ? RegionSystem.FormatTime(warning.TimeLeftToDisplay(speed), true, ' ') :
+                RegionSystem.ConvertAndFormatDistance(warning.DistanceToDisplay, true, ' ');
     }
 }

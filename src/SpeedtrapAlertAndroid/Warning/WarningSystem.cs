@@ -574,12 +574,19 @@ namespace SpeedtrapAlertAndroid.Warning
             }
 
             UpdatePopup(warnings, primary);
+            UpdateNotification(warnings, primary);
         }
 
         /// <summary>
         /// Shows the primary warning in the popup window, or removes the popup when there is none.
         /// </summary>
         partial void UpdatePopup(IList<SpeedtrapWarning> warnings, int primary);
+
+        /// <summary>
+        /// Shows the primary warning also in the notification area while the setting is on, or
+        /// removes its notification when there is none.
+        /// </summary>
+        partial void UpdateNotification(IList<SpeedtrapWarning> warnings, int primary);
 
         protected void RaiseGeometryVisualization(string id, IList<CartesianValue> path, Speedtrap speedtrap)
         {

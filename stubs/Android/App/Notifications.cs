@@ -1,6 +1,6 @@
-// Stand-in for the Android platform: notifications and their channels, Bluetooth (paired and connected
-// devices, whose connection the system broadcasts) and app widgets on the home screen (their remote views
-// kept as last set, their taps firing the views' pending intents).
+// Stand-in for the Android platform: notifications (posted, updated, cancelled) and their channels, Bluetooth
+// (paired and connected devices, whose connection the system broadcasts) and app widgets on the home screen
+// (their remote views kept as last set, their taps firing the views' pending intents).
 using Android.App;
 using Android.Appwidget;
 using Android.Bluetooth;
@@ -71,10 +71,11 @@ namespace Android.App
         }
     }
 
-    /// <summary>The notification service: the channels the app has made.</summary>
+    /// <summary>The notification service: the channels the app has made and the notifications it has posted.</summary>
     public class NotificationManager : Java.Lang.Object
     {
         private readonly Dictionary<string, NotificationChannel> _Channels = new();
+        private readonly Dictionary<int, Notification> _Posted = new();
 
         internal NotificationManager()
         {
@@ -98,6 +99,43 @@ namespace Android.App
             {
                 _Channels.TryAdd(channel.Id, channel);
             }
+        }
+
+        /// <summary>The notifications in the notification area, by id.</summary>
+        public IReadOnlyDictionary<int, Notification> PostedNotifications
+        {
+            get
+            {
+                lock (_Posted)
+                {
+                    return new Dictionary<int, Notification>(_Posted);
+                }
+            }
+        }
+
+        /// <summary>Shows the notification, or updates the one with the same id.</summary>
+        public void Notify(int id, Notification notification)
+        {
+            lock (_Posted)
+            {
+                _Posted[id] = notification;
+            }
+
+            Platform.WriteLog("notification", "#" + id + ": " + notification);
+        }
+
+        /// <summary>Removes the notification with the id, if it is shown.</summary>
+        public void Cancel(int id)
+        {
+            lock (_Posted)
+            {
+                if (!_Posted.Remove(id))
+                {
+                    return;
+                }
+            }
+
+            Platform.WriteLog("notification cancelled", "#" + id);
         }
     }
 }
