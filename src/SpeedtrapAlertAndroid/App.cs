@@ -419,6 +419,7 @@ namespace SpeedtrapAlertAndroid
             {
                 case AppSettings.PREFERENCES_KEY_UNITS:
                     RegionSystem.Units = (UnitsType)Settings.Units;
+                    TrackingSystem.IterateViewModels(vm => (vm as TrackingSystemViewModelBase)?.ChangeUnits());
                     break;
                 case AppSettings.PREFERENCES_KEY_AUDIO_GAIN_FOCUS:
                     AudioSystem.GainAudioFocus = Settings.GainAudioFocus;

@@ -120,8 +120,9 @@ public class SettingsScreensTests : IDisposable
     }
 
     /// <summary>
-    /// A list setting shows its chosen label and is stored and applied; a switch is applied at
-    /// once; a nested screen opens and Back returns; a sub-screen opens by its intent action.
+    /// A list setting shows its chosen label and is stored and applied (the units also on the
+    /// main screen that is open); a switch is applied at once; a nested screen opens and Back
+    /// returns; a sub-screen opens by its intent action.
     /// </summary>
     [Fact]
     public void SettingsShowStoreAndApplyTheValuesAndOpenTheirScreens()
@@ -130,6 +131,13 @@ public class SettingsScreensTests : IDisposable
         Assert.Equal("metric", Stored.GetString("Units", null));
         Assert.Equal("km/h, metres", Ui.Preferences().Single(p => p.Key == "Units").Summary);
         Assert.Equal(UnitsType.Metric, App.Current.RegionSystem.Units);
+        // On a phone in the United States, the main screen's gauge shows the new units without a restart.
+        using (var phone = new Phone { Locale = "en_US.UTF-8" })
+        {
+            var output = phone.Run(Phone.FirstRun + "button negative\nfix 52.52 13.398 50 90\nscreen\ndrawer navigation_settings\npref Units = metric\nback\nscreen\n");
+            Assert.Contains("gauge DashboardGauge \"mph ", Phone.Step(output, "screen"));
+            Assert.Contains("gauge DashboardGauge \"km/h ", Phone.Step(output, "screen", 1));
+        }
 
         bool realtime = App.Current.Settings.UseRealtimeAlerts;
         Assert.True(Ui.TapPreference("AdvancedSettings_Realtime_Use"));
