@@ -53,14 +53,15 @@ public class BackgroundTests : IDisposable
 
     /// <summary>
     /// In the background with the service running, the floating widget shows the gauge; dragged, its place is stored
-    /// and it comes back there, also after the screen turned and back; a tap returns to the map, a long press offers the return and the stop. Set to the
+    /// and it comes back there, also after the screen turned (where a drag keeps to the turned screen) and back; a tap
+    /// returns to the map, a long press offers the return and the stop. Set to the
     /// speedometer, it shows that, with the limit of the road it is on.
     /// </summary>
     [Fact]
     public void Floating_widget_shows_while_in_the_background_and_keeps_its_place()
     {
         string output = Run(FirstRun + "home\nscreen\ndrag dashboardGaugeView -200 300\ntap dashboardGaugeView\nscreen\nhome\nscreen\n"
-            + "rotate landscape\nscreen\nrotate portrait\nscreen\npress dashboardGaugeView\ntap returnToMapButton\n");
+            + "rotate landscape\nscreen\ndrag dashboardGaugeView -100 100\nrotate portrait\nscreen\npress dashboardGaugeView\ntap returnToMapButton\n");
 
         var at = Regex.Match(Step(output, "screen"), @"overlay at (\d+),(\d+) size (\d+)x\3\n *dashboardGaugeView DashboardGauge ""[^""\n]*""\n");
         Assert.True(at.Success, output);
@@ -72,7 +73,10 @@ public class BackgroundTests : IDisposable
         Assert.StartsWith("  activity MainActivity", Step(output, "screen", 1));
         Assert.Contains($"overlay at {x - 200},{y + 300} size 375x375", Step(output, "screen", 2));
         // Turned, it goes to the place kept for landscape, none yet: 20 px from the right of the 1920 px wide screen.
-        Assert.Contains("overlay at 1525,", Step(output, "screen", 3));
+        var landscape = Regex.Match(Step(output, "screen", 3), @"overlay at 1525,(\d+) ");
+        Assert.True(landscape.Success, output);
+        // Dragged there, it keeps to the limits of the turned screen.
+        Assert.Equal((1425, int.Parse(landscape.Groups[1].Value) + 100), (Preference("BackgroundMode_FloatingWidget_Position_Landscape_X"), Preference("BackgroundMode_FloatingWidget_Position_Landscape_Y")));
         Assert.Contains($"overlay at {x - 200},{y + 300} size 375x375", Step(output, "screen", 4));
         Assert.Contains("overlay: returnToMapButton | stopServiceButton", Step(output, "press dashboardGaugeView"));
         Assert.Contains("overlay: none", Step(output, "tap returnToMapButton"));

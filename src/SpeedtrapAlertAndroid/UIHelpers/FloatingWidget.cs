@@ -55,6 +55,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
         public int WidgetSize { get; set; }
 
         protected View ActionLayout;
+        protected TouchListener WidgetTouchListener;
         protected CancellationTokenSource cancelToken;
         /// <summary>
         /// Where the sign sits: 0 hidden, 1 bottom-left, 2 bottom-right, 3 top-left, 4 top-right.
@@ -204,7 +205,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             touchListener.Click += widget.OnClick;
             touchListener.LongTap += widget.OnLongTap;
 
-            widget.Layout.SetOnTouchListener(touchListener);
+            widget.Layout.SetOnTouchListener(widget.WidgetTouchListener = touchListener);
 
             return widget;
         }
@@ -278,7 +279,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             touchListener.Click += widget.OnClick;
             touchListener.LongTap += widget.OnLongTap;
 
-            widget.Layout.SetOnTouchListener(touchListener);
+            widget.Layout.SetOnTouchListener(widget.WidgetTouchListener = touchListener);
 
             return widget;
         }
@@ -352,7 +353,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             touchListener.Click += widget.OnClick;
             touchListener.LongTap += widget.OnLongTap;
 
-            widget.Layout.SetOnTouchListener(touchListener);
+            widget.Layout.SetOnTouchListener(widget.WidgetTouchListener = touchListener);
 
             return widget;
         }
@@ -411,7 +412,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             touchListener.Click += widget.OnClick;
             touchListener.LongTap += widget.OnLongTap;
 
-            widget.Layout.SetOnTouchListener(touchListener);
+            widget.Layout.SetOnTouchListener(widget.WidgetTouchListener = touchListener);
 
             return widget;
         }
@@ -487,6 +488,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
         {
             Portrait = portrait;
             Metrics metrics = new Metrics(Context, WindowManager);
+            WidgetTouchListener.Metrics = metrics;
             int sizePx = (int)(WidgetSize * metrics.Density);
             var position = GetPosition(sizePx, portrait, Preferences, metrics);
 
