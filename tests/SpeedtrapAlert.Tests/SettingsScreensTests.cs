@@ -227,8 +227,9 @@ public class SettingsScreensTests : IDisposable
     }
 
     /// <summary>
-    /// The user picks the car among the paired devices and turns on auto start and stop; the car
-    /// connecting starts the alerts, another device doesn't, the car disconnecting stops them.
+    /// The user picks the car among the paired devices, turns on auto start and stop and picks the
+    /// alarm channel; the car connecting starts the alerts, with the test beep on that channel,
+    /// another device doesn't, the car disconnecting stops them.
     /// </summary>
     [Fact]
     public void TheChosenCarStartsAndStopsTheAlerts()
@@ -249,6 +250,8 @@ public class SettingsScreensTests : IDisposable
             Assert.Equal("Car kit", View<TextView>(Resource.Id.devices_list).Text);
             Ui.Tap(View<CheckBox>(Resource.Id.bt_autostart));
             Ui.Tap(View<CheckBox>(Resource.Id.bt_autostop));
+            var channels = View<Spinner>(Resource.Id.channels);
+            Ui.Select(channels, Enumerable.Range(0, channels.Adapter.Count).Single(i => channels.Adapter.GetItem(i).ToString() == "Alarm"));
             Platform.PressBack();
             Assert.Equal("AA:BB:CC:00:11:22", Stored.GetString("Bluetooth_Device", null));
 
@@ -259,6 +262,11 @@ public class SettingsScreensTests : IDisposable
             Platform.WaitIdle();
             Assert.True(App.ServiceIsRunning);
             Assert.True(App.BluetoothDeviceConnected);
+            // The test beep plays on the secondary channel picked by its label.
+            Platform.Launch(typeof(BeeperActivity));
+            Assert.True(Ui.Tap(View<ImageButton>(Resource.Id.beeper_test)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (_Log) return _Log.Any(l => l.StartsWith("sound: ") && l.Contains("(Alarm, ")); }, 5000));
+            Platform.PressBack();
             Platform.SetBluetoothConnected("AA:BB:CC:00:11:22", false);
             Platform.WaitIdle();
             Assert.False(App.ServiceIsRunning);
