@@ -60,7 +60,9 @@ public class SettingsScreensTests : IDisposable
             _Log.Add(line);
     }
 
-    bool Logged(string start) => SpinWait.SpinUntil(() => { lock (_Log) return _Log.Any(l => l.StartsWith(start, StringComparison.Ordinal)); }, 5000);
+    bool Logged(string start) => Logged(l => l.StartsWith(start, StringComparison.Ordinal));
+
+    bool Logged(Func<string, bool> match) => SpinWait.SpinUntil(() => { lock (_Log) return _Log.Any(match); }, 5000);
 
     static ISharedPreferences Stored => PreferenceManager.GetDefaultSharedPreferences(App.Context);
 
@@ -265,7 +267,7 @@ public class SettingsScreensTests : IDisposable
             // The test beep plays on the secondary channel picked by its label.
             Platform.Launch(typeof(BeeperActivity));
             Assert.True(Ui.Tap(View<ImageButton>(Resource.Id.beeper_test)));
-            Assert.True(SpinWait.SpinUntil(() => { lock (_Log) return _Log.Any(l => l.StartsWith("sound: ") && l.Contains("(Alarm, ")); }, 5000));
+            Assert.True(Logged(l => l.StartsWith("sound: ") && l.Contains("(Alarm, ")));
             Platform.PressBack();
             Platform.SetBluetoothConnected("AA:BB:CC:00:11:22", false);
             Platform.WaitIdle();

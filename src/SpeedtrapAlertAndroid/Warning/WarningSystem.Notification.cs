@@ -27,7 +27,6 @@ namespace SpeedtrapAlertAndroid.Warning
                 return;
             }
 
-            _NotificationState = WarningNotificationState.Required;
             manager.Notify(ID_NOTIFICATION_WARNING, new NotificationCompat.Builder(_Context, SpeedtrapAlertLocationService.ID_NOTIFICATION_CHANNEL)
                 .SetContentTitle(_AlertsManager.SpeedtrapName(warning.Speedtrap))
                 .SetContentText(DistanceText(warning, _Location?.KalmanSpeed ?? 0))
