@@ -262,9 +262,17 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Assert.Equal("toast: The database could not be read.", Platform.Log[^1]);
         // A reload while it downloads leaves the download going, with nothing to report.
         var logged = Platform.Log.Count;
+        using var reloaded = new ManualResetEventSlim();
+        EventHandler onChanged = (s, e) => reloaded.Set();
+        App.Current.DetectionSystem.SpeedtrapsChanged += onChanged;
         Popup(1);
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_remove));
         Assert.True(online.Downloading);
+        // The reload asks for the download again once its speedtraps are removed, in the background: the update waits
+        // for that, or it could end the download before the reload starts another.
+        Assert.True(reloaded.Wait(10000));
+        App.Current.DetectionSystem.SpeedtrapsChanged -= onChanged;
+        Platform.WaitIdle();
         Popup(1);
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_update));
         Until(() => !online.Downloading);
@@ -279,6 +287,8 @@ public class DatabasesTests : IDisposable, IClassFixture<ApiServerFixture>
         Assert.True(Ui.SelectPopupItem(Resource.Id.dbentry_delete));
         Assert.True(Ui.TapDialogButton(-1));
         Until(() => !App.Current.RadarSourcesManager.Sources.Any() && Speedtraps(file) == 0);
+        // The source leaves the list before its cache is deleted, in the same step on the UI thread.
+        Platform.WaitIdle();
         using var isoStore = IsolatedStorageFile.GetUserStoreForApplication();
         Assert.False(isoStore.FileExists(file.FileName));
     }
