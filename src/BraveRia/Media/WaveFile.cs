@@ -77,7 +77,7 @@ namespace BraveRia.Media
 		{
 			get
 			{
-				return 8 * DataSize / BitDepth;
+				return 8 * DataSize / (BitDepth * Channels);
 			}
 		}
 
@@ -94,7 +94,10 @@ namespace BraveRia.Media
 			// read header data
 			int size = Marshal.SizeOf(typeof(WaveFileHeader));
 
-			GCHandle handle = GCHandle.Alloc(reader.ReadBytes(size), GCHandleType.Pinned);
+			byte[] headerBytes = reader.ReadBytes(size);
+			if (headerBytes.Length < size)
+				throw new EndOfStreamException();
+			GCHandle handle = GCHandle.Alloc(headerBytes, GCHandleType.Pinned);
 			WaveFileHeader header = (WaveFileHeader)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(WaveFileHeader));
 			handle.Free();
 
