@@ -140,7 +140,7 @@ namespace BraveRia.RoadNetwork
                 double headingDiff = Math.Abs(Spherical.SphericalExtension.BearingsDiff(headingOnStart, SphericalExtension.OppositeBearing(HeadingOnEnd), false));
                 // BearingsDiff is compared against Pi/2, so bearing differences here are in
                 // radians.
-                if (headingDiff < double.Pi / 2) return double.PositiveInfinity; //bended more than 90 degrees
+                if (headingDiff > double.Pi / 2) return double.PositiveInfinity; //bended more than 90 degrees
 
                 OSMNode end = Nodes.Last(); //End of route
 
