@@ -168,11 +168,13 @@ public class AleLocation : Cartesian
             Accuracy = location.Accuracy;
             DilutionOfPrecision = location.DilutionOfPrecision;
             Timestamp = location.Timestamp;
+            LocalTimestamp = location.LocalTimestamp;
             LocationProvider = location.LocationProvider;
             _MeasuredSpeed = location.MeasuredSpeed;
             // Copies to the backing fields directly so HasSpeed and HasHeading are taken from the
             // source rather than forced to true by the setters.
             _Heading = location.Heading;
+            _ProposedHeading = location.ProposedHeading;
             Distance = location.Distance;
             TimeInterval = location.TimeInterval;
             KalmanSpeed = location.KalmanSpeed;
