@@ -108,9 +108,9 @@ namespace BraveRia.SpeedtrapAlert.Communication
             lock (_LockObject)
             {
                 // Here cancellation runs under the lock, relying on reentrancy if a client
-                // completes synchronously; such a completion removes it from _Clients during
-                // enumeration.
-                foreach (var client in _Clients)
+                // completes synchronously; such a completion removes it from _Clients, so a copy
+                // is enumerated.
+                foreach (var client in _Clients.ToArray())
                     client.CancelCommunication();
             }
             return 0;
