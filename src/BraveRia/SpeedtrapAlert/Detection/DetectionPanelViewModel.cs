@@ -30,9 +30,9 @@ namespace BraveRia.SpeedtrapAlert.Detection
             {
                 // Adds the great-circle arc length of each segment up to Node, treating the points
                 // as unit vectors on a sphere of radius 6,371 km. For example, a cosine of
-                // 0.9999999 gives about 4.47e-4 rad, or roughly 2.85 km. A cosine rounded above 1
-                // makes Acos return NaN.
-                ret += Math.Acos(polyline[i - 1].Cosine(polyline[i])) * 6.371e+06;
+                // 0.9999999 gives about 4.47e-4 rad, or roughly 2.85 km. A cosine rounded outside
+                // [-1, 1] is clamped so that Acos stays defined.
+                ret += Math.Acos(Math.Max(-1.0, Math.Min(1.0, polyline[i - 1].Cosine(polyline[i])))) * 6.371e+06;
             }
             return ret + DistanceFromNode;
         }
