@@ -483,13 +483,14 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork.Manager
 
         public bool SaveRoadNetworksList()
         {
-            var files = Files;
+            List<T> files;
             var ret = true;
 
             lock (_LockObject)
             {
-                // Files was captured before the lock, so saving after ResetState has run returns
+                // Files is read under the lock, so saving after ResetState has run returns
                 // false.
+                files = Files;
                 if (files != null)
                 {
                     using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
