@@ -248,7 +248,8 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork
         /// <summary>
         /// Downloads to a temporary file under shared/transfers and replaces the stored package
         /// only after the whole body has arrived. On cancel or failure the previous load and update
-        /// state is restored.
+        /// state is restored, except that the entry becomes NotLoaded once the stored package has
+        /// been deleted.
         /// </summary>
         protected async Task StartDownload(HttpClient client, CancellationTokenSource cts)
         {
@@ -263,6 +264,7 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork
             {
                 IsolatedStorageFileStream isoStream = null;
                 BinaryWriter isoWriter = null;
+                bool oldFileDeleted = false;
                 // The temporary name is the last Url segment plus the extension. For example,
                 // ".../maps/de" with UseZip gives "shared/transfers/de.zip".
                 downloadFile = "shared/transfers/" + Url[(Url.LastIndexOf('/') + 1)..] + (UseZip ? ".zip" : ".rndb");
@@ -324,7 +326,10 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork
                     // Deleted before the move, because MoveFile fails if the target file already
                     // exists.
                     if (isoStore.FileExists(fileName))
+                    {
                         isoStore.DeleteFile(fileName);
+                        oldFileDeleted = true;
+                    }
 
                     if (UseZip)
                     {
@@ -351,7 +356,7 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork
                 catch (TaskCanceledException)
                 {
                     LastError = CancelledByUserMessage;
-                    LoadState = _SavedLoadState;
+                    LoadState = oldFileDeleted ? RoadNetworkFileLoadState.NotLoaded : _SavedLoadState;
                     UpdateRequired = _SavedUpdateRequired;
 
                     RaiseCommunicationCompletedEvent(CommunicationStatus.Cancelled, 0);
@@ -372,7 +377,7 @@ namespace BraveRia.SpeedtrapAlert.RoadNetwork
                         LastError = ex.Message;
                         res = CommunicationStatus.Failed;
                     }
-                    LoadState = _SavedLoadState;
+                    LoadState = oldFileDeleted ? RoadNetworkFileLoadState.NotLoaded : _SavedLoadState;
                     UpdateRequired = _SavedUpdateRequired;
 
                     RaiseCommunicationCompletedEvent(res, 0);
