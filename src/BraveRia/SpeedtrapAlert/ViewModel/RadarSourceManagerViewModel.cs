@@ -23,13 +23,20 @@ namespace BraveRia.SpeedtrapAlert.ViewModel
 
         public override void OnDataContextChange(int changedValues, IModelDataContext value)
         {
-            // Codes 0 and 1 rebuild the whole list as a new collection, so views bound to the old
-            // Items instance keep showing it until they rebind.
+            // Codes 0 and 1 rebuild the whole list inside the existing Items collection, so bound
+            // views follow the change without rebinding.
             if (changedValues == 0 || changedValues == 1)
             {
                 RadarSourcesManager dc = DataContext as RadarSourcesManager;
                 RadarSourceViewModel vm;
-                Items = new ObservableCollection<RadarSourceViewModel>();
+                if (Items == null)
+                {
+                    Items = new ObservableCollection<RadarSourceViewModel>();
+                }
+                else
+                {
+                    Items.Clear();
+                }
                 dc.IterateSources((src) => 
                 {
                     vm = new RadarSourceViewModel();
