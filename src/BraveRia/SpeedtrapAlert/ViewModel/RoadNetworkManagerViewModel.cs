@@ -33,6 +33,13 @@ namespace BraveRia.SpeedtrapAlert.ViewModel
             if (changedValues == 0 || changedValues == 1)
             {
                 RoadNetworkFileViewModel vm;
+                if (Items != null)
+                {
+                    foreach (RoadNetworkFileViewModel old in Items)
+                    {
+                        old.DataContext = null;
+                    }
+                }
                 Items = [];
                 (DataContext as ModelDataContext).IterateChildren((ch) =>
                 {
