@@ -134,7 +134,7 @@ public class MainScreenTests : IDisposable
     }
 
     /// <summary>
-    /// Driving along: the gauge shows the speed; the map follows the car turned to its heading and marks the cameras,
+    /// Parked, then driving along: the gauge shows the speed; the map follows the car turned to its heading and marks the cameras,
     /// shows the centre cross with the distance and time to a place panned to, zooms and comes back to the car; the
     /// drawer turns auto-rotation off, sets the map mode and traffic, switches to the dashboard, and opens the other
     /// screens and the help page.
@@ -145,14 +145,15 @@ public class MainScreenTests : IDisposable
         using var phone = new Phone { Locale = "en_US.UTF-8" };
         phone.WriteFile("cams.txt", Cameras);
         phone.WriteTrack("drive.txt", 13.395, 50, 50, 50, 50, 50, 50);
-        var output = phone.Run(Phone.FirstRun + "button positive\ngrant\npick cams.txt\ntrack drive.txt x4\nwait 1\nscreen\nmap\n" +
+        var output = phone.Run(Phone.FirstRun + "button positive\ngrant\npick cams.txt\nfix 52.52 13.395 0 90\nwait 1\nfix 52.52 13.395 0 90\nscreen\ntrack drive.txt x4\nwait 1\nscreen\nmap\n" +
             "pan 52.520 13.400\nscreen\ntap zoomplusButton\nscreen\ntap trackmeButton\nmap\ndrawer navigation_followme_autorotate\nmap\n" +
             "drawer navigation_map_mode\nswitch mapmode_3_RadioButton on\nbutton positive\ndrawer navigation_traffic\nmap\n" +
             "drawer navigation_dashboard\nscreen\n" +
             "drawer navigation_headsup\nscreen\nback\ndrawer navigation_status\nscreen\nback\ndrawer navigation_settings\nscreen\nback\ndrawer navigation_about\nscreen\nback\n" +
             "drawer navigation_help\n");
 
-        var driving = Phone.Step(output, "screen");
+        Assert.Contains("gauge DashboardGauge \"mph AVG 0 0\"", Phone.Step(output, "screen"));
+        var driving = Phone.Step(output, "screen", 1);
         Assert.Matches(@"gauge DashboardGauge ""mph AVG [\d.]+ 31""", driving);
         Assert.DoesNotContain("speedLimitSign", driving);
         // The map follows the car turned to its heading (east), with the cameras marked.
@@ -160,19 +161,19 @@ public class MainScreenTests : IDisposable
         Assert.Matches(@"camera 52\.52\d*,13\.39\d* zoom [\d.]+ bearing 90", following);
         Assert.Contains("marker 52.520000,13.400000 bitmap", following);
         Assert.Contains("marker 52.520000,13.402000 bitmap", following);
-        Assert.Matches(@"mapCenterCross MapCenterCross ""[\d.]+ yd \d+ s""", Phone.Step(output, "screen", 1));
-        Assert.Contains("zoom_indicator TextView \"17.5\"", Phone.Step(output, "screen", 2));
+        Assert.Matches(@"mapCenterCross MapCenterCross ""[\d.]+ yd \d+ s""", Phone.Step(output, "screen", 2));
+        Assert.Contains("zoom_indicator TextView \"17.5\"", Phone.Step(output, "screen", 3));
         Assert.Matches(@"camera 52\.52\d*,13\.39\d* zoom 17\.0 bearing 90", Phone.Step(output, "map", 1));
         Assert.Matches(@"camera [\d.,]+ zoom [\d.]+ bearing 0", Phone.Step(output, "map", 2));
         Assert.Contains("satellite traffic", Phone.Step(output, "map", 3));
-        var dashboard = Phone.Step(output, "screen", 3);
+        var dashboard = Phone.Step(output, "screen", 4);
         Assert.DoesNotContain("mapFrame", dashboard);
         Assert.Contains("gauge DashboardGauge", dashboard);
         Assert.Contains("navigation_map_mode \"Map mode\" (disabled)", dashboard);
-        Assert.Contains("activity HUDActivity", Phone.Step(output, "screen", 4));
-        Assert.Contains("activity StatusActivity", Phone.Step(output, "screen", 5));
-        Assert.Contains("activity SettingsActivity", Phone.Step(output, "screen", 6));
-        Assert.Contains("activity AboutActivity", Phone.Step(output, "screen", 7));
+        Assert.Contains("activity HUDActivity", Phone.Step(output, "screen", 5));
+        Assert.Contains("activity StatusActivity", Phone.Step(output, "screen", 6));
+        Assert.Contains("activity SettingsActivity", Phone.Step(output, "screen", 7));
+        Assert.Contains("activity AboutActivity", Phone.Step(output, "screen", 8));
         Assert.Contains("intent: Intent { act=android.intent.action.VIEW dat=http://127.0.0.1/help }", Phone.Step(output, "drawer navigation_help"));
         Assert.Equal(("false", "3", "true", "true"), (phone.Preference("Map_AutoRotate"), phone.Preference("Map_Mode"), phone.Preference("Map_Traffic"), phone.Preference("Mode_Dashboard")));
     }

@@ -688,7 +688,7 @@ namespace BraveRia.SpeedtrapAlert.ViewModel
                     formatted = newValue.ToString((precisionNeeded && newValue > EPSILON) ? "F1" : "F0");
                     }
                 }
-            else if (Math.Abs(Math.Round(newValue) - Math.Round(oldValue)) > EPSILON)
+            else if (changed || Math.Abs(Math.Round(newValue) - Math.Round(oldValue)) > EPSILON)
                 {
                 formatted = newValue.ToString("F0");
                 changed = true;
