@@ -939,6 +939,7 @@ namespace SpeedtrapAlertAndroid.Activities
                             granted = true;
                             App.Current.SuppressFloatingWidget();
                             FilePicker.PerformFileSearch(requestCode == PERMISSIONS_REQUEST_CODE_NEW ? 42 : 43, "*/*", this);
+                            break;
                         }
                     }
                 }
