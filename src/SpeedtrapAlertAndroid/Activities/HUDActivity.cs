@@ -440,6 +440,7 @@ namespace SpeedtrapAlertAndroid.Activities
 					warning = warnings[primary];
 
 				} else {
+					primary = 0;
 					warning = warnings[0];
 				}
 
