@@ -130,18 +130,20 @@ public class POITypesTests : IDisposable
 
     /// <summary>
     /// "Alert" can't be chosen for the eraser (a negative code) nor for a type that has an alert; a
-    /// blank name is refused on the type's screen and on the alert screen, which stay open.
+    /// blank name is refused on the type's screen (also by Save in the question on leaving) and on the alert screen,
+    /// which stay open.
     /// </summary>
     [Fact]
     public void Alert_is_off_where_an_alert_cannot_be_made_and_a_blank_name_is_refused()
     {
         string output = Host("start com.braveria.speedtraps.settings.poitypes\ntap txtName:1\nscreen\nback\n" +
-            "tap txtName:2\ntype activity_poi_et_name\nmenu menu_poi_save\nscreen\nmenu home\nbutton negative\n" +
+            "tap txtName:2\ntype activity_poi_et_name\nmenu menu_poi_save\nscreen\nmenu home\nbutton positive\nmenu home\nbutton negative\n" +
             "tap txtName:16\nmenu menu_poi_alert\ntype activity_alert_et_name\nmenu menu_alert_save\nscreen\n");
 
         var steps = output.Split("\n> ");
         Assert.Contains("menu_poi_alert \"Alert\" (disabled)", steps.First(p => p.StartsWith("screen")));
         Assert.Contains("toast: Enter a name.", steps.First(p => p.StartsWith("menu menu_poi_save")));
+        Assert.Contains("toast: Enter a name.", steps.First(p => p.StartsWith("button positive")));
         Assert.Contains("activity POIActivity", steps.Where(p => p.StartsWith("screen")).ElementAt(1));
         Assert.Contains("menu_poi_alert \"Alert\" (disabled)", steps.Where(p => p.StartsWith("screen")).ElementAt(1));
         Assert.Contains("toast: Enter a name.", steps.First(p => p.StartsWith("menu menu_alert_save")));

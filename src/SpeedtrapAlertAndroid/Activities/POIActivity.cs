@@ -103,7 +103,10 @@ public class POIActivity : BaseActivity
             .SetMessage(Resources.GetString(Resource.String.save_changes_message))
             .SetPositiveButton(Resources.GetString(Resource.String.activity_button_save), (sender, e) =>
             {
-                FinishAndSave(_POI);
+                if (string.IsNullOrWhiteSpace(Name.Text))
+                    Toast.MakeText(this, Resource.String.activity_poi_et_name_empty, ToastLength.Short).Show();
+                else
+                    FinishAndSave(_POI);
             })
             .SetNeutralButton(Resources.GetString(Resource.String.activity_button_back), (IDialogInterfaceOnClickListener)null)
             .SetNegativeButton(Resources.GetString(Resource.String.activity_button_cancel), (sender, e) =>
@@ -115,6 +118,8 @@ public class POIActivity : BaseActivity
 
     protected void SelectIcon()
     {
+        if (_POI is null)
+            return;
         var items = new List<SpeedtrapAlertAndroid.Graphics.IconListItem>();
         foreach (var item in App.Current.GraphicSystem.SpeedtrapMarkerIcons)
             if (item.Key > 0)
@@ -140,6 +145,8 @@ public class POIActivity : BaseActivity
 
     protected void SelectColor()
     {
+        if (_POI is null)
+            return;
         var picker = new SpeedtrapAlertAndroid.UIHelpers.ColorPicker(
             ArgbPalettes.OnlyMaterialDarks(208, false),
             _POI.ColorArgb,
