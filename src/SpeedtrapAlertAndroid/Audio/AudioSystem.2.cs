@@ -655,6 +655,8 @@ namespace SpeedtrapAlertAndroid.Audio
                 }
             }
             BluetoothA2DPConnected = bluetoothA2DP;
+            if (!incallMode && InCallMode == IncallModeState.EnabledActive)
+                StopBluetoothSco();
             InCallMode = incallMode ? IncallModeState.EnabledInactive : IncallModeState.Disabled;
         }
 
@@ -747,8 +749,8 @@ namespace SpeedtrapAlertAndroid.Audio
         /// </summary>
         public void Shutdown()
         {
-            // Focus and SCO are released only when no speech is queued; the queue is still cleared
-            // and all sound sources are released afterwards.
+            // Focus and SCO are released first when no speech is queued, otherwise after the
+            // synthesizer is shut down; the queue is cleared and all sound sources are released.
             if (SpeechQueue.Count == 0) // Don't interrupt speech
             {
                 if (FocusRequest != null)
@@ -761,6 +763,13 @@ namespace SpeedtrapAlertAndroid.Audio
             }
             SetMuteOnCall(false);
             ReleaseSynthesizer();
+            if (FocusRequest != null)
+            {
+                AudioManager.AbandonAudioFocusRequest(FocusRequest);
+                FocusRequest = null;
+            }
+            if (InCallMode == IncallModeState.EnabledActive)
+                StopBluetoothSco();
             ReleseAlertSounds();
             ReleaseBeeper();
             SpeechQueue.Clear();
@@ -1277,10 +1286,10 @@ namespace SpeedtrapAlertAndroid.Audio
         {
             // This reads _AlertSounds directly, which is null before CreateAlertSounds finishes
             // and after release.
-            if (!_AlertSounds.ContainsKey(effect))
+            if (_AlertSounds != null && !_AlertSounds.ContainsKey(effect))
             {
                 var track = await Task.Run(() => CreateAudioTrack(effect, EffectsAudioAttributes));
-                if (track != null)
+                if (track != null && _AlertSounds != null)
                     _AlertSounds[effect] = track;
             }
         }
