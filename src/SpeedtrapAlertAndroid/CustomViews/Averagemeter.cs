@@ -206,7 +206,7 @@ public class Averagemeter : GaugeWithScale
         // Redraw only when something visible changed; ScaleChanged decides whether a scale change
         // is large enough to matter.
         bool invalidate = avgAlert != _AverageAlertLevel || speedAlert != _PrimaryAlertLevel ||
-            avgGrowth != _AverageGrowth || ScaleChanged(_ScaleValue, scaleValue);
+            avgGrowth != _AverageGrowth || noGPS != _HideScale || ScaleChanged(_ScaleValue, scaleValue);
 
         if (average != Average)
         {
