@@ -92,7 +92,7 @@ namespace SpeedtrapAlertAndroid.CustomViews
         /// </summary>
         public static GaugeTheme Monochrome(Color foreColor, Color backColor)
         {
-            // AccentValueNormal is not set here, so it keeps the default Color value.
+            // AccentValueNormal uses the fore colour like the other value colours.
             return new GaugeTheme
             {
                 Background = backColor,
@@ -102,6 +102,7 @@ namespace SpeedtrapAlertAndroid.CustomViews
                 ScaleUnsafe = foreColor,
                 ScaleMediumAlert = foreColor,
                 ScaleHighAlert = foreColor,
+                AccentValueNormal = foreColor,
                 PrimaryValueNormal = foreColor,
                 PrimaryValueMediumAlert = foreColor,
                 PrimaryValueHighAlert = foreColor,
