@@ -37,8 +37,8 @@ namespace SpeedtrapAlertAndroid.CustomViews
         protected double _ScaleValueMin;
         protected ShapeDrawable _BackgroundShape;
         /// <summary>
-        /// Null means the label must be measured again; this is cleared on measure and whenever the
-        /// settings change.
+        /// Null means the label must be measured again; this is cleared on measure, whenever the
+        /// settings change and when the label's text changes.
         /// </summary>
         protected GaugeLabelSizes _UnitsLabelSizes;
         /// <summary>
@@ -159,6 +159,7 @@ namespace SpeedtrapAlertAndroid.CustomViews
                 if (_UnitsLabel != value)
                 {
                     _UnitsLabel = value;
+                    _UnitsLabelSizes = null;
                     Invalidate();
                 }
             }
@@ -462,7 +463,7 @@ namespace SpeedtrapAlertAndroid.CustomViews
                     double unsafeStepValue = (_ScaleUnsafeValue >= _ScaleValueMin + 0.5) ? (Math.Ceiling(_ScaleUnsafeValue / SCALE_DIVISION_STEP) * SCALE_DIVISION_STEP) : (Math.Round(_ScaleValueMin / SCALE_DIVISION_STEP) * SCALE_DIVISION_STEP);
                     // The angle is measured from the start of the arc, so e.g. 55 of 260 gives 290
                     // * 55 / 260 = about 61 degrees.
-                    double unsafeScaleSweepAngle = SCALE_SWEEP_ANGLE * unsafeStepValue / (_ScaleValueMax - _ScaleValueMin);
+                    double unsafeScaleSweepAngle = SCALE_SWEEP_ANGLE * (unsafeStepValue - _ScaleValueMin) / (_ScaleValueMax - _ScaleValueMin);
                     if (unsafeScaleSweepAngle > SCALE_SWEEP_ANGLE)
                     {
                         unsafeScaleSweepAngle = SCALE_SWEEP_ANGLE;
@@ -473,7 +474,7 @@ namespace SpeedtrapAlertAndroid.CustomViews
                 if (!_HideScale)
                 {
                     double stepValue = (_ScaleValue >= _ScaleValueMin + 0.5) ? (Math.Ceiling(_ScaleValue / SCALE_DIVISION_STEP) * SCALE_DIVISION_STEP) : (Math.Round(_ScaleValueMin / SCALE_DIVISION_STEP) * SCALE_DIVISION_STEP);
-                    double scaleSweepAngle = SCALE_SWEEP_ANGLE * stepValue / (_ScaleValueMax - _ScaleValueMin);
+                    double scaleSweepAngle = SCALE_SWEEP_ANGLE * Math.Max(0.0, stepValue - _ScaleValueMin) / (_ScaleValueMax - _ScaleValueMin);
                     if (scaleSweepAngle > SCALE_SWEEP_ANGLE)
                     {
                         scaleSweepAngle = SCALE_SWEEP_ANGLE;
