@@ -204,8 +204,8 @@ public class SpeedPictogram : View
         // Two-digit values are drawn 12.5% larger than three-digit ones; _Speed and _Label must
         // not be null when drawing.
         paint.TextSize = Height * (_Speed.Length > 2 ? DIGITS_TO_HEIGHT : DIGITS_TO_HEIGHT * 1.125f);
-        // This call overwrites rect with the text bounds, and the shadow code below then reads
-        // rect with those bounds.
+        // This call overwrites rect with the text bounds, so the shadow code below restores the
+        // tile bounds before reading rect.
         paint.GetTextBounds(_Speed, 0, _Speed.Length, rect);
 
         float textWidth = paint.MeasureText(_Speed);
@@ -231,6 +231,7 @@ public class SpeedPictogram : View
             paint.Color = Color.Argb(64, 0, 0, 0);
             paint.StrokeWidth = shadowOffset / 2;
 
+            rect.Set(0, 0, Width - (int)shadowOffset, Height - (int)shadowOffset);
             float shift = shadowOffset / 4;
             Path path = new();
             path.MoveTo(shadowOffset / 2, rect.Bottom + shift);
