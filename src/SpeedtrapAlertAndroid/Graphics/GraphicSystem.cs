@@ -174,7 +174,7 @@ namespace SpeedtrapAlertAndroid.Graphics
                 if (PictogramsIds.TryGetValue(indx, out int id))
                     SpeedtrapPictograms.Add(indx, BitmapFactory.DecodeResource(Context.Resources, id));
                 else
-                    SpeedtrapPictograms.Add(indx, BitmapFactory.DecodeResource(Context.Resources, 10));
+                    SpeedtrapPictograms.Add(indx, BitmapFactory.DecodeResource(Context.Resources, PictogramsIds[DefaultIcon]));
             }
         }
         /// <summary>
