@@ -760,7 +760,10 @@ namespace SpeedtrapAlertAndroid.Map
                 SectionPolylines = null;
             }
 
+            ContentArea = null;
+            TileLevel = -1;
             Map?.Clear();
+            MapCursor = null;
         }
 
         public void ShowGeometry(string id, IList<CartesianValue> route, uint strokeColor)
