@@ -138,6 +138,10 @@ namespace SpeedtrapAlertAndroid.Map
             // Convert bitmap to bytes.
             MemoryStream stream = new MemoryStream();
             bitmap.Compress(Bitmap.CompressFormat.Png, 100, stream);
+            paint.Dispose();
+            canvas.Dispose();
+            bitmap.Recycle();
+            bitmap.Dispose();
             return new Tile(tileSize, tileSize, stream.GetBuffer());
         }
 

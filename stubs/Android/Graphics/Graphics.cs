@@ -153,6 +153,11 @@ namespace Android.Graphics
 
         internal Config BitmapConfig { get; }
 
+        /// <summary>Frees the bitmap's pixels; this stand-in keeps none.</summary>
+        public void Recycle()
+        {
+        }
+
         public static Bitmap CreateBitmap(int width, int height, Config config)
         {
             if (width <= 0 || height <= 0)
