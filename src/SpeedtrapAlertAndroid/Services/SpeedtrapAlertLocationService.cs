@@ -119,6 +119,8 @@ namespace SpeedtrapAlertAndroid.Services
         public override void OnDestroy()
         {
             base.OnDestroy();
+            _Timer?.Dispose();
+            _Timer = null;
             if (LocProvider != null)
             {
                 LocProvider.RemoveUpdates();
