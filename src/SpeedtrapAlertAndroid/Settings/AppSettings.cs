@@ -2701,7 +2701,7 @@ namespace SpeedtrapAlertAndroid.Settings
             prefvalue = pref.GetString(PREFERENCES_KEY_LOOK_POPUPS_SIZE, null);
             _PopupsSizeIndex = IntValueFromText(Resource.Array.appSettingsSpeedEventSizeValues, prefvalue, 5);
             prefvalue = pref.GetString(PREFERENCES_KEY_LOOK_SPEEDOMETER_SCALE_RANGE, null);
-            _SpeedometerScaleRange = IntValueFromText(Resource.Array.appSettingsSpeedometerScaleRangeValues, prefvalue, 2);
+            _SpeedometerScaleRange = IntValueFromText(Resource.Array.appSettingsSpeedometerScaleRangeValues, prefvalue, 1);
             prefvalue = pref.GetString(PREFERENCES_KEY_LOOK_SPEEDOMETER_THEME, null);
             _SpeedometerTheme = IntValueFromText(Resource.Array.appSettingsSpeedometerTheme, prefvalue, 2);
             prefvalue = pref.GetString(PREFERENCES_KEY_LOOK_MAP_LIGHT_THEME, null);
