@@ -282,8 +282,8 @@ public class RoadNetworksTests : IDisposable
     }
 
     /// <summary>
-    /// A catalogue that can't be fetched (no server) is told, and again on Add; a download cancelled from its row's
-    /// menu while it is being unpacked leaves no network and tells why.
+    /// A catalogue that can't be fetched (no server) is told, and again on Add, and fills the shown dialog once it
+    /// can; a download cancelled from its row's menu while it is being unpacked leaves no network and tells why.
     /// </summary>
     [Fact]
     public void An_unreachable_catalogue_is_told_and_a_cancelled_download_leaves_no_network()
@@ -293,13 +293,16 @@ public class RoadNetworksTests : IDisposable
         Until(() => Platform.Log.Skip(logged).Contains("toast: Download failed."));
         Assert.True(Platform.SelectOptionsItem(Resource.Id.menu_rn_action_add));
         Until(() => Platform.Log.Skip(logged).Count(l => l == "toast: Download failed.") == 2);
-        Close();
 
         // The network's file: 2 MB that the unpacking reads for a while.
         using (var zip = ZipFile.Open(Path.Combine(_Data, "rn", "Town.zip"), ZipArchiveMode.Create))
         using (var stream = zip.CreateEntry("town.rndb").Open())
             stream.Write(new byte[2 << 20]);
         StartServer();
+        // Fetched again on Add, the catalogue fills the dialog that is already shown.
+        Assert.True(Platform.SelectOptionsItem(Resource.Id.menu_rn_action_add));
+        Until(() => Row(Resource.Id.roadNetworksPicker, 0) is View row && Text(row, Resource.Id.name) == "Town");
+        Close();
         // The unpacking, on its own thread, is held at its start until the cancel has been tapped.
         using var unpacking = new ManualResetEventSlim();
         using var cancelled = new ManualResetEventSlim();

@@ -77,13 +77,14 @@ namespace SpeedtrapAlertAndroid.UIHelpers
                 var builder = new AlertDialog.Builder(context).SetTitle(title).SetView(view).SetNegativeButton(closeButtonText, OnDialogCancel);
                 _Recycler = view.FindViewById<RecyclerView>(listId);
                 _Recycler.SetLayoutManager(new LinearLayoutManager(view.Context));
-                // No item or list change handlers, so the list does not redraw itself when the
-                // manager reloads.
+                // No item or list change handlers: the download redraws the list once the
+                // manager has loaded it.
                 _Adapter = new RoadNetworkFileListAdapter(Resource.Layout.SelectRoadNetworkListItem, _ViewModel, null, null);
                 _Adapter.ItemClick += OnClick;
                 _Recycler.SetAdapter(_Adapter);
                 _Progress = view.FindViewById<ProgressBar>(Resource.Id.SelectRoadNetworkProgress);
-                // The spinner is hidden only if items already exist when the dialog is built.
+                // The spinner is hidden here if items already exist, otherwise once they are
+                // loaded.
                 if (_ViewModel.ItemsCount != 0)
                 {
                     _Progress.Visibility = ViewStates.Gone;
@@ -180,6 +181,14 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             if (status == CommunicationStatus.Success)
             {
                 _Manager.LoadRoadNetworksList(text);
+                _Recycler?.Post(() =>
+                {
+                    _Adapter?.NotifyDataSetChanged();
+                    if (_Progress != null)
+                    {
+                        _Progress.Visibility = ViewStates.Gone;
+                    }
+                });
             }
 
             RaiseCommunicationCompletedEvent(status, status == CommunicationStatus.Success ? Encoding.UTF8.GetByteCount(text) : 0);
