@@ -201,12 +201,17 @@ namespace SpeedtrapAlertAndroid.UIHelpers
         private void OnClick(object sender, VoiceSelectionEventArgs e)
         {
             // The index is found before Selected changes, so the old row can be redrawn unchecked.
-            // The new row is not redrawn; its radio button is already checked.
+            // The new row is redrawn too, since a tap outside its radio button leaves it unchecked.
             var prevSelection = ViewModel.FindIndex(v => v.AndroidName == Selected);
             Selected = e.Name;
             if (prevSelection >= 0)
             {
                 NotifyItemChanged(prevSelection);
+            }
+            var newSelection = ViewModel.FindIndex(v => v.AndroidName == Selected);
+            if (newSelection >= 0 && newSelection != prevSelection)
+            {
+                NotifyItemChanged(newSelection);
             }
             RaiseVoiceSelectionEvent(e);
         }
