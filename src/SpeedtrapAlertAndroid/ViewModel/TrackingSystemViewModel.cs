@@ -78,7 +78,7 @@ namespace SpeedtrapAlertAndroid.ViewModel
                     // total distance and average values still update.
                     GeolocatorEvents = 0;
                     NoGPSSignal = true;
-                    LocationProviderDisabled = LocationProviderDisabled;
+                    LocationProviderDisabled = tsDataSource.LocationProviderDisabled;
 
                     LocationProvider = LocationProviderType.Unknown;
                     Accuracy = 0;
