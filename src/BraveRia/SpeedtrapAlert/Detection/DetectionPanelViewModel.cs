@@ -32,7 +32,7 @@ namespace BraveRia.SpeedtrapAlert.Detection
                 // as unit vectors on a sphere of radius 6,371 km. For example, a cosine of
                 // 0.9999999 gives about 4.47e-4 rad, or roughly 2.85 km. A cosine rounded outside
                 // [-1, 1] is clamped so that Acos stays defined.
-                ret += Math.Acos(Math.Max(-1.0, Math.Min(1.0, polyline[i - 1].Cosine(polyline[i])))) * 6.371e+06;
+                ret += Math.Acos(Math.Clamp(polyline[i - 1].Cosine(polyline[i]), -1, 1)) * 6.371e+06;
             }
             return ret + DistanceFromNode;
         }
