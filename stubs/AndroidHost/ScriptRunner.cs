@@ -505,7 +505,7 @@ namespace AndroidHost
             _Out.WriteLine(FormattableString.Invariant($"  camera {camera.Target.Latitude:0.000000},{camera.Target.Longitude:0.000000} zoom {camera.Zoom:0.0} bearing {camera.Bearing:0}{(map.MapType == Android.Gms.Maps.GoogleMap.MapTypeSatellite ? " satellite" : "")}{(map.TrafficEnabled ? " traffic" : "")}"));
             foreach (var marker in map.Markers)
             {
-                var icon = marker.Icon?.ResourceId > 0 ? ResourceTable.NameOf(marker.Icon.ResourceId)?.Name : "bitmap";
+                var icon = marker.Icon?.ResourceId > 0 ? ResourceTable.NameOf(marker.Icon.ResourceId)?.Name : $"bitmap {marker.Icon?.Bitmap?.Width}x{marker.Icon?.Bitmap?.Height}";
                 _Out.WriteLine(FormattableString.Invariant($"  marker {marker.Position.Latitude:0.000000},{marker.Position.Longitude:0.000000} {icon}"));
             }
 

@@ -129,7 +129,8 @@ public class MainScreenTests : IDisposable
         Assert.Contains("toast: Source cams.txt added.", Phone.Step(output, "pick"));
         Assert.Contains("nav_stat_total_data TextView \"2\"", Phone.Step(output, "screen"));
         var map = Phone.Step(output, "map");
-        Assert.Contains("marker 52.520000,13.400000 bitmap", map);
+        // The camera's normal marker, on the background of speedtrapNormalWidth (40 dp at density 3).
+        Assert.Contains("marker 52.520000,13.400000 bitmap 60x120", map);
         Assert.Contains("marker 52.520000,13.398000 focusicon_32", map);
     }
 

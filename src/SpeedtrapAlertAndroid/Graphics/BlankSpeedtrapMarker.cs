@@ -26,7 +26,8 @@ namespace SpeedtrapAlertAndroid.Graphics
 
         /// <summary>
         /// Each background is half as wide as it is high: a filled square on top, tapering to the
-        /// bottom-left corner.
+        /// bottom-left corner. The small marker takes the normal background, on which CreateSmall
+        /// draws the icon at half size.
         /// </summary>
         private static (Bitmap normal, Bitmap small, Bitmap ultraSmall) CreateBlankSpeedtrapMarkers(uint color, Context context)
         {
@@ -66,7 +67,7 @@ namespace SpeedtrapAlertAndroid.Graphics
 
             normalIconCanvas.DrawPath(path, paint);
 
-            return (ultraSmallBlankIcon, normalBlankIcon, null);
+            return (normalBlankIcon, normalBlankIcon, ultraSmallBlankIcon);
         }
     }
 }

@@ -1101,7 +1101,7 @@ namespace SpeedtrapAlertAndroid.Map
                 spm.Marker.ZIndex = 10 + (int)spm.Speedtrap.Priority;
             if (speedtrap.DirType != 0)
             {
-                // This matches the rule in UpdateMapObjects: in high density, large icons get no
+                // This matches the rule in UpdateMapObjects: in high density, small icons get no
                 // direction shapes until near DetailedZoom.
                 if (size == 0 || !HighDensity || CurrentZoom >= DetailedZoom - 1)
                 {
@@ -1316,10 +1316,10 @@ namespace SpeedtrapAlertAndroid.Map
                 inZoomCount = markersKvp.Value.Count;
                 foreach (var sm in markersKvp.Value)
                 {
-                    // Markers stay small when zoomed in past DetailedZoom or when a tile holds few
+                    // Markers stay normal when zoomed in past DetailedZoom or when a tile holds few
                     // cameras. At 3 or more cameras per tile (high density) or 4 or more (normal),
-                    // they switch to the large icon. With Violations equal to 1 a marker is always
-                    // large below DetailedZoom.
+                    // they switch to the small icon. With Violations equal to 1 a marker is always
+                    // small below DetailedZoom.
                     if (zoom >= DetailedZoom || (inZoomCount < tilesCountValue && sm.Speedtrap.Violations != 1))
                     {
                         markerSize = 0;
@@ -1361,7 +1361,7 @@ namespace SpeedtrapAlertAndroid.Map
                     }
                     if (sm.Speedtrap.DirType != 0)
                     {
-                        // In high density with large icons, the direction shapes are hidden until
+                        // In high density with small icons, the direction shapes are hidden until
                         // the zoom is within one step of DetailedZoom.
                         if (markerSize == 1 && HighDensity && zoom < DetailedZoom - 1)
                             sm.RemoveDetails();
