@@ -107,11 +107,15 @@ public class WarningTests
     {
         Platform.GrantedPermissions.Add(Android.Manifest.Permission.SystemAlertWindow);
         var overlays = Platform.Overlays.Count;
-        using var drive = new Drive(Camera(1510), new AppSettings { ToleranceMargin2Threshold = double.PositiveInfinity });
+        using var drive = new Drive(Camera(1510), new AppSettings { ToleranceMargin2Threshold = double.PositiveInfinity, ColorPopups = true });
         var votes = new List<SpeedtrapVotingEventArgs>();
         drive.Warnings.Voting += (s, e) => votes.Add(e);
         try
         {
+            drive.To(1100, 72);
+            // The popup coloured by its alert has a frame in the alert's colour.
+            var frame = (Android.Graphics.Drawables.GradientDrawable)Assert.Single(Platform.Overlays.Skip(overlays)).Background;
+            Assert.Equal((6, 0xFF), (frame.StrokeWidth, frame.StrokeColor.A));
             drive.To(1600, 72);
 
             var approach = drive.Shown.Where(v => v.Distances.Length > 0).ToList();

@@ -162,7 +162,7 @@ namespace SpeedtrapAlertAndroid.UIHelpers
             int frameThickness;
             if (defColor != 0)
             {
-                frameThickness = 0;
+                frameThickness = (int)(2 * metrics.Density);
                 gd.SetColor(Color.Argb(192,
                     (int)ArgbHelper.Red(defColor, 50),
                     (int)ArgbHelper.Green(defColor, 50),
